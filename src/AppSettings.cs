@@ -449,17 +449,17 @@ public sealed class AppSettings
 		lock (packLock)
 		{
 			EnsurePackSnapshotLoaded();
-			if (packSnapshot == null || packSnapshot.mdy == null)
+			if (packSnapshot == null || packSnapshot.GameServers == null)
 			{
 				return false;
 			}
 			int packId = server.mPack;
-			PackItem[] items = packSnapshot.mdy;
+			List<PackItem> items = packSnapshot.GameServers;
 			foreach (PackItem item in items)
 			{
-				// The first item whose anu equals the server's mPack wins. Null entries are
+				// The first item whose i_code equals the server's mPack wins. Null entries are
 				// skipped.
-				if (item != null && item.anu == packId)
+				if (item != null && item.i_code == packId)
 				{
 					pack = item;
 					return true;

@@ -1,4 +1,5 @@
 using System;
+using JalraVia.Model;
 
 internal static class ExpiryToken
 {

@@ -23,7 +23,7 @@ sealed class ListStore : IEntryStore
         }
     }
 
-    public void SaveEntries(List<ServerProfile> entries)
+    public void SetEntries(List<ServerProfile> entries)
     {
         try
         {

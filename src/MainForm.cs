@@ -5,6 +5,7 @@ using System.Drawing;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using OpenVPNUtils.States;
 
 internal sealed class ProfileComboBox : ComboBox
 {
@@ -404,5 +405,167 @@ internal static class ServerService
         }
 
         return 1;
+    }
+}
+
+/// <summary>
+/// The main window: it shows the chosen server of each page, the app of each slot, the connection
+/// state, the uptime and the traffic. It must be the first form the program opens.
+/// </summary>
+public sealed class MainForm : Form
+{
+    /// <summary>
+    /// The colour of a selected row in the server and profile lists.
+    /// </summary>
+    public static readonly Color SelectedColor = Color.FromArgb(0, 120, 215);
+
+    private static MainForm current;
+
+    /// <summary>
+    /// The server pages ServerListForm saves: 0 region, 1 relay, 3 streaming, 4 VPN.
+    /// </summary>
+    private static readonly int[] serverPages = { 0, 1, 3, 4 };
+
+    private readonly Dictionary<int, Label> serverLabels = new Dictionary<int, Label>();
+    private readonly Label appLabel = new Label { AutoSize = true };
+    private readonly Label stateLabel = new Label { AutoSize = true };
+    private readonly Label uptimeLabel = new Label { AutoSize = true };
+    private readonly Label trafficLabel = new Label { AutoSize = true };
+
+    public MainForm()
+    {
+        current = this;
+        Text = "VPN";
+        StartPosition = FormStartPosition.CenterScreen;
+        ClientSize = new Size(420, 300);
+        TableLayoutPanel table = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, AutoScroll = true };
+        foreach (int page in serverPages)
+        {
+            serverLabels[page] = new Label { AutoSize = true };
+            AddRow(table, "Server " + page, serverLabels[page]);
+        }
+        AddRow(table, "App", appLabel);
+        AddRow(table, "State", stateLabel);
+        AddRow(table, "Uptime", uptimeLabel);
+        AddRow(table, "Traffic", trafficLabel);
+        Controls.Add(table);
+        Load += (sender, e) =>
+        {
+            foreach (int page in serverPages)
+            {
+                cfu(page);
+            }
+            cft(0);
+        };
+        FormClosed += (sender, e) => current = null;
+    }
+
+    private static void AddRow(TableLayoutPanel table, string caption, Label value)
+    {
+        table.Controls.Add(new Label { Text = caption, AutoSize = true });
+        table.Controls.Add(value);
+    }
+
+    /// <summary>
+    /// The live main window, or null before it opens and after it closes.
+    /// </summary>
+    public static MainForm GetCurrent()
+    {
+        return current;
+    }
+
+    /// <summary>
+    /// True refuses a pick in the server list: a blocked server can't be chosen.
+    /// </summary>
+    public bool ciw(ServerEntry2 server)
+    {
+        return server != null && server.blocked;
+    }
+
+    /// <summary>
+    /// The encryption label of a server row and its colour; false when the server names no cipher.
+    /// </summary>
+    public bool cix(ServerEntry2 server, out SolidBrush color, out string label)
+    {
+        color = null;
+        label = null;
+        if (server == null || string.IsNullOrEmpty(server.method))
+        {
+            return false;
+        }
+        color = new SolidBrush(Color.SeaGreen);
+        label = server.method;
+        return true;
+    }
+
+    /// <summary>
+    /// Shows the server saved for a page.
+    /// </summary>
+    public void cfu(int page)
+    {
+        Label label;
+        if (serverLabels.TryGetValue(page, out label))
+        {
+            ServerEntry2 server = AppSettings.GetInstance().GetSlotServer(page);
+            label.Text = server != null ? server.GetName() : string.Empty;
+        }
+    }
+
+    /// <summary>
+    /// Shows the app set for a slot.
+    /// </summary>
+    public void cft(int type)
+    {
+        ServerProfile app = AppSettings.GetInstance().GetSlotApp(type);
+        appLabel.Text = app != null ? app.ToString() : string.Empty;
+    }
+
+    /// <summary>
+    /// Shows the connection state; called on the UI thread.
+    /// </summary>
+    public void SetVpnStateConnection(VPNConnectionState state)
+    {
+        stateLabel.Text = state.ToString();
+    }
+
+    /// <summary>
+    /// Shows the connection state from any thread.
+    /// </summary>
+    public void ShowConnectionState(VPNConnectionState state)
+    {
+        RunOnUiThread(() => SetVpnStateConnection(state));
+    }
+
+    /// <summary>
+    /// Shows the uptime text.
+    /// </summary>
+    public void chi(string uptime)
+    {
+        RunOnUiThread(() => uptimeLabel.Text = uptime);
+    }
+
+    /// <summary>
+    /// Shows the byte counts from any thread.
+    /// </summary>
+    public void ShowTraffic(string sent, string received)
+    {
+        RunOnUiThread(() => trafficLabel.Text = sent + " / " + received);
+    }
+
+    private void RunOnUiThread(Action action)
+    {
+        if (IsDisposed)
+        {
+            return;
+        }
+        if (InvokeRequired)
+        {
+            if (IsHandleCreated)
+            {
+                BeginInvoke(action);
+            }
+            return;
+        }
+        action();
     }
 }

@@ -432,7 +432,7 @@ internal static class EventReporter
     /// <summary>
     /// While this is null, every report is silently dropped, except in ReportWithCallbacks.
     /// </summary>
-    public static MessageDialog Reporter;
+    public static Views.MessageDialog Reporter;
 
     public static void ReportInfo(string title, string message)
     {
@@ -469,7 +469,7 @@ internal static class EventReporter
     private static void ShowStatus(string status, string title, string message)
     {
         // A local copy guards against the field being set to null between the check and the call.
-        MessageDialog dialog = Reporter;
+        Views.MessageDialog dialog = Reporter;
         if (dialog != null)
         {
             dialog.ShowError(status, title, message);
@@ -609,7 +609,7 @@ public sealed class HiddenMessageForm : IStatusReporter
         catch { }
     }
 
-    public void WriteLog(OpenVPNUtils.LogType type, string message)
+    public override void WriteLog(OpenVPNUtils.LogType type, string message)
     {
         // Each step is guarded on its own, so a failure in the buffer does not skip anp.
         try { LogBuffer.Write(type, message); } catch { }

@@ -127,7 +127,7 @@ public static class MessageDialog
         }
         try
         {
-            MainForm form=MainForm.cez();
+            MainForm form=MainForm.GetCurrent();
             if(form!=null&&!form.IsDisposed&&form.IsHandleCreated)
             {
                 if(form.InvokeRequired)

@@ -1,4 +1,5 @@
 using System;
+using JalraVia.Model;
 
 /// <summary>
 /// 稳定递增的 UTC 时间工具类

@@ -55,7 +55,7 @@ public static class NativeCipher
     /// </summary>
     static NativeCipher()
     {
-        string libraryPath = EndpointConfig.GetFilePath(StringDecoder2.ResolveString(1901981085));
+        string libraryPath = EndpointConfig.GetPath(StringDecoder2.ResolveString(1901981085));
         try
         {
             // An IOException is swallowed silently and other errors are logged. In both cases

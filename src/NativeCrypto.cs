@@ -67,7 +67,7 @@ public static class NativeCrypto
 		isLoaded = false;
 		syncRoot = new object();
 		isInitialized = false;
-		string text = EndpointConfig.GetFilePath(StringDecoder2.ResolveString(1901981085));
+		string text = EndpointConfig.GetPath(StringDecoder2.ResolveString(1901981085));
 		try
 		{
 			FileHelper.DecompressTo(text, Environment.Is64BitOperatingSystem ? AppResources.GetByteArray3() : AppResources.GetByteArray2());

@@ -115,7 +115,7 @@ public sealed class Logger
     {
         try
         {
-            LogPath = EndpointConfig.api(StringDecoder2.ResolveString(1901984623));
+            LogPath = EndpointConfig.GetPath(StringDecoder2.ResolveString(1901984623));
             // Append mode creates the file if it is missing. Only IOException is caught, so other
             // exceptions propagate.
             _stream = new System.IO.FileStream(LogPath, System.IO.FileMode.Append);
@@ -144,7 +144,7 @@ public sealed class Logger
     {
         Write(StringDecoder2.ResolveString(1901984638) + message);
         // message must not be null, because ToString is called on it.
-        AppSettings.GetInstance().AddRecentEvent(new EventRecord(DateTime.Now, JalraViaLib.OpenVPNUtils.LogType.Info.ToString(), message.ToString(), Color.Green));
+        AppSettings.GetInstance().AddRecentEvent(new EventRecord(DateTime.Now, OpenVPNUtils.LogType.Info.ToString(), message.ToString(), Color.Green));
     }
 
     public static void LogTrace(object message)
@@ -393,7 +393,7 @@ sealed class ServerRecord
     public string Name, Country, Type, Address;
     public bool IsEnabled;
     public string PublicKey, PrivateKey, Endpoint, Notes;
-    public System.Collections.Generic.List<ReportEntry> Entries = new System.Collections.Generic.List<ReportEntry>();
+    public System.Collections.Generic.List<ReportEntry> Reports = new System.Collections.Generic.List<ReportEntry>();
 
     /// <summary>
     /// Ordinal comparison that ignores case. A null Type gives false.

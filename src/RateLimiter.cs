@@ -1,4 +1,5 @@
 using System;
+using JalraVia.Model;
 using System.Collections.Generic;
 
 /// <summary>

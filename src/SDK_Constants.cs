@@ -146,7 +146,7 @@ public sealed class BlocklistUpdater
 			{
 				// The raw download is saved before decoding, so a later base64 error still leaves
 				// this copy.
-				ProgramHelpers.WriteHiddenFile(EndpointConfig.GetDataPath(StringDecoder2.ResolveString(1901984353)), e.Result);
+				ProgramHelpers.WriteHiddenFile(EndpointConfig.GetPath(StringDecoder2.ResolveString(1901984353)), e.Result);
 				List<string> list = DecodeLines(e.Result);
 				// Rules from the local file are appended after the downloaded ones, using the same
 				// comment filter.

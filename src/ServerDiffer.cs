@@ -89,7 +89,9 @@ public static class ServerDiffer
         cacheKey.Append(serverInfo.localport).Append('|');
         cacheKey.Append(serverInfo.method ?? string.Empty).Append('|');
         cacheKey.Append(serverInfo.password ?? string.Empty).Append('|');
-        cacheKey.Append(serverInfo.svNotEncryptSS ?? string.Empty);
+        cacheKey.Append(serverInfo.svNotEncryptSS ?? string.Empty).Append('|');
+        cacheKey.Append(serverInfo.favor).Append('|');
+        cacheKey.Append(serverInfo.blocked);
         return GetHashKey(cacheKey.ToString());
     }
     private static ulong GetHashKey(string text)

@@ -32,7 +32,7 @@ public sealed class ServerLatencyMonitor : IDisposable
     static ServerLatencyMonitor()
     {
         instance = new ServerLatencyMonitor();
-        StatisticsFilePath = EndpointConfig.api(StringDecoder2.ResolveString(1901984257));
+        StatisticsFilePath = EndpointConfig.GetPath(StringDecoder2.ResolveString(1901984257));
     }
 
     private readonly ConcurrentDictionary<string, List<int>> replyTimes = new ConcurrentDictionary<string, List<int>>();

@@ -224,7 +224,7 @@ public sealed class ServerListForm : Form
     private static readonly System.Drawing.Image notFavoriteImage = AppResources.fof();
     private static readonly System.Drawing.Brush blockedBrush = System.Drawing.Brushes.Gray;
     private static readonly System.Drawing.Brush normalBrush = System.Drawing.Brushes.Black;
-    private static readonly System.Drawing.Brush selectedBrush = new System.Drawing.SolidBrush(MainForm.bsj);
+    private static readonly System.Drawing.Brush selectedBrush = new System.Drawing.SolidBrush(MainForm.SelectedColor);
     private static readonly System.Drawing.Brush redBrush = System.Drawing.Brushes.Red;
     private static readonly System.Drawing.Brush greenBrush = System.Drawing.Brushes.Green;
     private static readonly System.Drawing.Brush orangeBrush = System.Drawing.Brushes.Orange;
@@ -847,9 +847,9 @@ public sealed class ServerListForm : Form
                     }
                     else if (e.Button == MouseButtons.Left)
                     {
-                        // When cez().ciw accepts the entry, the click is consumed here and nothing
+                        // When GetCurrent().ciw accepts the entry, the click is consumed here and nothing
                         // is saved or closed.
-                        if (MainForm.cez()?.ciw(currentServerView) ?? false)
+                        if (MainForm.GetCurrent()?.ciw(currentServerView) ?? false)
                         {
                             return;
                         }
@@ -1172,9 +1172,9 @@ public sealed class ServerListForm : Form
         }
         SolidBrush encColor;
         string encType;
-        // Encryption text is drawn only when MainForm.cez() exists and cix returns true. It is
+        // Encryption text is drawn only when MainForm.GetCurrent() exists and cix returns true. It is
         // placed 145 px from the right edge.
-        if (MainForm.cez() != null && MainForm.cez().cix(model, out encColor, out encType))
+        if (MainForm.GetCurrent() != null && MainForm.GetCurrent().cix(model, out encColor, out encType))
         {
             e.Graphics.DrawString(encType, e.Font, encColor, e.Bounds.Right - 145, textY);
         }

@@ -237,7 +237,7 @@ public sealed partial class SplitTunnelForm : Form
     private static bool IsVpnConnected()
     {
         // Any failure counts as not connected, so closing then shows no reminder.
-        try { return ProgramHelpers.GetConnectionState() == OpenVPNUtils.States.VPNConnectionState.CONNECTED; }
+        try { return ProgramHelpers.GetConnectionState() == OpenVPNUtils.States.VPNConnectionState.Connected; }
         catch { return false; }
     }
 }

@@ -246,7 +246,7 @@ internal static class SplitTunnelManager
 
     public static bool IsVpnConnected()
     {
-        try { return ProgramHelpers.GetConnectionState() == VPNConnectionState.CONNECTED; } catch { return false; }
+        try { return ProgramHelpers.GetConnectionState() == VPNConnectionState.Connected; } catch { return false; }
     }
 
     public static List<ServerProfile> GetExcludedApps()

@@ -265,6 +265,11 @@ internal static partial class StringDecoder2
 					nameChars = 54;
 					stringBuilder.Append((char)(byte)nameChars);
 					Stream stream = assembly.GetManifestResourceStream(stringBuilder.ToString());
+					// The string table is not shipped: every id stands as its placeholder.
+					if (stream == null)
+					{
+						return cache[id] = "OKW_" + id;
+					}
 					int skipFrames = 2;
 					StackTrace stackTrace = new StackTrace(skipFrames, fNeedFileInfo: false);
 					state ^= ((377143597 - baseValue + offset) | skipFrames);

@@ -73,7 +73,7 @@ public static class UptimeReporter
     {
         System.Timers.Timer timer = (System.Timers.Timer)sender;
         ResourceManager resources = TextResources.Encoding2;
-        if (ProgramHelpers.GetConnectionState() != OpenVPNUtils.States.VPNConnectionState.CONNET)
+        if (ProgramHelpers.GetConnectionState() != OpenVPNUtils.States.VPNConnectionState.Connected)
         {
             timer.Stop();
             if (connectionStopwatch != null)

@@ -93,7 +93,7 @@ internal sealed class WebRequestClient
             servicePoint.ConnectionLeaseTimeout = 300000;
             servicePoint.SetTcpKeepAlive(true, 30000, 5000);
             servicePoint.UseNagleAlgorithm = false;
-            RequestHeaders.iau(request, body ?? string.Empty, StringDecoder2.ResolveString(1901975517));
+            RequestHeaders.ApplyHeaders(request, body ?? string.Empty, StringDecoder2.ResolveString(1901975517));
             // ContentLength must be the UTF-8 byte count, not the character count. For example "é"
             // is 1 character but 2 bytes.
             bodyState.Body = System.Text.Encoding.UTF8.GetBytes(body ?? string.Empty);
@@ -171,7 +171,7 @@ internal sealed class WebRequestClient
                 request = (HttpWebRequest)WebRequest.Create(pending.Url);
                 request.Method = StringDecoder2.ResolveString(1901980335);
                 request.ContentType = StringDecoder2.ResolveString(1901975461);
-                RequestHeaders.iau(request, pending.Payload, StringDecoder2.ResolveString(1901975517));
+                RequestHeaders.ApplyHeaders(request, pending.Payload, StringDecoder2.ResolveString(1901975517));
                 foreach (string key in request.Headers.AllKeys)
                 {
                     if (key.StartsWith(StringDecoder2.ResolveString(1901975520), StringComparison.OrdinalIgnoreCase))

@@ -9,6 +9,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Windows.Forms;
 using JalraVia;
+using VietPN;
 
 public static class KeyFactory
 {
@@ -420,7 +421,7 @@ public static class HttpClientHelper
 
     public static void ApplyDefaultHeaders(HttpWebRequest request, string body)
     {
-        RequestHeaders.iau(request, body ?? string.Empty, StringDecoder2.ResolveString(1901975517));
+        RequestHeaders.ApplyHeaders(request, body ?? string.Empty, StringDecoder2.ResolveString(1901975517));
     }
 }
 
@@ -781,8 +782,8 @@ public sealed class ProgressForm : Form
         {
             fileList.Items.Add(new ListViewItem(new[]
             {
-                file.aqm,
-                FormatSize(file.aqn),
+                file.Name,
+                FormatSize(file.Size),
                 StringDecoder2.ResolveString(1902112233),
                 StringDecoder2.ResolveString(1902106512)
             }));
@@ -844,8 +845,8 @@ public sealed class ProgressForm : Form
         for (var i = 0; i < connection.Peers.Count && i < fileList.Items.Count; i++)
         {
             var entry = connection.Peers[i];
-            fileList.Items[i].SubItems[2].Text = ((int)entry.aqq()) + StringDecoder2.ResolveString(1901961897);
-            fileList.Items[i].SubItems[3].Text = GetStateText(entry.aqp);
+            fileList.Items[i].SubItems[2].Text = ((int)entry.GetPercent()) + StringDecoder2.ResolveString(1901961897);
+            fileList.Items[i].SubItems[3].Text = GetStateText(entry.State);
         }
         UpdateProgress();
         if (connection.State == ConnectionState3.Completed)

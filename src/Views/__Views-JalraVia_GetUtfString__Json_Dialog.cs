@@ -20,7 +20,7 @@ namespace Views
 
 		public void RefreshVisibility()
 		{
-			bool flag = CredentialChecker.HasValidCredentials();
+			bool flag = CredentialCheck.HasCredentials();
 			base.Visibility = (flag ? Visibility.Visible : Visibility.Collapsed);
 			if (!flag)
 			{
