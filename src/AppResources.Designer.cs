@@ -41,6 +41,81 @@ public sealed class AppResources {
         resourceCulture = value;
     }
     
+    public static System.Drawing.Bitmap fof() {
+        object obj = GetResourceManager().GetObject("fof", resourceCulture);
+        return ((System.Drawing.Bitmap)(obj));
+    }
+    
+    public static System.Drawing.Bitmap fnz() {
+        object obj = GetResourceManager().GetObject("fnz", resourceCulture);
+        return ((System.Drawing.Bitmap)(obj));
+    }
+    
+    public static System.Drawing.Bitmap ConnectingIcon() {
+        object obj = GetResourceManager().GetObject("ConnectingIcon", resourceCulture);
+        return ((System.Drawing.Bitmap)(obj));
+    }
+    
+    public static System.Drawing.Bitmap ConnectedIcon() {
+        object obj = GetResourceManager().GetObject("ConnectedIcon", resourceCulture);
+        return ((System.Drawing.Bitmap)(obj));
+    }
+    
+    public static System.Drawing.Bitmap ErrorIcon() {
+        object obj = GetResourceManager().GetObject("ErrorIcon", resourceCulture);
+        return ((System.Drawing.Bitmap)(obj));
+    }
+    
+    public static System.Drawing.Bitmap DisconnectingIcon() {
+        object obj = GetResourceManager().GetObject("DisconnectingIcon", resourceCulture);
+        return ((System.Drawing.Bitmap)(obj));
+    }
+    
+    public static System.Drawing.Bitmap DisconnectedIcon() {
+        object obj = GetResourceManager().GetObject("DisconnectedIcon", resourceCulture);
+        return ((System.Drawing.Bitmap)(obj));
+    }
+    
+    public static System.Drawing.Bitmap ConnectButtonImage() {
+        object obj = GetResourceManager().GetObject("ConnectButtonImage", resourceCulture);
+        return ((System.Drawing.Bitmap)(obj));
+    }
+    
+    public static System.Drawing.Bitmap DisconnectButtonImage() {
+        object obj = GetResourceManager().GetObject("DisconnectButtonImage", resourceCulture);
+        return ((System.Drawing.Bitmap)(obj));
+    }
+    
+    public static System.Drawing.Bitmap EditButtonImage() {
+        object obj = GetResourceManager().GetObject("EditButtonImage", resourceCulture);
+        return ((System.Drawing.Bitmap)(obj));
+    }
+    
+    public static System.Drawing.Bitmap LogButtonImage() {
+        object obj = GetResourceManager().GetObject("LogButtonImage", resourceCulture);
+        return ((System.Drawing.Bitmap)(obj));
+    }
+    
+    public static System.Drawing.Bitmap ConnectImage() {
+        object obj = GetResourceManager().GetObject("ConnectImage", resourceCulture);
+        return ((System.Drawing.Bitmap)(obj));
+    }
+    
+    public static System.Drawing.Bitmap DisconnectImage() {
+        object obj = GetResourceManager().GetObject("DisconnectImage", resourceCulture);
+        return ((System.Drawing.Bitmap)(obj));
+    }
+    
+    public static System.Drawing.Bitmap LogImage() {
+        object obj = GetResourceManager().GetObject("LogImage", resourceCulture);
+        return ((System.Drawing.Bitmap)(obj));
+    }
+    
+    public static System.Drawing.Bitmap ConnectionImage() {
+        object obj = GetResourceManager().GetObject("ConnectionImage", resourceCulture);
+        return ((System.Drawing.Bitmap)(obj));
+    }
+    
     public static System.Drawing.Bitmap GetBitmap2() {
         object obj = GetResourceManager().GetObject(StringDecoder2.ResolveString(1901908207), resourceCulture);
         return ((System.Drawing.Bitmap)(obj));

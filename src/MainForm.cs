@@ -426,8 +426,8 @@ public sealed class MainForm : Form
     /// </summary>
     private static readonly int[] serverPages = { 0, 1, 3, 4 };
 
-    private readonly Dictionary<int, Label> serverLabels = new Dictionary<int, Label>();
-    private readonly Label appLabel = new Label { AutoSize = true };
+    private readonly Dictionary<int, CountryComboBox> serverBoxes = new Dictionary<int, CountryComboBox>();
+    private readonly ProfileComboBox appBox = new ProfileComboBox { Width = 220 };
     private readonly Label stateLabel = new Label { AutoSize = true };
     private readonly Label uptimeLabel = new Label { AutoSize = true };
     private readonly Label trafficLabel = new Label { AutoSize = true };
@@ -438,13 +438,14 @@ public sealed class MainForm : Form
         Text = "VPN";
         StartPosition = FormStartPosition.CenterScreen;
         ClientSize = new Size(420, 300);
-        TableLayoutPanel table = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, AutoScroll = true };
+        TableLayoutPanel table = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, AutoScroll = true };
         foreach (int page in serverPages)
         {
-            serverLabels[page] = new Label { AutoSize = true };
-            AddRow(table, "Server " + page, serverLabels[page]);
+            int shownPage = page;
+            serverBoxes[page] = new CountryComboBox { Width = 220 };
+            AddRow(table, "Server " + page, serverBoxes[page], () => new ServerListForm(shownPage, this).Show(this));
         }
-        AddRow(table, "App", appLabel);
+        AddRow(table, "App", appBox, () => new ServerPickerForm(0, this).Show(this));
         AddRow(table, "State", stateLabel);
         AddRow(table, "Uptime", uptimeLabel);
         AddRow(table, "Traffic", trafficLabel);
@@ -460,10 +461,34 @@ public sealed class MainForm : Form
         FormClosed += (sender, e) => current = null;
     }
 
-    private static void AddRow(TableLayoutPanel table, string caption, Label value)
+    /// <summary>
+    /// A row of caption and value; with a picker, a round button that opens it.
+    /// </summary>
+    private static void AddRow(TableLayoutPanel table, string caption, Control value, Action openPicker = null)
     {
         table.Controls.Add(new Label { Text = caption, AutoSize = true });
         table.Controls.Add(value);
+        if (openPicker == null)
+        {
+            table.SetColumnSpan(value, 2);
+            return;
+        }
+        RoundedButton button = new RoundedButton { Text = "...", Width = 40 };
+        button.Click += (sender, e) => openPicker();
+        table.Controls.Add(button);
+    }
+
+    /// <summary>
+    /// Shows one item, or none, in a box.
+    /// </summary>
+    private static void ShowItem(ComboBox box, object item)
+    {
+        box.Items.Clear();
+        if (item != null)
+        {
+            box.Items.Add(item);
+            box.SelectedIndex = 0;
+        }
     }
 
     /// <summary>
@@ -503,11 +528,10 @@ public sealed class MainForm : Form
     /// </summary>
     public void cfu(int page)
     {
-        Label label;
-        if (serverLabels.TryGetValue(page, out label))
+        CountryComboBox box;
+        if (serverBoxes.TryGetValue(page, out box))
         {
-            ServerEntry2 server = AppSettings.GetInstance().GetSlotServer(page);
-            label.Text = server != null ? server.GetName() : string.Empty;
+            ShowItem(box, AppSettings.GetInstance().GetSlotServer(page));
         }
     }
 
@@ -516,8 +540,7 @@ public sealed class MainForm : Form
     /// </summary>
     public void cft(int type)
     {
-        ServerProfile app = AppSettings.GetInstance().GetSlotApp(type);
-        appLabel.Text = app != null ? app.ToString() : string.Empty;
+        ShowItem(appBox, AppSettings.GetInstance().GetSlotApp(type));
     }
 
     /// <summary>

@@ -388,8 +388,8 @@ public sealed class ServerListForm : Form
             foreach (var s in favouriteServers)
             {
                 favBox.Items.Add(s);
-                this.serverListBoxes.Add(favBox);
             }
+            this.serverListBoxes.Add(favBox);
             int itemHeightF = favBox.ItemHeight > 0 ? favBox.ItemHeight : 25;
             // No own scroll bar and IntegralHeight off, so the height is sized to show every row.
             // Example: 12 servers × 25 px = 300 px.
@@ -550,8 +550,8 @@ public sealed class ServerListForm : Form
             foreach (ServerEntry2 s in memberServers)
             {
                 mServerBox.Items.Add(s);
-                serverListBoxes.Add(mServerBox);
             }
+            serverListBoxes.Add(mServerBox);
             int itemHeight = mServerBox.ItemHeight > 0 ? mServerBox.ItemHeight : 25;
             mServerBox.Height = mServerBox.Items.Count * itemHeight;
             btnFolder.Click += (sender, args) =>
@@ -691,8 +691,8 @@ public sealed class ServerListForm : Form
                 foreach (var server in group)
                 {
                     mServerBox.Items.Add(server);
-                    serverListBoxes.Add(mServerBox);
                 }
+                serverListBoxes.Add(mServerBox);
 
                 // Điều chỉnh chiều cao ListBox
                 int itemHeight = mServerBox.ItemHeight > 0 ? mServerBox.ItemHeight : 25;
@@ -1349,13 +1349,9 @@ public sealed class ServerListForm : Form
                 continue;
             }
             string tagKey = groupListBox.Tag?.ToString().ToLower();
-            // Matching is a lower-case substring test on mName. Groups other than the favourite
-            // one skip entries whose note is the favourite key, mirroring the group rules in
+            // Matching is a lower-case substring test on mName, within the group rules of
             // BuildGroups.
-            List<ServerEntry2> matches = servers.Where(s =>
-                (tagKey == StringDecoder2.ResolveString(1901958158)
-                    ? s.mNote != null && s.mNote.Trim().Equals(StringDecoder2.ResolveString(1901958350), StringComparison.OrdinalIgnoreCase)
-                    : s.mCountry != null && s.mCountry.Trim().ToLower() == tagKey && (s.mNote == null || !s.mNote.Trim().Equals(StringDecoder2.ResolveString(1901958350), StringComparison.OrdinalIgnoreCase)))
+            List<ServerEntry2> matches = servers.Where(s => IsInGroup(s, tagKey)
                 && s.mName != null && s.mName.ToLower().Contains(criteria)).ToList();
 
             groupListBox.BeginUpdate();
@@ -1372,10 +1368,7 @@ public sealed class ServerListForm : Form
             }
             else
             {
-                List<ServerEntry2> groupServers = servers.Where(s =>
-                    tagKey == StringDecoder2.ResolveString(1901958158)
-                        ? s.mNote != null && s.mNote.Trim().Equals(StringDecoder2.ResolveString(1901958350), StringComparison.OrdinalIgnoreCase)
-                        : s.mCountry != null && s.mCountry.Trim().ToLower() == tagKey && (s.mNote == null || !s.mNote.Trim().Equals(StringDecoder2.ResolveString(1901958350), StringComparison.OrdinalIgnoreCase))).ToList();
+                List<ServerEntry2> groupServers = servers.Where(s => IsInGroup(s, tagKey)).ToList();
                 groupListBox.Items.AddRange(groupServers.ToArray());
                 if (currentServer != null)
                 {
@@ -1425,6 +1418,25 @@ public sealed class ServerListForm : Form
         {
             serverPanel.VerticalScroll.Value = 0;
         }
+    }
+
+    /// <summary>
+    /// The group rules of BuildGroups: the favourite and member boxes hold the entries with their
+    /// note, a country box the other entries of its country.
+    /// </summary>
+    private static bool IsInGroup(ServerEntry2 s, string tagKey)
+    {
+        bool favourite = s.mNote != null && s.mNote.Trim().Equals(StringDecoder2.ResolveString(1901958350), StringComparison.OrdinalIgnoreCase);
+        bool member = s.mNote != null && s.mNote.Trim().Equals(StringDecoder2.ResolveString(1901958359), StringComparison.OrdinalIgnoreCase);
+        if (string.Equals(tagKey, StringDecoder2.ResolveString(1901958158), StringComparison.OrdinalIgnoreCase))
+        {
+            return favourite;
+        }
+        if (string.Equals(tagKey, StringDecoder2.ResolveString(1901958386), StringComparison.OrdinalIgnoreCase))
+        {
+            return member;
+        }
+        return s.mCountry != null && s.mCountry.Trim().ToLower() == tagKey && !favourite && !member;
     }
 
     private void CloseWindow()
