@@ -458,7 +458,13 @@ public sealed class MainForm : Form
             }
             cft(0);
         };
-        FormClosed += (sender, e) => current = null;
+        Disposed += (sender, e) =>
+        {
+            if (current == this)
+            {
+                current = null;
+            }
+        };
     }
 
     /// <summary>
