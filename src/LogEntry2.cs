@@ -1,4 +1,4 @@
-using static OpenVPNUtils;
+using OpenVPNUtils;
 
 /// <summary>
 /// Holds one log line: its LogType and its message text.

@@ -449,7 +449,13 @@ public sealed class MainForm : Form
         AddRow(table, "State", stateLabel);
         AddRow(table, "Uptime", uptimeLabel);
         AddRow(table, "Traffic", trafficLabel);
+        FlowLayoutPanel buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true };
+        AddButton(buttons, "Split tunnel", () => new SplitTunnelForm(this).ShowDialog(this));
+        AddButton(buttons, "Settings", () => new SettingsForm().ShowDialog(this));
+        AddButton(buttons, "Log", () => new LogViewerForm(this).Show(this));
         Controls.Add(table);
+        Controls.Add(buttons);
+        UptimeReporter.SetStatusControl(this);
         Load += (sender, e) =>
         {
             foreach (int page in serverPages)
@@ -482,6 +488,13 @@ public sealed class MainForm : Form
         RoundedButton button = new RoundedButton { Text = "...", Width = 40 };
         button.Click += (sender, e) => openPicker();
         table.Controls.Add(button);
+    }
+
+    private static void AddButton(FlowLayoutPanel panel, string text, Action open)
+    {
+        Button button = new Button { Text = text, AutoSize = true };
+        button.Click += (sender, e) => open();
+        panel.Controls.Add(button);
     }
 
     /// <summary>

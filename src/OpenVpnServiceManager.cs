@@ -347,7 +347,7 @@ internal static class OpenVpnServiceManager
         }
         catch (Exception ex)
         {
-            OpenVpnServiceManager.Log(OpenVPNUtils.LogType.Warn, StringDecoder2.ResolveString(1902085394) + ex.Message);
+            OpenVpnServiceManager.Log(OpenVPNUtils.LogType.Warning, StringDecoder2.ResolveString(1902085394) + ex.Message);
         }
         string tunnelName = OpenVpnServiceManager.SanitizeName(profile.Name);
         // RemoveStaleServices builds this same path from the tunnel name, so both places must keep
@@ -512,7 +512,7 @@ internal static class OpenVpnServiceManager
             // tries to stop the service directly instead.
             if (exitCode != 1)
             {
-                OpenVpnServiceManager.Log(OpenVPNUtils.LogType.Warn, string.Format(StringDecoder2.ResolveString(1902086401), exitCode));
+                OpenVpnServiceManager.Log(OpenVPNUtils.LogType.Warning, string.Format(StringDecoder2.ResolveString(1902086401), exitCode));
                 OpenVpnServiceManager.StopService(tunnelName);
             }
         }
@@ -629,7 +629,7 @@ internal static class OpenVpnServiceManager
         }
         catch (Exception ex)
         {
-            OpenVpnServiceManager.Log(OpenVPNUtils.LogType.Warn, StringDecoder2.ResolveString(1902087832) + tunnelName + StringDecoder2.ResolveString(1902086786) + ex.Message);
+            OpenVpnServiceManager.Log(OpenVPNUtils.LogType.Warning, StringDecoder2.ResolveString(1902087832) + tunnelName + StringDecoder2.ResolveString(1902086786) + ex.Message);
         }
     }
 
@@ -681,7 +681,7 @@ internal static class OpenVpnServiceManager
                     }
                     catch (Exception ex)
                     {
-                        OpenVpnServiceManager.Log(OpenVPNUtils.LogType.Warn, StringDecoder2.ResolveString(1902087874) + tunnelName + StringDecoder2.ResolveString(1902086786) + ex.Message);
+                        OpenVpnServiceManager.Log(OpenVPNUtils.LogType.Warning, StringDecoder2.ResolveString(1902087874) + tunnelName + StringDecoder2.ResolveString(1902086786) + ex.Message);
                     }
                 }
                 finally
@@ -698,7 +698,7 @@ internal static class OpenVpnServiceManager
         }
         catch (Exception ex)
         {
-            OpenVpnServiceManager.Log(OpenVPNUtils.LogType.Warn, StringDecoder2.ResolveString(1902087891) + ex.Message);
+            OpenVpnServiceManager.Log(OpenVPNUtils.LogType.Warning, StringDecoder2.ResolveString(1902087891) + ex.Message);
         }
     }
 
@@ -712,7 +712,7 @@ internal static class OpenVpnServiceManager
         }
         if (string.IsNullOrEmpty(tunnelName))
         {
-            OpenVpnServiceManager.Log(OpenVPNUtils.LogType.Warn, StringDecoder2.ResolveString(1902087924));
+            OpenVpnServiceManager.Log(OpenVPNUtils.LogType.Warning, StringDecoder2.ResolveString(1902087924));
             return;
         }
         // Only one timer may update the shared counters, so any earlier one is disposed first.
@@ -834,13 +834,13 @@ internal static class OpenVpnServiceManager
         }
         if (string.IsNullOrEmpty(tunnelName))
         {
-            OpenVpnServiceManager.Log(OpenVPNUtils.LogType.Warn, StringDecoder2.ResolveString(1902087953));
+            OpenVpnServiceManager.Log(OpenVPNUtils.LogType.Warning, StringDecoder2.ResolveString(1902087953));
             return;
         }
         string toolPath = OpenVpnServiceManager.GetCliToolPath();
         if (!File.Exists(toolPath))
         {
-            OpenVpnServiceManager.Log(OpenVPNUtils.LogType.Warn, StringDecoder2.ResolveString(1902088040) + toolPath);
+            OpenVpnServiceManager.Log(OpenVPNUtils.LogType.Warning, StringDecoder2.ResolveString(1902088040) + toolPath);
             return;
         }
         try
@@ -963,7 +963,7 @@ internal static class OpenVpnServiceManager
         }
         catch (Exception ex)
         {
-            OpenVpnServiceManager.Log(OpenVPNUtils.LogType.Warn, StringDecoder2.ResolveString(1902087585) + ex.Message);
+            OpenVpnServiceManager.Log(OpenVPNUtils.LogType.Warning, StringDecoder2.ResolveString(1902087585) + ex.Message);
             OpenVpnServiceManager.GetInterfaceTotals(tunnelName, out bytesReceived, out bytesSent);
         }
     }

@@ -183,7 +183,7 @@ internal static class SplitTunnelManager
             List<ServerProfile> apps = new List<ServerProfile>(DefaultAppNames.Length);
             foreach (string appName in DefaultAppNames)
             {
-                apps.Add(new ServerProfile(appName, appName));
+                apps.Add(new ServerProfile(appName, appName) { id = appName });
             }
             AppSettings.GetInstance().SetRoutingApps(apps);
             AppSettings.GetInstance().SetRoutingMode(2);

@@ -13,7 +13,6 @@ namespace OpenVPNUtils
         Info,
         Success,
         Log,
-        Warn,
         Warning,
         Error
     }

@@ -1,0 +1,7 @@
+/// <summary>The level of one self-check result.</summary>
+internal enum CheckLevel
+{
+	Info,
+	Warning,
+	Error
+}
