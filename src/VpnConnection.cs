@@ -57,7 +57,7 @@ public sealed class VpnConnection : IDisposable
     private VpnConnection()
     {
         _menuItem = new ToolStripMenuItem();
-        _logWindow = new IStatusReporter();
+        _logWindow = new HiddenMessageForm();
         // The interval is 1000 ms. The timer only runs after StartTimer is called.
         _timer = new System.Timers.Timer(1000d);
         _timer.Elapsed += UptimeReporter.OnUptimeTick;
@@ -364,7 +364,7 @@ public sealed class VpnConnection : IDisposable
         // A new window is created and registered only when the old one has been disposed.
         if (_logWindow.IsDisposed)
         {
-            _logWindow = new IStatusReporter();
+            _logWindow = new HiddenMessageForm();
             ServiceFacade.RegisterProvider(_logWindow);
         }
     }
@@ -400,7 +400,7 @@ public sealed class VpnConnection : IDisposable
             // Recent events are cleared before every attempt.
             AppSettings.GetInstance().ClearRecentEvents();
             if (_logWindow.IsDisposed)
-                _logWindow = new IStatusReporter();
+                _logWindow = new HiddenMessageForm();
 
             // An InvalidOperationException from here is shown in a dialog and not rethrown.
             _connection.Connect();

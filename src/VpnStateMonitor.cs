@@ -18,7 +18,7 @@ internal sealed class VpnStateMonitor : IDisposable
     /// </summary>
     private VpnStateMonitor()
     {
-        statusReporter = new IStatusReporter();
+        statusReporter = new HiddenMessageForm();
         ServiceFacade.RegisterProvider(statusReporter);
 
         // Ticks every second, but only after StartMonitoring is called. The constructor never
@@ -85,7 +85,7 @@ internal sealed class VpnStateMonitor : IDisposable
     {
         if (statusReporter.IsDisposed == true)
         {
-            statusReporter = new IStatusReporter();
+            statusReporter = new HiddenMessageForm();
         }
     }
 
@@ -115,7 +115,7 @@ internal sealed class VpnStateMonitor : IDisposable
             AppSettings.GetInstance().ClearRecentEvents();
             if (statusReporter.IsDisposed == true)
             {
-                statusReporter = new IStatusReporter();
+                statusReporter = new HiddenMessageForm();
             }
             var settings = AppSettings.GetInstance().GetBackupServer();
             // Without a backup server, nothing happens and the UI state is left as it was.
