@@ -8,8 +8,12 @@ using Org.BouncyCastle.Crypto.Parameters;
 
 public static class Hkdf
 {
-	// Placeholder salt.
-	public static readonly byte[] DerivationSalt = new byte[20];
+	// QUIC version 1's initial salt (RFC 9001, section 5.2).
+	public static readonly byte[] DerivationSalt = new byte[20]
+	{
+		0x38, 0x76, 0x2c, 0xf7, 0xf5, 0x59, 0x34, 0xb3, 0x4d, 0x17,
+		0x9a, 0xe6, 0xa4, 0xc8, 0x0c, 0xad, 0xcc, 0xbb, 0x7f, 0x0a
+	};
 
 	/// <summary>
 	/// Derives a 32-byte session secret, then splits it into a 16-byte key, a 12-byte nonce and a
