@@ -25,7 +25,7 @@ public class StartTests
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         MainForm form = null;
-        for (int i = 0; i < 200 && (form == null || !form.IsHandleCreated || !form.Visible); i++)
+        for (int i = 0; i < 200 && (form == null || !form.IsHandleCreated || !form.Visible || Application.OpenForms.Count == 0); i++)
         {
             Thread.Sleep(50);
             form = MainForm.GetCurrent();
