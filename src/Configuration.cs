@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace JalraVia.Model
 {
 	/// <summary>The local proxy's settings: its port, LAN sharing and the system-proxy mode (global or PAC).</summary>
@@ -14,5 +16,7 @@ namespace JalraVia.Model
 		public bool useOnlinePac;
 
 		public string pacUrl;
+
+		public List<Server> configs = new List<Server>();
 	}
 }

@@ -8,8 +8,8 @@ internal static class EndpointConfig
 {
 	private static readonly string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VpnClient");
 
-	/// <summary>The full path of a file in the working folder, which is created on first use.</summary>
-	public static string GetPath(string fileName)
+	/// <summary>The full path of a file in the working folder (the folder itself when none is named), which is created on first use.</summary>
+	public static string GetPath(string fileName = "")
 	{
 		Directory.CreateDirectory(folder);
 		return Path.Combine(folder, fileName);

@@ -133,7 +133,7 @@ internal sealed class FastestServerPicker : IServerManager, IDisposable
 		return StringDecoder2.ResolveString(1901978132);
 	}
 
-	public string Name => LocalizationTable.Translate(StringDecoder2.ResolveString(1901978184));
+	public string Name => TextResources2.GetText(StringDecoder2.ResolveString(1901978184));
 
 	#region 实现 IServerManager
 

@@ -139,7 +139,7 @@ public sealed class HttpProxySocket : IAsyncSocket
             // error is set so that EndBind throws.
             if (proxyResult.context.GetError() == null && !connected)
             {
-                proxyResult.context.SetError(new Exception(LocalizationTable.Translate(StringDecoder2.ResolveString(1901895835))));
+                proxyResult.context.SetError(new Exception(TextResources2.GetText(StringDecoder2.ResolveString(1901895835))));
             }
             proxyResult.context.GetCallback()?.Invoke(proxyResult);
         }

@@ -153,8 +153,8 @@ internal static class OpenVpnRunner
         // The UTF-8 encoding writes no BOM. leaveOpen keeps the buffer readable after the writer
         // is disposed. If the template throws, entries stay empty and the configuration is still
         // built.
-        ConfigTemplate template = ConfigTemplate.Current();
-        string trailer = template.GetTrailer();
+        ConfigTemplate template = ConfigTemplate.GetCurrent();
+        string trailer = template.GetCipherName();
         string entries = string.Empty;
         try
         {
@@ -162,7 +162,7 @@ internal static class OpenVpnRunner
             {
                 using (var writer = new StreamWriter(buffer, new UTF8Encoding(false), 1024, true))
                 {
-                    template.WriteEntries(writer, (target, value) => target.Write(JsonQuote(value)));
+                    template.WriteTo(writer, (target, value) => target.Write(JsonQuote(value)));
                     writer.Flush();
                 }
                 entries = Encoding.UTF8.GetString(buffer.ToArray());

@@ -12,7 +12,6 @@ internal sealed class ProcessHost
 {
     private static int appHashCode;
     private static string configFileName;
-    private static JobObject jobObject;
     private Process process;
     private int localPort;
 
@@ -25,7 +24,6 @@ internal sealed class ProcessHost
             appHashCode = System.Windows.Forms.Application.StartupPath.GetHashCode();
             // The config file name is keyed to the hash of the startup path.
             configFileName = string.Format(StringDecoder2.ResolveString(1901984058), appHashCode);
-            jobObject = new JobObject();
             FileHelper.DecompressTo(EndpointConfig.GetPath(StringDecoder2.ResolveString(1901984066)), AppResources.GetByteArray8());
             FileHelper.DecompressTo(EndpointConfig.GetPath(StringDecoder2.ResolveString(1901984084)), AppResources.GetByteArray4());
         }
@@ -76,7 +74,7 @@ internal sealed class ProcessHost
             }
         };
         this.process.Start();
-        jobObject.AddProcess(this.process.Handle);
+        ChildProcessJob.AddProcess(this.process);
     }
 
     public void Stop()

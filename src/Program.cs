@@ -20,6 +20,8 @@ internal static class Program
         string dataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "VpnClient");
         Directory.CreateDirectory(dataDir);
         NtpClock.Initialize(Path.Combine(dataDir, "ntpclock.dat"));
+        // Helper processes added to this job end when this process does.
+        ChildProcessJob.InitializeKillOnCloseJob();
         // The store is loaded before anything can save it, so the first save keeps what was there.
         try
         {

@@ -60,7 +60,7 @@ public sealed class ServerLatencyMonitor : IDisposable
 
     private StatisticsStrategyConfiguration GetConfiguration()
     {
-        return context.duc();
+        return context.GetStatisticsStrategyConfiguration();
     }
 
     public static ServerLatencyMonitor GetInstance()
@@ -186,10 +186,10 @@ public sealed class ServerLatencyMonitor : IDisposable
         PingBatch batch = new PingBatch();
         // Must be set before any pinger starts. A cached pinger completes synchronously, and the
         // last completion to decrement this to zero saves the file.
-        batch.PendingCount = context.dvi().configs.Count;
-        foreach (Server server in context.dvi().configs)
+        batch.PendingCount = context.GetConfigs().configs.Count;
+        foreach (Server server in context.GetConfigs().configs)
         {
-            string key = server.ohj();
+            string key = server.GetUniqueKey();
             List<int> uploads = null, downloads = null, replies = null;
             uploadSpeeds.TryGetValue(key, out uploads);
             downloadSpeeds.TryGetValue(key, out downloads);
@@ -238,7 +238,7 @@ public sealed class ServerLatencyMonitor : IDisposable
         record.SetResponse(args.ReplyTimes);
         if (!record.IsEmptyData())
         {
-            AppendRecord(server.ohj(), record);
+            AppendRecord(server.GetUniqueKey(), record);
         }
         // Interlocked guarantees that exactly one completion, the last one, performs the save.
         if (Interlocked.Decrement(ref batch.PendingCount) == 0)
@@ -380,7 +380,7 @@ public sealed class ServerLatencyMonitor : IDisposable
 
     public void RecordReply(Server server, int replyTime)
     {
-        replyTimes.GetOrAdd(server.ohj(), (string _) => new List<int> { replyTime });
+        replyTimes.GetOrAdd(server.GetUniqueKey(), (string _) => new List<int> { replyTime });
     }
 
     /// <summary>
@@ -389,7 +389,7 @@ public sealed class ServerLatencyMonitor : IDisposable
     /// </summary>
     public void RecordUpload(Server server, long bytes)
     {
-        trafficCounters.AddOrUpdate(server.ohj(), (string _) =>
+        trafficCounters.AddOrUpdate(server.GetUniqueKey(), (string _) =>
         {
             TrafficCounter counter = new TrafficCounter();
             counter.AddUpload(bytes);
@@ -403,7 +403,7 @@ public sealed class ServerLatencyMonitor : IDisposable
 
     public void RecordDownload(Server server, long bytes)
     {
-        trafficCounters.AddOrUpdate(server.ohj(), (string _) =>
+        trafficCounters.AddOrUpdate(server.GetUniqueKey(), (string _) =>
         {
             TrafficCounter counter = new TrafficCounter();
             counter.AddDownload(bytes);
@@ -512,7 +512,7 @@ public sealed class ServerLatencyMonitor : IDisposable
                 RaiseCompleted(new Exception(StringDecoder2.ResolveString(1901984451)), userState);
                 return;
             }
-            if (cachedReplies.TryGetValue(target.ohj(), out var cached))
+            if (cachedReplies.TryGetValue(target.GetUniqueKey(), out var cached))
             {
                 RaiseCompleted(null, userState, cached);
                 return;
@@ -538,7 +538,7 @@ public sealed class ServerLatencyMonitor : IDisposable
             }
             catch (Exception ex)
             {
-                Logger.LogInfo(StringDecoder2.ResolveString(1901984470) + target.ohh());
+                Logger.LogInfo(StringDecoder2.ResolveString(1901984470) + target.GetFormattedName());
                 Logger.LogSocketException(ex);
                 RaiseCompleted(ex, state);
             }
@@ -560,7 +560,7 @@ public sealed class ServerLatencyMonitor : IDisposable
             }
             catch (Exception ex)
             {
-                Logger.LogInfo(StringDecoder2.ResolveString(1901984470) + target.ohh());
+                Logger.LogInfo(StringDecoder2.ResolveString(1901984470) + target.GetFormattedName());
                 Logger.LogSocketException(ex);
                 RaiseCompleted(ex, args.UserState);
             }
@@ -584,7 +584,7 @@ public sealed class ServerLatencyMonitor : IDisposable
             }
             else
             {
-                cachedReplies[target.ohj()] = replies;
+                cachedReplies[target.GetUniqueKey()] = replies;
                 RaiseCompleted(null, userState);
             }
         }

@@ -161,13 +161,13 @@ internal sealed class TunnelController : IVpnStatusSource
     /// Establishes a connection for the specified server node, or for the premium server when none is given.
     /// The operation is asynchronous and reports state changes via callback.
     /// </summary>
-    public Task ConnectAsync(vr node)
+    public Task ConnectAsync(ServerEntry2 node)
     {
         return Task.Run(() =>
         {
             // A null node falls back to the premium server. If there is still no server, or no
             // account, the state becomes Error and nothing throws.
-            vr server = node ?? AppSettings.GetInstance().GetPremiumServer();
+            ServerEntry2 server = node ?? AppSettings.GetInstance().GetPremiumServer();
             VpnAccount raw = AppSettings.GetInstance().GetAccount();       // session keys + allocated_ips
 
             if (server == null || raw == null)

@@ -35,7 +35,7 @@ internal sealed partial class UdpRelayHandler : LocalListener.HandlerBase
         {
             // The server is chosen once per session. Later datagrams from the same endpoint reuse
             // it.
-            session = new UdpRelaySession(socket, context.dvl(SelectionMode2.Udp, clientEndPoint, null), clientEndPoint);
+            session = new UdpRelaySession(socket, context.Connect(SelectionMode2.Udp, clientEndPoint, null), clientEndPoint);
             sessions.ayl(clientEndPoint, session);
         }
         session.ForwardToServer(buffer, length);

@@ -365,7 +365,7 @@ public sealed class VpnConnection : IDisposable
         if (_logWindow.IsDisposed)
         {
             _logWindow = new HiddenMessageForm();
-            ServiceFacade.RegisterProvider(_logWindow);
+            VpnConnector.SetStatusReporter(_logWindow);
         }
     }
 

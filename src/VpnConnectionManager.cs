@@ -461,7 +461,7 @@ internal sealed class VpnConnectionManager : IVpnStatusSource
         content.Append('\n');
         try
         {
-            if (!ConfigTemplate.GetInstance().IsActive())
+            if (!ConfigTemplate.GetCurrent().IsActive())
             {
                 content.Append(StringDecoder2.ResolveString(1901870239));
             }

@@ -397,7 +397,7 @@ internal static class VpnConnector
         lastStepTicks = startTicks;
         lock (errorLinesLock) { errorLines.Clear(); }
 
-        // Unlike Connect, a missing profile or missing field here marks the state Failed instead
+        // Unlike Connect, a missing profile or missing field here marks the state Error instead
         // of throwing.
         if (info == null || string.IsNullOrEmpty(info.GetApiKey()) ||
             string.IsNullOrEmpty(info.GetEndpoint()) || string.IsNullOrEmpty(info.GetToken()))
@@ -555,8 +555,8 @@ internal static class VpnConnector
             ? VerifyLegacyConnection()
             : VerifyConnection();
         // Failure is marked and Stop is called only once. If the health timer or another path
-        // already set Failed, this is skipped.
-        if (!verified && ProgramHelpers.GetConnectionState() != VPNConnectionState.Failed)
+        // already set Error, this is skipped.
+        if (!verified && ProgramHelpers.GetConnectionState() != VPNConnectionState.Error)
         {
             MarkFailed();
             Stop();
@@ -801,9 +801,9 @@ internal static class VpnConnector
                 {
                 }
                 StopHealthTimer();
-                // Skipped when the state is already Failed, so a failure reported elsewhere is not
+                // Skipped when the state is already Error, so a failure reported elsewhere is not
                 // stopped twice.
-                if (ProgramHelpers.GetConnectionState() != VPNConnectionState.Failed)
+                if (ProgramHelpers.GetConnectionState() != VPNConnectionState.Error)
                 {
                     MarkFailed();
                     Stop();
@@ -813,7 +813,7 @@ internal static class VpnConnector
             if (!HasAssignedAddress(GetAdapterName()))
             {
                 StopHealthTimer();
-                if (ProgramHelpers.GetConnectionState() != VPNConnectionState.Failed)
+                if (ProgramHelpers.GetConnectionState() != VPNConnectionState.Error)
                 {
                     MarkFailed();
                     Stop();
@@ -1312,11 +1312,11 @@ internal static class VpnConnector
 
     /// <summary>
     /// The state is set before listeners are notified, so a listener reading the state already sees
-    /// Failed.
+    /// Error.
     /// </summary>
     private static void MarkFailed()
     {
-        ProgramHelpers.SetConnectionState(VPNConnectionState.Failed);
+        ProgramHelpers.SetConnectionState(VPNConnectionState.Error);
         NotifyStatus(StringDecoder2.ResolveString(1901969921));
     }
 
@@ -1790,7 +1790,7 @@ internal static class VpnConnector
         bool verified = version == WindowsVersion.WindowsServer2012 || version == WindowsVersion.WindowsServer2012R2
             ? VerifyLegacyConnection()
             : VerifyConnection();
-        if (!verified && ProgramHelpers.GetConnectionState() != VPNConnectionState.Failed)
+        if (!verified && ProgramHelpers.GetConnectionState() != VPNConnectionState.Error)
         {
             MarkFailed();
             Stop();

@@ -122,7 +122,7 @@ internal sealed class VpnController : IVpnStatusSource
                 profile.SetToken(server.method);
                 profile.SetAutoConnect(string.Equals(server.svNotEncryptSS, StringDecoder2.ResolveString(1901982674), StringComparison.OrdinalIgnoreCase));
                 profile.SetLanguage(server.mCountry);
-                ServiceFacade.ApplyProfile(profile);
+                VpnConnector.Start(profile);
             }
             catch (Exception ex)
             {
@@ -155,7 +155,7 @@ internal sealed class VpnController : IVpnStatusSource
             return;
         }
         _logSinkRegistered = true;
-        ServiceFacade.RegisterLogSink(new Action<string>(OnServiceLog));
+        VpnConnector.AddStatusListener(new Action<string>(OnServiceLog));
     }
 
     private void OnServiceLog(string line)
@@ -201,7 +201,7 @@ internal sealed class VpnController : IVpnStatusSource
         _hasBaseline = false;
         try
         {
-            ServiceFacade.StartMonitor(VpnConnector.GetAdapterName(), new Action<long, long, string, string>(OnTraffic));
+            VpnConnector.StartTrafficMonitor(VpnConnector.GetAdapterName(), new Action<long, long, string, string>(OnTraffic));
         }
         catch
         {
@@ -217,7 +217,7 @@ internal sealed class VpnController : IVpnStatusSource
         _monitoring = false;
         try
         {
-            ServiceFacade.StopMonitor();
+            VpnConnector.StopTrafficMonitor();
         }
         catch
         {
@@ -272,7 +272,7 @@ internal sealed class VpnController : IVpnStatusSource
         StopMonitor();
         try
         {
-            ServiceFacade.StartService();
+            VpnConnector.Stop();
         }
         catch
         {

@@ -50,7 +50,7 @@ internal static class VpnServerManager
     {
         try
         {
-            VpnAccount account = AccountService.bnm();
+            VpnAccount account = AccountService.GetCurrentAccount();
             // Requires an account whose multihop value is exactly 3 and that passes the license
             // check. Any exception counts as inactive.
             return account != null && account.multihop == 3 && LicenseValidator.IsLicensed(account);

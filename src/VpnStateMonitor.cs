@@ -19,7 +19,7 @@ internal sealed class VpnStateMonitor : IDisposable
     private VpnStateMonitor()
     {
         statusReporter = new HiddenMessageForm();
-        ServiceFacade.RegisterProvider(statusReporter);
+        VpnConnector.SetStatusReporter(statusReporter);
 
         // Ticks every second, but only after StartMonitoring is called. The constructor never
         // starts it.
@@ -133,7 +133,7 @@ internal sealed class VpnStateMonitor : IDisposable
                 connectionInfo.SetToken(settings.method);
                 connectionInfo.SetAutoConnect(string.Equals(settings.svNotEncryptSS, StringDecoder2.ResolveString(1901982674), StringComparison.OrdinalIgnoreCase));
                 connectionInfo.SetLanguage(settings.mCountry);
-                ServiceFacade.ApplyProfile(connectionInfo);
+                VpnConnector.Start(connectionInfo);
                 // ApplyProfile reports failure through the shared connection state rather than by
                 // throwing, so the state is checked here.
                 if (ProgramHelpers.GetConnectionState() == OpenVPNUtils.States.VPNConnectionState.Error)
@@ -176,7 +176,7 @@ internal sealed class VpnStateMonitor : IDisposable
     {
         try
         {
-            ServiceFacade.StartService();
+            VpnConnector.Stop();
             // Disconnecting is only published in passing, because Disabled follows at once.
             updateUIContent(OpenVPNUtils.States.VPNConnectionState.Disconnecting);
             updateUIContent(OpenVPNUtils.States.VPNConnectionState.Disabled);

@@ -741,7 +741,7 @@ public sealed class Socks5Socket : IAsyncSocket
                     addressType = 4;
                     break;
                 default:
-                    throw new Exception(LocalizationTable.Translate(StringDecoder2.ResolveString(1901895835)));
+                    throw new Exception(TextResources2.GetText(StringDecoder2.ResolveString(1901895835)));
             }
             port = ((IPEndPoint)GetBoundEndPoint()).Port;
             // The address bytes are copied after the 4 header bytes, filling everything except the
@@ -828,12 +828,12 @@ public sealed class Socks5Socket : IAsyncSocket
             {
                 if (buffer[0] != 5 || buffer[1] != 0)
                 {
-                    error = new Exception(LocalizationTable.Translate(StringDecoder2.ResolveString(1901895840)));
+                    error = new Exception(TextResources2.GetText(StringDecoder2.ResolveString(1901895840)));
                 }
             }
             else
             {
-                error = new Exception(LocalizationTable.Translate(StringDecoder2.ResolveString(1901895840)));
+                error = new Exception(TextResources2.GetText(StringDecoder2.ResolveString(1901895840)));
             }
         }
         catch (Exception ex)
@@ -873,7 +873,7 @@ public sealed class Socks5Socket : IAsyncSocket
                                     socket.BeginReceive(buffer, 0, 18, SocketFlags.None, new AsyncCallback(OnAddressReceived), replyContext);
                                     break;
                                 default:
-                                    replyContext.SetError(new Exception(LocalizationTable.Translate(StringDecoder2.ResolveString(1901895835))));
+                                    replyContext.SetError(new Exception(TextResources2.GetText(StringDecoder2.ResolveString(1901895835))));
                                     AsyncCallback callback = replyContext.GetCallback();
                                     if (callback == null)
                                     {
@@ -885,13 +885,13 @@ public sealed class Socks5Socket : IAsyncSocket
                         }
                         else
                         {
-                            replyContext.SetError(new Exception(LocalizationTable.Translate(StringDecoder2.ResolveString(1901895835))));
+                            replyContext.SetError(new Exception(TextResources2.GetText(StringDecoder2.ResolveString(1901895835))));
                             replyContext.GetCallback()?.Invoke(new Socks5Socket.ProxyAsyncResult(replyResult, replyContext));
                         }
                     }
                     else
                     {
-                        replyContext.SetError(new Exception(LocalizationTable.Translate(StringDecoder2.ResolveString(1901895835))));
+                        replyContext.SetError(new Exception(TextResources2.GetText(StringDecoder2.ResolveString(1901895835))));
                         replyContext.GetCallback()?.Invoke(new Socks5Socket.ProxyAsyncResult(replyResult, replyContext));
                     }
                 }
@@ -920,7 +920,7 @@ public sealed class Socks5Socket : IAsyncSocket
             // A short read is reported as a failure, not retried.
             if (received < expected)
             {
-                error = new Exception(LocalizationTable.Translate(StringDecoder2.ResolveString(1901895835)));
+                error = new Exception(TextResources2.GetText(StringDecoder2.ResolveString(1901895835)));
             }
         }
         catch (Exception ex)

@@ -91,7 +91,7 @@ namespace Views
         /// </summary>
         public void RenderAccount()
         {
-            VpnAccount account = AccountService.bnm();
+            VpnAccount account = AccountService.GetCurrentAccount();
 
             if (account == null)
             {

@@ -948,7 +948,7 @@ internal sealed class ServerSelector : IServerManager
     {
         get
         {
-            return LocalizationTable.Translate("OKW_1901985051");
+            return TextResources2.GetText("OKW_1901985051");
         }
     }
 
@@ -968,7 +968,7 @@ internal sealed class ServerSelector : IServerManager
     /// </summary>
     public Server Connect(SelectionMode2 mode, IPEndPoint clientEndPoint, EndPoint remoteEndPoint)
     {
-        List<Server> configs = this._vpnService.dvi().configs;
+        List<Server> configs = this._vpnService.GetConfigs().configs;
         int index;
         if (mode == SelectionMode2.Random)
         {

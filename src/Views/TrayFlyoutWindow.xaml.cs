@@ -273,7 +273,7 @@ public sealed partial class TrayFlyoutWindow : Window
             var state = connectionManager.GetState();
             // Clicks are ignored while a disconnect is in progress.
             if (state == ConnectionState2.Disconnecting) return;
-            var account = AccountService.bnm();
+            var account = AccountService.GetCurrentAccount();
             // The licence check only gates starting a connection. A click while connecting or
             // connected goes straight to the loop.
             if ((state == ConnectionState2.Disconnected || state == ConnectionState2.Failed) && account != null && !LicenseValidator.CanUseFeature(account, connectionManager.GetSelectedServer()))
