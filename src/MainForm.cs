@@ -2,9 +2,11 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using OpenVPNUtils;
 using OpenVPNUtils.States;
 
 internal sealed class ProfileComboBox : ComboBox
@@ -431,13 +433,18 @@ public sealed class MainForm : Form
     private readonly Label stateLabel = new Label { AutoSize = true };
     private readonly Label uptimeLabel = new Label { AutoSize = true };
     private readonly Label trafficLabel = new Label { AutoSize = true };
+    private readonly FlowLayoutPanel profileCards = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, FlowDirection = FlowDirection.TopDown };
+    private readonly NotifyIcon trayIcon = new NotifyIcon { ContextMenuStrip = new ContextMenuStrip() };
+    private readonly List<VpnConnection> profiles = new List<VpnConnection>();
+    private VpnConnectionManager2 connectionManager;
+    private VpnStateMonitor stateMonitor;
 
     public MainForm()
     {
         current = this;
         Text = "VPN";
         StartPosition = FormStartPosition.CenterScreen;
-        ClientSize = new Size(420, 300);
+        ClientSize = new Size(480, 300);
         TableLayoutPanel table = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, AutoScroll = true };
         foreach (int page in serverPages)
         {
@@ -450,12 +457,26 @@ public sealed class MainForm : Form
         AddRow(table, "Uptime", uptimeLabel);
         AddRow(table, "Traffic", trafficLabel);
         FlowLayoutPanel buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true };
+        AddButton(buttons, "Connect", () => ToggleConnection());
         AddButton(buttons, "Split tunnel", () => new SplitTunnelForm(this).ShowDialog(this));
         AddButton(buttons, "Settings", () => new SettingsForm().ShowDialog(this));
         AddButton(buttons, "Log", () => new LogViewerForm(this).Show(this));
         Controls.Add(table);
+        Controls.Add(profileCards);
         Controls.Add(buttons);
         UptimeReporter.SetStatusControl(this);
+        AddProfileCards();
+        trayIcon.Icon = Icon;
+        trayIcon.Visible = true;
+        try
+        {
+            stateMonitor = VpnStateMonitor.Create(this);
+        }
+        catch (TypeInitializationException ex)
+        {
+            // The shared connection state lives in ProgramHelpers, whose secrets are not on this machine.
+            stateLabel.Text = ex.InnerException?.Message ?? ex.Message;
+        }
         Load += (sender, e) =>
         {
             foreach (int page in serverPages)
@@ -470,7 +491,67 @@ public sealed class MainForm : Form
             {
                 current = null;
             }
+            stateMonitor?.Dispose();
+            trayIcon.Dispose();
+            foreach (VpnConnection profile in profiles)
+            {
+                profile.Dispose();
+            }
         };
+    }
+
+    /// <summary>
+    /// A card and a tray submenu for each OpenVPN profile under the fixed config folder, run by the
+    /// openvpn program found on the path.
+    /// </summary>
+    private void AddProfileCards()
+    {
+        List<string> files = new List<string>();
+        try
+        {
+            UtilsHelper.GetConfigFiles(new DirectoryInfo(UtilsHelper.FixedConfigDir), files, null, true);
+        }
+        catch (DirectoryNotFoundException)
+        {
+        }
+        foreach (string file in files)
+        {
+            VpnConnection profile = VpnConnection.CreateInFolder(UtilsHelper.LocateOpenVPN(), file, 3, false, this);
+            profiles.Add(profile);
+            VpnConnectionControl card = new VpnConnectionControl(profile);
+            profileCards.Controls.Add(card);
+            card.RefreshView();
+            trayIcon.ContextMenuStrip.Items.Add(profile.GetMenuItem());
+        }
+    }
+
+    /// <summary>
+    /// Connects through the proxy mode's backend, or stops the connection that runs. The one
+    /// manager is made on first use.
+    /// </summary>
+    private Task ToggleConnection()
+    {
+        if (connectionManager == null)
+        {
+            try
+            {
+                connectionManager = new VpnConnectionManager2();
+            }
+            catch (TypeInitializationException ex)
+            {
+                // The backends take their program paths from ProgramHelpers, whose secrets are not on this machine.
+                stateLabel.Text = ex.InnerException?.Message ?? ex.Message;
+                return Task.CompletedTask;
+            }
+            connectionManager.AddStateChangedListener(state => RunOnUiThread(() => stateLabel.Text = state.ToString()));
+            // The speed events carry the running totals, sent then received.
+            connectionManager.AddSpeedListener((sent, received) =>
+            {
+                ShowTraffic(ProgramHelpers.FormatByteSize(sent), ProgramHelpers.FormatByteSize(received));
+                chi(connectionManager.GetConnectedDuration().ToString(@"hh\:mm\:ss"));
+            });
+        }
+        return connectionManager.RunConnectionLoop();
     }
 
     /// <summary>

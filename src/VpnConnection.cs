@@ -655,7 +655,6 @@ public sealed class VpnConnection : IDisposable
             _disconnectItem?.Dispose();
             _errorItem?.Dispose();
             _showLogItem?.Dispose();
-            _mainForm?.Dispose();
             _logWindow?.Dispose();
             _connection?.Dispose();
         }
