@@ -282,8 +282,8 @@ internal sealed class ConnectionWatchdog
 
 	private void ScheduleNextAttempt()
 	{
-		// The setting is scaled by 60000, so a value of 2 waits 120000 ms.
-		nextAttemptTime = NtpClock.GetUptimeMilliseconds() + NetworkHelper.GetTimeoutSeconds() * 60000L;
+		// The setting is in seconds, so a value of 2 waits 2000 ms.
+		nextAttemptTime = NtpClock.GetUptimeMilliseconds() + NetworkHelper.GetTimeoutSeconds() * 1000L;
 		try
 		{
 			statusChanged?.Invoke(StringDecoder2.ResolveString(1901864706) + NetworkHelper.GetTimeoutSeconds().ToString() + StringDecoder2.ResolveString(1901864759));

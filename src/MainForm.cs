@@ -437,6 +437,7 @@ public sealed class MainForm : Form
     private readonly NotifyIcon trayIcon = new NotifyIcon { ContextMenuStrip = new ContextMenuStrip() };
     private readonly List<VpnConnection> profiles = new List<VpnConnection>();
     private VpnConnectionManager2 connectionManager;
+    private ConnectionWatchdog connectionWatchdog;
     private VpnStateMonitor stateMonitor;
 
     public MainForm()
@@ -543,6 +544,8 @@ public sealed class MainForm : Form
                 stateLabel.Text = ex.InnerException?.Message ?? ex.Message;
                 return Task.CompletedTask;
             }
+            // Reconnects after an unexpected drop while it is armed.
+            connectionWatchdog = new ConnectionWatchdog(connectionManager);
             connectionManager.AddStateChangedListener(state => RunOnUiThread(() => stateLabel.Text = state.ToString()));
             // The speed events carry the running totals, sent then received.
             connectionManager.AddSpeedListener((sent, received) =>

@@ -69,6 +69,7 @@ internal static class OpenVpnServiceManager
 
     private static void Log(OpenVPNUtils.LogType type, string message)
     {
+        LogBuffer.Write(type, message);
     }
 
     private static void NotifyListeners(string status)

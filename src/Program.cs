@@ -5,6 +5,9 @@ using System.Windows.Forms;
 
 internal static class Program
 {
+    /// <summary>The loopback port a running copy listens on for a second start's arguments.</summary>
+    private const int MessengerPort = 47213;
+
     /// <summary>
     /// Starts the pieces nothing else starts, then runs the main window, which must be the first
     /// form opened.
@@ -12,6 +15,13 @@ internal static class Program
     [STAThread]
     private static void Main(string[] args)
     {
+        // A second start hands its arguments to the running copy and ends.
+        LocalMessenger messenger = new LocalMessenger(MessengerPort);
+        if (messenger.TrySend(args))
+        {
+            return;
+        }
+        CrashLogger.InstallHandlers();
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         // Requests post their callbacks back to this thread through the captured context.
@@ -32,6 +42,13 @@ internal static class Program
             // The store's folder comes from ProgramHelpers, whose secrets are not on this machine.
             Console.Error.WriteLine("Settings store not loaded: " + ex.InnerException?.Message);
         }
+        messenger.AddMessageHandler((sender, e) =>
+        {
+            MainForm form = MainForm.GetCurrent();
+            form?.BeginInvoke(new Action(form.Activate));
+        });
+        messenger.StartListening();
         Application.Run(new MainForm());
+        messenger.StopListening();
     }
 }

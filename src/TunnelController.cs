@@ -494,14 +494,16 @@ internal sealed class TunnelController : IVpnStatusSource
         }
     }
 
-    private void OnPipeStats(long rx, long tx, string ip6, string ep)
+    private void OnPipeStats(long sent, long received, string sentText, string receivedText)
     {
-        UpdateTrafficFromSample(rx, tx);
+        // Both monitors report bytes sent first, then bytes received.
+        UpdateTrafficFromSample(received, sent);
     }
 
-    private void OnServiceStats(long rx, long tx, string ip6, string ep)
+    private void OnServiceStats(long sent, long received, string sentText, string receivedText)
     {
-        UpdateTrafficFromSample(rx, tx);
+        // Both monitors report bytes sent first, then bytes received.
+        UpdateTrafficFromSample(received, sent);
     }
 
     /// <summary>

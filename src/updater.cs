@@ -71,7 +71,7 @@ internal sealed class UpdateChecker
     /// </summary>
     public bool IsUpdateAvailable()
     {
-        string version = GetDownloadUrl();
+        string version = GetLatestVersion();
         if (version == null)
         {
             return false;

@@ -8,7 +8,7 @@ using Xunit;
 public class StartTests
 {
     [Fact]
-    public void StartOpensMainFormFirst()
+    public void StartOpensMainFormFirstAndASecondStartHandsOverToIt()
     {
         Exception failure = null;
         Thread thread = new Thread(() =>
@@ -31,6 +31,12 @@ public class StartTests
             form = MainForm.GetCurrent();
         }
         Assert.NotNull(form);
+        // A second start reaches the running copy through its messenger and ends at once.
+        Thread second = new Thread(() => typeof(MainForm).Assembly.EntryPoint.Invoke(null, new object[] { new[] { "wpf" } }));
+        second.SetApartmentState(ApartmentState.STA);
+        second.Start();
+        Assert.True(second.Join(10000));
+        Assert.Same(form, MainForm.GetCurrent());
         Form first = null;
         form.Invoke(new Action(() =>
         {
