@@ -107,7 +107,7 @@ internal static class AsyncRequests
 			string baseURLtemp = body;
 			Action completeRequest = delegate()
 			{
-				ConnectResult listLicense = AccountService.bnt(baseURLtemp, host, token, useSecure);
+				ConnectResult listLicense = AccountService.SaveAccount(baseURLtemp, host, token, useSecure);
 				// A success always carries the fixed status 203. A failure carries the error code
 				// from bnt.
 				OperationResult krVal = listLicense.Success ? OperationResult.Success(baseURLtemp) : OperationResult.Failure(listLicense.ErrorMessage);

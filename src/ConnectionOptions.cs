@@ -138,7 +138,7 @@ public sealed class ConnectionOptions
             throw new InvalidOperationException(StringDecoder2.ResolveString(1901949123));
         }
     }
-    private static void OpenInShell(string url)
+    internal static void OpenInShell(string url)
     {
         // UseShellExecute true hands the string to the shell, which opens it with its registered
         // handler.

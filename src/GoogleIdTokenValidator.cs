@@ -9,6 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using JalraVia.GoogleLogin;
+using Newtonsoft.Json;
 
 /// <summary>
 /// The signing-key cache is static, so it is shared by every instance.
@@ -50,7 +51,7 @@ internal sealed class GoogleIdTokenValidator
 		byte[] signature;
 		try
 		{
-			header = serializer.Deserialize<JwtHeader>(Encoding.UTF8.GetString(DecodeBase64Url(parts[0])));
+			header = JsonConvert.DeserializeObject<JwtHeader>(Encoding.UTF8.GetString(DecodeBase64Url(parts[0])));
 			payload = ParsePayload(Encoding.UTF8.GetString(DecodeBase64Url(parts[1])));
 			signature = DecodeBase64Url(parts[2]);
 		}

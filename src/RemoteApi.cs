@@ -32,7 +32,7 @@ internal static class RemoteApi
 				info = await client.LoginAsync(CancellationToken.None);
 			}
 			// A missing source yields an empty server id, not null.
-			string server = info.GetSource() != null ? info.GetSource().GetId() : string.Empty;
+			string server = info.GetSource() != null ? info.GetSource().GetFirstText() : string.Empty;
 			return await SendAsync(StringDecoder2.ResolveString(1902113218) + Uri.EscapeDataString(info.GetLabel() ?? string.Empty), server, refresh);
 		}
 		catch (OperationCanceledException)
