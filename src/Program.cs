@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -42,6 +43,11 @@ internal static class Program
             // The store's folder comes from ProgramHelpers, whose secrets are not on this machine.
             Console.Error.WriteLine("Settings store not loaded: " + ex.InnerException?.Message);
         }
+        if (args.Length > 0 && args[0] == "wpf")
+        {
+            RunWpfShell(messenger);
+            return;
+        }
         messenger.AddMessageHandler((sender, e) =>
         {
             MainForm form = MainForm.GetCurrent();
@@ -49,6 +55,22 @@ internal static class Program
         });
         messenger.StartListening();
         Application.Run(new MainForm());
+        messenger.StopListening();
+    }
+
+    /// <summary>
+    /// The WPF shell: its own application and main window, watched for hangs. Kept out of Main so
+    /// that Main compiles where WPF's assemblies are absent.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static void RunWpfShell(LocalMessenger messenger)
+    {
+        Views.App app = new Views.App();
+        WatchdogStarter.StartWatchdog(app.Dispatcher);
+        Views.MainWindow window = new Views.MainWindow(new VpnConnectionManager2());
+        messenger.AddMessageHandler((sender, e) => window.Dispatcher.BeginInvoke(new Action(window.nly)));
+        messenger.StartListening();
+        app.Run(window);
         messenger.StopListening();
     }
 }

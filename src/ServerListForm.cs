@@ -31,7 +31,11 @@ public sealed class ServerListForm : Form
     private SortMode sortMode = SortMode.Name;
     private System.ComponentModel.IContainer components;
 
-    private Dictionary<string, string> countryNames = new Dictionary<string, string>
+    /// <summary>
+    /// Display names by lower-case country key, in the order the countries are ranked; the WPF
+    /// server view reads it through CountryNames and CountryRanker.
+    /// </summary>
+    internal static readonly Dictionary<string, string> countryNames = new Dictionary<string, string>
     {
         { StringDecoder2.ResolveString(1901976413), StringDecoder2.ResolveString(1901976404) },
         { StringDecoder2.ResolveString(1901976445), StringDecoder2.ResolveString(1901976436) },
@@ -622,7 +626,7 @@ public sealed class ServerListForm : Form
         {
             string countryName = group.Key.ToLower();
             // Falls back to the lower-case key when no display name is known.
-            string str2 = (!this.countryNames.ContainsKey(countryName)) ? countryName : countryNames[countryName];
+            string str2 = (!countryNames.ContainsKey(countryName)) ? countryName : countryNames[countryName];
             Image icon = AppResources.GetResourceManager().GetObject("manufacture_" + countryName) as Image;
             // A country with no entries left after this count gets no group at all.
             int groupNonMemberCount = group.Count((ServerEntry2 l) => string.IsNullOrWhiteSpace(l.mNote) || !l.mNote.Trim().Equals(StringDecoder2.ResolveString(1901958350), StringComparison.OrdinalIgnoreCase));

@@ -184,7 +184,7 @@ public sealed partial class TrayFlyoutWindow : Window
             ServerEntry2 server = connectionManager.GetSelectedServer();
             // With no selected server, a fallback label is shown and the flag is cleared.
             serverNameText.Text = server != null ? server.mName : StringDecoder2.ResolveString(1901872786);
-            serverFlag.Source = ((server != null) ? CountryFlags.hxv(server.mCountry) : null);
+            serverFlag.Source = ((server != null) ? CountryFlags.GetFlag(server.mCountry) : null);
             bool connected = connectionManager.GetState() == ConnectionState2.Connected;
             switch (connectionManager.GetState())
             {

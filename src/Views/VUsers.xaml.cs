@@ -528,7 +528,7 @@ namespace Views
         }
     }
 
-    public sealed class StatusRowViewModel : ListRow
+    public sealed class StatusRowViewModel : ObservableBase
     {
         public string Key;
         public List<StatusItemModel> Entries;
@@ -552,22 +552,22 @@ namespace Views
         public string StatusText
         {
             get => statusText;
-            set { if (statusText != value) { statusText = value; this.NotifyPropertyChanged(StringDecoder2.ResolveString(1902110888)); } }
+            set { if (statusText != value) { statusText = value; this.OnPropertyChanged(StringDecoder2.ResolveString(1902110888)); } }
         }
         public Brush StatusBrush
         {
             get => statusBrush;
-            set { if (!ReferenceEquals(statusBrush, value)) { statusBrush = value; this.NotifyPropertyChanged(StringDecoder2.ResolveString(1902110911)); } }
+            set { if (!ReferenceEquals(statusBrush, value)) { statusBrush = value; this.OnPropertyChanged(StringDecoder2.ResolveString(1902110911)); } }
         }
         public string Chevron
         {
             get => chevron;
-            set { if (chevron != value) { chevron = value; this.NotifyPropertyChanged(StringDecoder2.ResolveString(1902116087)); } }
+            set { if (chevron != value) { chevron = value; this.OnPropertyChanged(StringDecoder2.ResolveString(1902116087)); } }
         }
         public Visibility ColsVisibility
         {
             get => colsVisibility;
-            set { if (colsVisibility != value) { colsVisibility = value; this.NotifyPropertyChanged(StringDecoder2.ResolveString(1902115841)); } }
+            set { if (colsVisibility != value) { colsVisibility = value; this.OnPropertyChanged(StringDecoder2.ResolveString(1902115841)); } }
         }
     }
 }

@@ -1,0 +1,7 @@
+namespace Views
+{
+    /// <summary>One entry under a StatusRowViewModel group row.</summary>
+    public sealed class StatusItemModel
+    {
+    }
+}
