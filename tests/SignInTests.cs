@@ -96,6 +96,7 @@ public class SignInTests
         options.SetDelimiter(marker + "cb" + marker);
         options.SetTimeout(TimeSpan.FromSeconds(20));
         string page = null;
+        Task browser = null;
         options.SetOpenAction(prompt =>
         {
             // The prompt joins escaped pairs with the code's own separators.
@@ -111,11 +112,11 @@ public class SignInTests
             }
             Assert.StartsWith("http://127.0.0.1:", redirect);
             Assert.Equal(43, challenge.Length);
-            Task.Run(() =>
+            browser = Task.Run(() =>
             {
-                using (WebClient browser = new WebClient())
+                using (WebClient client = new WebClient())
                 {
-                    page = browser.DownloadString(redirect + "?" + StringDecoder2.ResolveString(1901956741) + "=" + Uri.EscapeDataString(state) + "&" + StringDecoder2.ResolveString(1901957048) + "=code-7");
+                    page = client.DownloadString(redirect + "?" + StringDecoder2.ResolveString(1901956741) + "=" + Uri.EscapeDataString(state) + "&" + StringDecoder2.ResolveString(1901957048) + "=code-7");
                 }
             });
         });
@@ -124,6 +125,7 @@ public class SignInTests
         {
             Assert.Throws<SessionException>(() => client.LoginAsync(CancellationToken.None).GetAwaiter().GetResult());
         }
+        Assert.True(browser.Wait(10000));
         Assert.Contains("close this window", page);
         var form = HttpUtility.ParseQueryString(endpoint.Form);
         Assert.Equal("code-7", form["code"]);
