@@ -14,6 +14,7 @@ namespace Views
         /// <summary>The page ServerListView returns to after a pick: the account card.</summary>
         private static readonly string HomePage = StringDecoder2.ResolveString(1901909834);
 
+        private readonly Dictionary<string, Func<UIElement>> pageFactories = new Dictionary<string, Func<UIElement>>();
         private readonly Dictionary<string, UIElement> pages = new Dictionary<string, UIElement>();
         private readonly VpnConnectionManager2 connectionManager;
         private readonly System.Windows.Forms.NotifyIcon trayIcon = new System.Windows.Forms.NotifyIcon();
@@ -23,9 +24,10 @@ namespace Views
             InitializeComponent();
             this.connectionManager = connectionManager;
             EventReporter.Reporter = messageOverlay;
-            pages[HomePage] = new AccountPanel();
-            pages[nameof(ServerListView)] = new ServerListView();
-            pages[nameof(SettingsPanel)] = new SettingsPanel();
+            // Pages are made when first shown, so one that can't load leaves the others usable.
+            pageFactories[HomePage] = () => new AccountPanel();
+            pageFactories[nameof(ServerListView)] = () => new ServerListView();
+            pageFactories[nameof(SettingsPanel)] = () => new SettingsPanel();
             trayIcon.Icon = System.Drawing.SystemIcons.Application;
             trayIcon.Text = Title;
             trayIcon.Click += (sender, e) => new TrayFlyoutWindow(this, this.connectionManager).ShowFlyout();
@@ -47,7 +49,12 @@ namespace Views
         public void ShowPage(string name)
         {
             UIElement page;
-            if (pages.TryGetValue(name, out page))
+            Func<UIElement> factory;
+            if (!pages.TryGetValue(name, out page) && pageFactories.TryGetValue(name, out factory))
+            {
+                page = pages[name] = factory();
+            }
+            if (page != null)
             {
                 navigation.IsEnabled = true;
                 pageHost.Content = page;
