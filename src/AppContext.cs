@@ -3,12 +3,14 @@ using System.Net;
 using JalraVia.Model;
 
 /// <summary>
-/// The local proxy's running state: the server list its strategies pick from and the peak speeds
-/// the statistics sampler last saw.
+/// The local proxy's running state: the server list its strategies pick from, the statistics
+/// settings, the strategy in use, and the peak speeds the statistics sampler last saw.
 /// </summary>
 internal sealed class AppContext
 {
 	private readonly Configuration configuration;
+	private readonly StatisticsStrategyConfiguration statistics;
+	private IServerManager strategy;
 
 	/// <summary>Highest upload sample, in KB/s, of the last server the sampler visited.</summary>
 	public int dtk;
@@ -16,14 +18,47 @@ internal sealed class AppContext
 	/// <summary>Highest download sample, in KB/s, of the last server the sampler visited.</summary>
 	public int dtl;
 
-	public AppContext(Configuration configuration)
+	public AppContext(Configuration configuration, StatisticsStrategyConfiguration statistics)
 	{
 		this.configuration = configuration;
+		this.statistics = statistics;
 	}
 
 	public Configuration GetConfigs()
 	{
 		return configuration;
+	}
+
+	public StatisticsStrategyConfiguration GetStatisticsStrategyConfiguration()
+	{
+		return statistics;
+	}
+
+	public ServerLatencyMonitor NodeSelector
+	{
+		get { return ServerLatencyMonitor.GetInstance(); }
+	}
+
+	public IServerManager GetCurrentStrategy()
+	{
+		return strategy;
+	}
+
+	/// <summary>Makes a strategy the one Connect asks, and lets it prepare its choice.</summary>
+	public void SetCurrentStrategy(IServerManager value)
+	{
+		strategy = value;
+		strategy?.Refresh();
+	}
+
+	/// <summary>The server for a new connection: the strategy's pick, or the first server without one.</summary>
+	public Server Connect(SelectionMode2 mode, IPEndPoint clientEndPoint, EndPoint remoteEndPoint)
+	{
+		if (strategy != null)
+		{
+			return strategy.Connect(mode, clientEndPoint, remoteEndPoint);
+		}
+		return configuration.configs.Count > 0 ? configuration.configs[0] : null;
 	}
 }
 

@@ -70,7 +70,7 @@ public static class NativeCrypto
 		string text = EndpointConfig.GetPath(StringDecoder2.ResolveString(1901981085));
 		try
 		{
-			FileHelper.DecompressTo(text, Environment.Is64BitOperatingSystem ? AppResources.GetByteArray3() : AppResources.GetByteArray2());
+			FileHelper.DecompressTo(text, Environment.Is64BitProcess ? AppResources.GetByteArray3() : AppResources.GetByteArray2());
 		}
 		catch (IOException)
 		{

@@ -108,8 +108,11 @@ public sealed class ServerLatencyMonitor : IDisposable
             }
             else
             {
+                // Cleared after disposal, so turning statistics on again makes new timers.
                 statisticsTimer?.Dispose();
+                statisticsTimer = null;
                 trafficTimer?.Dispose();
+                trafficTimer = null;
             }
         }
         catch (Exception ex)

@@ -112,7 +112,7 @@ internal sealed partial class UdpRelayHandler : LocalListener.HandlerBase
                 EndPoint sender = new IPEndPoint(IPAddress.Any, 0);
                 int received = remoteSocket.EndReceiveFrom(result, ref sender);
                 byte[] decrypted = new byte[received];
-                CipherFactory.CreateCipher(server.method, server.password).__ndfb38474fb5ceebe82cd6364(receiveBuffer, received, decrypted, out int decryptedLength);
+                CipherFactory.CreateCipher(server.method, server.password).DecryptFinal(receiveBuffer, received, decrypted, out int decryptedLength);
                 // The reply starts with 3 zero bytes ahead of the decrypted data, mirroring the 3
                 // bytes dropped when sending.
                 byte[] reply = new byte[decryptedLength + 3];
