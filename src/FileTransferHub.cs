@@ -309,9 +309,9 @@ public sealed class FileTransferHub
             case PktData: _cryptIn.Enqueue(p); _cryptEvt.Set(); return;
             case PktAck: HandleAck(p, id, off); return;
             case PktDone: if (FromRecvPeer(id, p.Endpoint)) HandleDone(id); return;
-            // Both checks pass when there is no job with this id on that side. So a cancel is
-            // refused only when the sending endpoint differs from a known job's peer.
-            case PktCancel: if (FromSendPeer(id, p.Endpoint) && FromRecvPeer(id, p.Endpoint)) HandleCancel(id); return;
+            // Incoming ids are chosen by their senders, so one id may name a job on each side:
+            // a cancel ends only the job whose peer sent it.
+            case PktCancel: HandleCancel(id, p.Endpoint); return;
             default: return;
         }
     }
@@ -538,12 +538,12 @@ public sealed class FileTransferHub
         NotifyStatus(t.Info);
     }
 
-    private void HandleCancel(uint id)
+    private void HandleCancel(uint id, IPEndPoint from)
     {
         lock (_lock)
         {
             OutgoingTransfer session;
-            if (_send.TryGetValue(id, out session))
+            if (_send.TryGetValue(id, out session) && SameEndpoint(session.Endpoint, from))
             {
                 session.isCancelled = true;
                 session.chunkAckSignal.Set();
@@ -551,7 +551,7 @@ public sealed class FileTransferHub
                 session.finishSignal.Set();
             }
             IncomingTransfer job;
-            if (_recv.TryGetValue(id, out job))
+            if (_recv.TryGetValue(id, out job) && SameEndpoint(job.Info.RemoteEndPoint, from))
             {
                 job.Info.State = ConnectionState3.Cancelled;
                 job.Info.EndTime = DateTime.UtcNow;

@@ -445,7 +445,7 @@ public sealed class MainForm : Form
         current = this;
         Text = "VPN";
         StartPosition = FormStartPosition.CenterScreen;
-        ClientSize = new Size(480, 300);
+        ClientSize = new Size(680, 360);
         TableLayoutPanel table = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, AutoScroll = true };
         foreach (int page in serverPages)
         {
@@ -462,11 +462,24 @@ public sealed class MainForm : Form
         AddButton(buttons, "Split tunnel", () => new SplitTunnelForm(this).ShowDialog(this));
         AddButton(buttons, "Settings", () => new SettingsForm().ShowDialog(this));
         AddButton(buttons, "Log", () => new LogViewerForm(this).Show(this));
-        Controls.Add(table);
+        TabControl tabs = new TabControl { Dock = DockStyle.Fill };
+        TabPage serversPage = new TabPage("Servers");
+        serversPage.Controls.Add(table);
+        tabs.TabPages.Add(serversPage);
+        Controls.Add(tabs);
         Controls.Add(profileCards);
         Controls.Add(buttons);
         UptimeReporter.SetStatusControl(this);
         AddProfileCards();
+        try
+        {
+            ProxyTabInstaller.InstallTab(tabs, this);
+        }
+        catch (ArgumentException ex)
+        {
+            // The tab is in; its button's colour is a hidden string that can't be read as a colour here.
+            stateLabel.Text = ex.Message;
+        }
         trayIcon.Icon = Icon;
         trayIcon.Visible = true;
         try

@@ -16,6 +16,12 @@ internal static class Program
     [STAThread]
     private static void Main(string[] args)
     {
+        // The console check of the virtual-LAN frames and hashing; its result is the exit code.
+        if (args.Length > 0 && args[0] == "selftest")
+        {
+            Environment.ExitCode = SelfTest.Run();
+            return;
+        }
         // A second start hands its arguments to the running copy and ends.
         LocalMessenger messenger = new LocalMessenger(MessengerPort);
         if (messenger.TrySend(args))

@@ -44,7 +44,7 @@ internal static class SelfTest
     /// <summary>
     /// Returns 0 when every case passes and 1 otherwise, so it can serve as a process exit code.
     /// </summary>
-    private static int Run()
+    internal static int Run()
     {
         Console.WriteLine(StringDecoder2.ResolveString(1902082391));
         Console.WriteLine(StringDecoder2.ResolveString(1902083768));

@@ -16,7 +16,7 @@ public sealed class UdpSession {
     private readonly string clientLabel;
     private readonly string adapterName;
     #region Khai báo event
-    private System.Action<ConnectionState, string> statusChanged;
+    private System.Action<ConnectionState2, string> statusChanged;
     private System.Action<string> messageLogged;
     private System.Action<ulong, string> peerRequested;
     private System.Action<string, string> peerNameReceived;
@@ -59,22 +59,22 @@ public sealed class UdpSession {
     /// CompareExchange returns the newer value and the loop retries, so no handler is lost. The
     /// other listener methods follow the same pattern.
     /// </summary>
-    public void AddStatusListener(System.Action<ConnectionState, string> handler) {
-        System.Action<ConnectionState, string> snapshot;
-        System.Action<ConnectionState, string> current = statusChanged;
+    public void AddStatusListener(System.Action<ConnectionState2, string> handler) {
+        System.Action<ConnectionState2, string> snapshot;
+        System.Action<ConnectionState2, string> current = statusChanged;
         do {
             snapshot = current;
-            System.Action<ConnectionState, string> combined = (System.Action<ConnectionState, string>)System.Delegate.Combine(snapshot, handler);
-            current = System.Threading.Interlocked.CompareExchange<System.Action<ConnectionState, string>>(ref statusChanged, combined, snapshot);
+            System.Action<ConnectionState2, string> combined = (System.Action<ConnectionState2, string>)System.Delegate.Combine(snapshot, handler);
+            current = System.Threading.Interlocked.CompareExchange<System.Action<ConnectionState2, string>>(ref statusChanged, combined, snapshot);
         } while (current != snapshot);
     }
-    public void RemoveStatusListener(System.Action<ConnectionState, string> handler) {
-        System.Action<ConnectionState, string> snapshot;
-        System.Action<ConnectionState, string> current = statusChanged;
+    public void RemoveStatusListener(System.Action<ConnectionState2, string> handler) {
+        System.Action<ConnectionState2, string> snapshot;
+        System.Action<ConnectionState2, string> current = statusChanged;
         do {
             snapshot = current;
-            System.Action<ConnectionState, string> combined = (System.Action<ConnectionState, string>)System.Delegate.Remove(snapshot, handler);
-            current = System.Threading.Interlocked.CompareExchange<System.Action<ConnectionState, string>>(ref statusChanged, combined, snapshot);
+            System.Action<ConnectionState2, string> combined = (System.Action<ConnectionState2, string>)System.Delegate.Remove(snapshot, handler);
+            current = System.Threading.Interlocked.CompareExchange<System.Action<ConnectionState2, string>>(ref statusChanged, combined, snapshot);
         } while (current != snapshot);
     }
     public void AddMessageListener(System.Action<string> handler) {
@@ -154,7 +154,7 @@ public sealed class UdpSession {
             Fail(error);
             return;
         }
-        RaiseStatus(ConnectionState.Connecting, "Đang thực hiện cài đặt kết nối");
+        RaiseStatus(ConnectionState2.Connecting, "Đang thực hiện cài đặt kết nối");
         Log("Room " + roomId + " | MachineId " + machineId.ToString("X16") + " | DeviceId " + deviceId.ToString("X16"));
         // serverKey signs negotiation, probe, heartbeat and control frames. sessionKey is only
         // known after the server's setup reply.
@@ -193,7 +193,7 @@ public sealed class UdpSession {
         device = null;
         sessionId = 0;
         lock (peerLock) { peers.Clear(); }
-        RaiseStatus(ConnectionState.Disconnected, "Đã ngắt kết nối");
+        RaiseStatus(ConnectionState2.Disconnected, "Đã ngắt kết nối");
         Log("Hệ thống đã ngắt kết nối");
     }
     private void Establish(ulong machineId, ulong deviceId, ulong roomId) {
@@ -263,7 +263,7 @@ public sealed class UdpSession {
                         int offset;
                         int frameLength;
                         if (PayloadCipher.CompressionRequested && sessionKey != null) {
-                            if (!PayloadCipher.Open(receiveServerBus, 12, payloadLength, sessionKey, parsedHeader.Length, parsedHeader.Sequence, out frame, out frameLength)) { continue; }
+                            if (!PayloadCipher.Open(receiveServerBus, 12, payloadLength, sessionKey, parsedHeader.SessionId, parsedHeader.Sequence, out frame, out frameLength)) { continue; }
                             offset = 0;
                         } else {
                             frame = receiveServerBus;
@@ -313,7 +313,7 @@ public sealed class UdpSession {
                             } else if (t == 5 && received >= 14) {
                                 string reason = FrameCodec.DescribeStatusCode(receiveServerBus[13]);
                                 Log("Bị từ chối: " + reason);
-                                RaiseStatus(ConnectionState.Error, reason);
+                                RaiseStatus(ConnectionState2.Error, reason);
                                 Disconnect();
                                 return;
                             }
@@ -334,7 +334,7 @@ public sealed class UdpSession {
             fileTransferHub.EncryptionKey = sessionKey;
             fileTransferHub.SessionId = sessionId;
             fileTransferHub.Start2();
-            Log(sessionKey != null ? "Đã bật ADAPTER MixNPLink round-trip; MIXKEY chỉ tồn tại trên máy này" : "Máy này chưa nhận được MIXKEY do server không cấp NLADP, hệ thống NET sẽ vẫn hoạt động nhưng\ncác máy sau sẽ không thể giao tiếp được LAN"); RaiseStatus(ConnectionState.Connected, "Đang hoạt động - IP: " + preferredIp);
+            Log(sessionKey != null ? "Đã bật ADAPTER MixNPLink round-trip; MIXKEY chỉ tồn tại trên máy này" : "Máy này chưa nhận được MIXKEY do server không cấp NLADP, hệ thống NET sẽ vẫn hoạt động nhưng\ncác máy sau sẽ không thể giao tiếp được LAN"); RaiseStatus(ConnectionState2.Connected, "Đang hoạt động - IP: " + preferredIp);
             try { AnnounceName(); }
             catch { }
         }
@@ -384,7 +384,7 @@ public sealed class UdpSession {
                     setup = parsedSetup; return true;
                 } else if (cmd == 35 && !adapterNegotiation) {
                     adapterNegotiation = true;
-                    RaiseStatus(ConnectionState.Connecting, "Đang chuyển nối giao tiếp mã hoá sang chế độ ADAPTER ECHA.");
+                    RaiseStatus(ConnectionState2.Connecting, "Đang chuyển nối giao tiếp mã hoá sang chế độ ADAPTER ECHA.");
                     Log("Server bắt đầu đối soát adapter protocol");
                 }
             }
@@ -567,7 +567,7 @@ public sealed class UdpSession {
     public Boolean TryGetPeerEndPoint(String peer, out System.Net.IPEndPoint remote) {
         return relayPeers.hza(peer, out remote);
     }
-    private void RaiseStatus(ConnectionState l, string m) {
+    private void RaiseStatus(ConnectionState2 l, string m) {
         var handler = statusChanged;
         if (handler != null) handler(l, m);
     }
@@ -576,7 +576,7 @@ public sealed class UdpSession {
         if (handler != null) handler(m);
     }
     private void Fail(string m) {
-        RaiseStatus(ConnectionState.Error, m);
+        RaiseStatus(ConnectionState2.Error, m);
         Log(m);
     }
     private string GetAddressForHub() {
