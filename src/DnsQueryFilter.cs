@@ -192,8 +192,10 @@ public sealed class DnsQueryFilter
             {
                 continue;
             }
-            int index = name.IndexOf(text, position, StringComparison.OrdinalIgnoreCase);
-            if (index < 0)
+            // An end-anchored last piece is taken at its last occurrence, so an earlier copy of it
+            // in the name does not hide the one at the end.
+            int index = i == parts.Length - 1 && anchoredEnd ? name.LastIndexOf(text, StringComparison.OrdinalIgnoreCase) : name.IndexOf(text, position, StringComparison.OrdinalIgnoreCase);
+            if (index < position)
             {
                 return false;
             }

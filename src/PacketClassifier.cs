@@ -37,7 +37,8 @@ public sealed class PacketClassifier
 			return PacketVerdict.Normal;
 		}
 		byte proto = buf[offset + 9];
-		if (this.policy.GetAllowLocalTraffic())
+		// The broadcast and multicast drop follows the skip-private setting (read by GetKeepAlive).
+		if (this.policy.GetKeepAlive())
 		{
 			// The destination address is read big-endian from header bytes 16 to 19.
 			uint dstIp = (uint)((uint)buf[offset + 16] << 24 | (uint)buf[offset + 17] << 16 | (uint)buf[offset + 18] << 8 | (uint)buf[offset + 19]);
@@ -46,7 +47,8 @@ public sealed class PacketClassifier
 				return PacketVerdict.Drop;
 			}
 		}
-		if (proto == 6 || proto == 17)
+		// The port block follows the skip-bad-ports setting (read by GetAllowLocalTraffic).
+		if ((proto == 6 || proto == 17) && this.policy.GetAllowLocalTraffic())
 		{
 			int L4Start = offset + ihl;
 			// The four port bytes must lie inside the packet. A truncated TCP or UDP header skips

@@ -567,8 +567,10 @@ public sealed class QuicInitialFilter
 
             // Each segment is searched from the end of the previous match, so segments must appear
             // in pattern order without overlapping.
-            int idx = domain.IndexOf(part, found, StringComparison.OrdinalIgnoreCase);
-            if (idx < 0)
+            // An end-anchored last segment is taken at its last occurrence, so an earlier copy of
+            // it in the domain does not hide the one at the end.
+            int idx = i == seg.Length - 1 && last ? domain.LastIndexOf(part, StringComparison.OrdinalIgnoreCase) : domain.IndexOf(part, found, StringComparison.OrdinalIgnoreCase);
+            if (idx < found)
                 return false;
 
             // First segment must match at start if pattern doesn't start with *

@@ -294,8 +294,10 @@ public sealed partial class TlsSniFilter
         {
             string part = parts[i];
             if (part.Length == 0) continue;
-            int idx = domain.IndexOf(part, pos, StringComparison.OrdinalIgnoreCase);
-            if (idx < 0) return false;
+            // An end-anchored last piece is taken at its last occurrence, so an earlier copy of it
+            // in the name does not hide the one at the end.
+            int idx = i == parts.Length - 1 && anchorEnd ? domain.LastIndexOf(part, StringComparison.OrdinalIgnoreCase) : domain.IndexOf(part, pos, StringComparison.OrdinalIgnoreCase);
+            if (idx < pos) return false;
             if (i == 0 && anchorStart && idx != 0) return false;
             pos = idx + part.Length;
         }
