@@ -438,6 +438,7 @@ public sealed class MainForm : Form
     private readonly List<VpnConnection> profiles = new List<VpnConnection>();
     private VpnConnectionManager2 connectionManager;
     private ConnectionWatchdog connectionWatchdog;
+    private UsageReporter2 usageReporter;
     private VpnStateMonitor stateMonitor;
 
     public MainForm()
@@ -560,9 +561,20 @@ public sealed class MainForm : Form
             // Reconnects after an unexpected drop while it is armed.
             connectionWatchdog = new ConnectionWatchdog(connectionManager);
             connectionManager.AddStateChangedListener(state => RunOnUiThread(() => stateLabel.Text = state.ToString()));
+            // Usage is reported while a connection is up; the server's answer can end it, sign out or show a code.
+            usageReporter = new UsageReporter2(
+                byServer => connectionManager.RequestReconnect(),
+                () => { AppSettings.GetInstance().ClearAccount(); connectionManager.RequestReconnect(); },
+                code => RunOnUiThread(() => MessageDialog.ShowError(code)));
+            connectionManager.AddStateChangedListener(state =>
+            {
+                if (state == ConnectionState2.Connected) usageReporter.Start();
+                else if (state == ConnectionState2.Disconnected || state == ConnectionState2.Error) usageReporter.Stop();
+            });
             // The speed events carry the running totals, sent then received.
             connectionManager.AddSpeedListener((sent, received) =>
             {
+                usageReporter.RecordTraffic(received, sent);
                 ShowTraffic(ProgramHelpers.FormatByteSize(sent), ProgramHelpers.FormatByteSize(received));
                 chi(connectionManager.GetConnectedDuration().ToString(@"hh\:mm\:ss"));
             });

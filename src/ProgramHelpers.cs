@@ -1566,11 +1566,11 @@ internal static class ProgramHelpers
 		}
 		else if (bytes >= 1099511627776L && bytes < 1125899906842624L)
 		{
-			result = ((double)bytes / 1073741824.0).ToString(StringDecoder2.ResolveString(1901945342)) + StringDecoder2.ResolveString(1901945111);
+			result = ((double)bytes / 1099511627776.0).ToString(StringDecoder2.ResolveString(1901945342)) + StringDecoder2.ResolveString(1901945111);
 		}
 		else if (bytes >= 1125899906842624L && bytes < 1152921504606846976L)
 		{
-			result = ((double)bytes / 1073741824.0).ToString(StringDecoder2.ResolveString(1901945342)) + StringDecoder2.ResolveString(1901945133);
+			result = ((double)bytes / 1125899906842624.0).ToString(StringDecoder2.ResolveString(1901945342)) + StringDecoder2.ResolveString(1901945133);
 		}
 		else if (bytes >= 1152921504606846976L)
 		{

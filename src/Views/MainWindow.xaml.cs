@@ -23,6 +23,17 @@ namespace Views
         {
             InitializeComponent();
             this.connectionManager = connectionManager;
+            // Usage is reported while a connection is up; the server's answer can end it, sign out or show a code.
+            UsageReporter2 usageReporter = new UsageReporter2(
+                byServer => connectionManager.RequestReconnect(),
+                () => { AppSettings.GetInstance().ClearAccount(); connectionManager.RequestReconnect(); },
+                DispatchHelper.Dispatch);
+            connectionManager.AddStateChangedListener(state =>
+            {
+                if (state == ConnectionState2.Connected) usageReporter.Start();
+                else if (state == ConnectionState2.Disconnected || state == ConnectionState2.Error) usageReporter.Stop();
+            });
+            connectionManager.AddSpeedListener((sent, received) => usageReporter.RecordTraffic(received, sent));
             EventReporter.Reporter = messageOverlay;
             // Pages are made when first shown, so one that can't load leaves the others usable.
             pageFactories[HomePage] = () => new AccountPanel();
