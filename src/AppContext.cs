@@ -44,13 +44,6 @@ internal sealed class AppContext
 		return strategy;
 	}
 
-	/// <summary>Makes a strategy the one Connect asks, and lets it prepare its choice.</summary>
-	public void SetCurrentStrategy(IServerManager value)
-	{
-		strategy = value;
-		strategy?.Refresh();
-	}
-
 	/// <summary>The server for a new connection: the strategy's pick, or the first server without one.</summary>
 	public Server Connect(SelectionMode2 mode, IPEndPoint clientEndPoint, EndPoint remoteEndPoint)
 	{
