@@ -1,8 +1,6 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Windows.Media;
-using System.Windows.Media.Imaging;
 
 /// <summary>Country display names and badges, from ServerListForm's country table.</summary>
 internal static class CountryNames
@@ -50,22 +48,6 @@ internal static class CountryFlags
     public static ImageSource GetFlag(string country)
     {
         string key = (country ?? string.Empty).Trim().ToLowerInvariant();
-        System.Drawing.Image image = key.Length == 0 ? null : AppResources.GetResourceManager().GetObject("manufacture_" + key) as System.Drawing.Image;
-        if (image == null)
-        {
-            return null;
-        }
-        using (MemoryStream stream = new MemoryStream())
-        {
-            image.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
-            stream.Position = 0;
-            BitmapImage bitmap = new BitmapImage();
-            bitmap.BeginInit();
-            bitmap.CacheOption = BitmapCacheOption.OnLoad;
-            bitmap.StreamSource = stream;
-            bitmap.EndInit();
-            bitmap.Freeze();
-            return bitmap;
-        }
+        return key.Length == 0 ? null : ImageLoader.GetImageFromResource("manufacture_" + key);
     }
 }
