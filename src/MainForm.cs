@@ -452,6 +452,7 @@ public sealed class MainForm : Form
         {
             int shownPage = page;
             serverBoxes[page] = new CountryComboBox { Width = 220 };
+            serverBoxes[page].DrawItem += DrawServerName;
             AddRow(table, "Server " + page, serverBoxes[page], () => new ServerListForm(shownPage, this).Show(this));
         }
         AddRow(table, "App", appBox, () => new ServerPickerForm(0, this).Show(this));
@@ -609,6 +610,19 @@ public sealed class MainForm : Form
     /// <summary>
     /// Shows one item, or none, in a box.
     /// </summary>
+    /// <summary>
+    /// Draws a server box item's name; CountryComboBox paints the flag and latency around it.
+    /// </summary>
+    private static void DrawServerName(object sender, DrawItemEventArgs e)
+    {
+        // CountryComboBox raises DrawItem for index -1 too, with nothing to name.
+        ServerEntry2 server = e.Index >= 0 ? ((ComboBox)sender).Items[e.Index] as ServerEntry2 : null;
+        if (server != null)
+        {
+            e.Graphics.DrawString(server.GetName(), e.Font, new SolidBrush(e.ForeColor), e.Bounds.Left + 25, e.Bounds.Top);
+        }
+    }
+
     private static void ShowItem(ComboBox box, object item)
     {
         box.Items.Clear();

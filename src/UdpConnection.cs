@@ -11,9 +11,10 @@ using System.Threading.Tasks;
 /// the session key after it. Types: 1 hello (the client's X25519 key), 2 welcome (the server's
 /// X25519 key, then local, remote and relay IPv4 addresses, flags and port), 3 data (sequence, then
 /// the IPv4 packet in AES-CTR under the session key, the nonce being client id and sequence with the
-/// top bit set from the server), 4 heartbeat (sequence; echoed), 5 goodbye. The session key is
-/// SHA-256 of the X25519 secret and the pre-shared key. Servers that don't answer are tried in
-/// turn: the server, then the relays by their groups.
+/// top bit set from the server), 4 heartbeat (sequence; echoed), 5 goodbye. The session key is the
+/// first 16 bytes of SHA-256 of the X25519 secret and the pre-shared key (PeerSession keeps no
+/// more), so data is AES-128 and the session's HMAC key is those 16 bytes. Servers that don't
+/// answer are tried in turn: the server, then the relays by their groups.
 /// </summary>
 public sealed class UdpConnection : IDisposable
 {

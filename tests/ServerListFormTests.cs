@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -83,6 +84,22 @@ public class ServerListFormTests
             Assert.Equal("us-Dallas", AppSettings.GetInstance().GetSlotServer(0).mName);
             ComboBox shown = UiThread.Field<Dictionary<int, CountryComboBox>>(main, "serverBoxes")[0];
             Assert.Equal("us-Dallas", ((ServerEntry2)shown.SelectedItem).mName);
+            // The box paints the pick's name between the flag and the latency column.
+            using (Bitmap bitmap = new Bitmap(shown.Width, shown.ItemHeight))
+            using (Graphics graphics = Graphics.FromImage(bitmap))
+            {
+                typeof(ComboBox).GetMethod("OnDrawItem", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Invoke(shown, new object[] { new DrawItemEventArgs(graphics, shown.Font, new Rectangle(0, 0, bitmap.Width, bitmap.Height), 0, DrawItemState.None, Color.Black, Color.White) });
+                int inked = 0;
+                for (int x = 25; x < shown.Width - 80; x++)
+                {
+                    for (int y = 0; y < bitmap.Height; y++)
+                    {
+                        inked += bitmap.GetPixel(x, y).GetBrightness() < 0.5f ? 1 : 0;
+                    }
+                }
+                Assert.True(inked > 20, "no name drawn: " + inked);
+            }
         });
     }
 
