@@ -608,9 +608,6 @@ public sealed class MainForm : Form
     }
 
     /// <summary>
-    /// Shows one item, or none, in a box.
-    /// </summary>
-    /// <summary>
     /// Draws a server box item's name; CountryComboBox paints the flag and latency around it.
     /// </summary>
     private static void DrawServerName(object sender, DrawItemEventArgs e)
@@ -623,6 +620,9 @@ public sealed class MainForm : Form
         }
     }
 
+    /// <summary>
+    /// Shows one item, or none, in a box.
+    /// </summary>
     private static void ShowItem(ComboBox box, object item)
     {
         box.Items.Clear();
