@@ -168,6 +168,7 @@ public sealed class FileTransferHub
         // The file is opened before Accept goes out. The sender sends no data until it gets
         // Accept, so the first chunk always finds a stream.
         OpenFirstFile(job);
+        if (job.stream == null) return;
         SendControl(PktAccept, jobId, job.Info.RemoteEndPoint);
         NotifyStatus(job.Info);
     }
@@ -415,7 +416,7 @@ public sealed class FileTransferHub
     {
         OutgoingTransfer t;
         lock (_lock) { _send.TryGetValue(id, out t); }
-        if (t != null) { t.isDeclined = true; t.finishSignal.Set(); }
+        if (t != null) { t.isDeclined = true; t.isAccepted = true; t.acceptSignal.Set(); t.finishSignal.Set(); }
     }
 
     private void OnDeclined(uint id)
@@ -462,6 +463,12 @@ public sealed class FileTransferHub
         // with the current position.
         if (fileIndex != t.fileIndex)
         {
+            if (fileIndex < t.fileIndex)
+            {
+                long doneSize = t.Info.Peers[fileIndex].Size;
+                SendAck(id, fileIndex, (uint)((doneSize + ChunkSize - 1L) / ChunkSize), t.Info.RemoteEndPoint);
+                return;
+            }
             SendAck(id, t.fileIndex, t.nextOffset, t.Info.RemoteEndPoint);
             return;
         }
@@ -962,6 +969,7 @@ public sealed class FileTransferHub
         t.Info.EndTime = DateTime.UtcNow;
         t.Close();
         lock (_lock) { _recv.Remove(t.Info.Id); }
+        SendControl(PktCancel, t.Info.Id, t.Info.RemoteEndPoint);
         NotifyStatus(t.Info);
     }
 

@@ -132,13 +132,13 @@ public class RoomTests
                 string source = Path.Combine(dir, "photo.bin");
                 File.WriteAllBytes(source, content);
                 string saveDir = Path.Combine(dir, "received");
-                bool decline = false;
+                string answer = "seen";
                 receiver.Hub.AddIncomingHandler(info =>
                 {
                     // As the tab does: the offer is marked seen while the user is asked.
-                    receiver.Hub.AbortIncoming(info.Id);
-                    if (decline) receiver.Hub.ExpireIncoming(info.Id);
-                    else receiver.Hub.AcceptIncoming(info.Id, saveDir);
+                    if (answer != "direct") receiver.Hub.AbortIncoming(info.Id);
+                    if (answer == "decline") receiver.Hub.ExpireIncoming(info.Id);
+                    else receiver.Hub.AcceptIncoming(info.Id, answer == "unsavable" ? source : saveDir);
                 });
                 BlockingCollection<ConnectionState3> senderStates = new BlockingCollection<ConnectionState3>();
                 sender.Hub.AddStatusHandler(info => senderStates.Add(info.State));
@@ -149,9 +149,20 @@ public class RoomTests
                 for (int i = 0; i < 50 && !(File.Exists(saved) && new FileInfo(saved).Length == content.Length); i++) Thread.Sleep(100);
                 Assert.Equal(content, File.ReadAllBytes(saved));
 
-                decline = true;
+                // Accepted without Seen first, the offer still goes through.
+                answer = "direct";
+                sender.Hub.SendFiles("sender", receiver.EndPoint, new[] { source });
+                Assert.True(WaitFor(senderStates, ConnectionState3.Completed));
+
+                answer = "decline";
                 sender.Hub.SendFiles("sender", receiver.EndPoint, new[] { source });
                 Assert.True(WaitFor(senderStates, ConnectionState3.Declined));
+
+                // A save folder that can't be made ends the sender's job instead of leaving it
+                // sending.
+                answer = "unsavable";
+                sender.Hub.SendFiles("sender", receiver.EndPoint, new[] { source });
+                Assert.True(WaitFor(senderStates, ConnectionState3.Cancelled));
             }
             finally
             {
