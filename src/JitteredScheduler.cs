@@ -92,10 +92,13 @@ public sealed class JitteredScheduler : IDisposable
 				// try.
 				try
 				{
-					if (this.disposed)
-						return;
-					newtimer.Interval = this.NextInterval(entry);
-					newtimer.Start();
+					lock (this.syncRoot)
+					{
+						if (this.disposed || entry.paused)
+							return;
+						newtimer.Interval = this.NextInterval(entry);
+						newtimer.Start();
+					}
 				}
 				catch
 				{
@@ -142,6 +145,7 @@ public sealed class JitteredScheduler : IDisposable
 				try
 				{
 					// Resuming draws a new interval instead of continuing the remaining time.
+					entry.paused = false;
 					entry.jobTimer.Interval = this.NextInterval(entry);
 					entry.jobTimer.Start();
 				}
@@ -164,6 +168,7 @@ public sealed class JitteredScheduler : IDisposable
 			JitteredScheduler.ScheduledJob entry;
 			if (this.jobs.TryGetValue(name, out entry))
 			{
+				entry.paused = true;
 				try
 				{
 					entry.jobTimer.Stop();
@@ -186,6 +191,7 @@ public sealed class JitteredScheduler : IDisposable
 				return;
 			foreach (JitteredScheduler.ScheduledJob entry in this.jobs.Values)
 			{
+				entry.paused = true;
 				try
 				{
 					entry.jobTimer.Stop();
@@ -208,6 +214,7 @@ public sealed class JitteredScheduler : IDisposable
 				return;
 			foreach (JitteredScheduler.ScheduledJob entry in this.jobs.Values)
 			{
+				entry.paused = false;
 				try
 				{
 					entry.jobTimer.Interval = this.NextInterval(entry);
@@ -272,5 +279,6 @@ public sealed class JitteredScheduler : IDisposable
 		public Action work;
 		public TimeSpan period;
 		public double jitterFactor;
+		public bool paused;
 	}
 }
