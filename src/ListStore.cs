@@ -38,6 +38,6 @@ sealed class ListStore : IEntryStore
 
     public bool HasEntries()
     {
-        return SplitTunnelManager.IsVpnConnected();
+        return GetEntries().Count > 0;
     }
 }
