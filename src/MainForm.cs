@@ -76,10 +76,17 @@ internal sealed class ProfileComboBox : ComboBox
                         {
                             // The icon is scaled to 16x16 at 5 px from the left, so it ends at 21
                             // px. The text at 25 px leaves a 4 px gap.
-                            e.Graphics.DrawImage(icon.ToBitmap(), e.Bounds.Left + 5, e.Bounds.Top + 2, 16, 16);
+                            using (Bitmap bmp = icon.ToBitmap())
+                            {
+                                e.Graphics.DrawImage(bmp, e.Bounds.Left + 5, e.Bounds.Top + 2, 16, 16);
+                            }
                         }
                         catch (Exception)
                         {
+                        }
+                        finally
+                        {
+                            icon.Dispose();
                         }
                     }
 
