@@ -86,8 +86,8 @@ public static class NtpClock {
 	}
 
 	public static DateTime GetStartLocalTime() {
-		DateTime startUtc=startTimeUtc;
-		startUtc = startUtc.AddMilliseconds(uptimeWatch.ElapsedMilliseconds);
+		DateTime startUtc=GetCurrentUtc();
+		startUtc = startUtc.AddMilliseconds(-uptimeWatch.ElapsedMilliseconds);
 		return startUtc.ToLocalTime();
 	}
 
