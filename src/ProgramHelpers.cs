@@ -1429,7 +1429,7 @@ internal static class ProgramHelpers
 
     public static int GetElapsedSeconds()
     {
-        long num = NtpClock.GetUptimeMilliseconds() - timerStart;
+        long num = (NtpClock.GetUptimeMilliseconds() - timerStart) / 1000L;
         if (num < 0L)
         {
             return 0;
@@ -2207,9 +2207,10 @@ internal static class ProgramHelpers
 				Arguments = arguments,
 				CreateNoWindow = true
 			});
-			process.WaitForExit();
-			string error = process.StandardError.ReadToEnd();
+			System.Threading.Tasks.Task<string> errorTask = process.StandardError.ReadToEndAsync();
 			string output = process.StandardOutput.ReadToEnd();
+			process.WaitForExit();
+			string error = errorTask.Result;
 			if (process.ExitCode != 0)
 			{
 				if (fileName.Equals(StringDecoder2.ResolveString(1901970715)) && process.ExitCode == 1056)

@@ -301,8 +301,8 @@ public sealed class VpnConnection : IDisposable
     }
 
     /// <summary>
-    /// Waits for the process to exit before reading its output. Every failure, including a non-zero
-    /// exit code, is swallowed, so the caller never learns that a route failed.
+    /// Reads the output while the process runs, then waits for it to exit. Every failure, including
+    /// a non-zero exit code, is swallowed, so the caller never learns that a route failed.
     /// </summary>
     private void RunRouteCommand(string arguments)
     {
@@ -317,9 +317,10 @@ public sealed class VpnConnection : IDisposable
                 Arguments = arguments,
                 CreateNoWindow = true
             });
-            process.WaitForExit();
-            string error = process.StandardError.ReadToEnd();
+            System.Threading.Tasks.Task<string> errorTask = process.StandardError.ReadToEndAsync();
             string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            string error = errorTask.Result;
             if (process.ExitCode != 0)
             {
                 string separator = StringDecoder2.ResolveString(1901969626);
