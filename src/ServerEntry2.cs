@@ -84,20 +84,19 @@ public sealed class ServerEntry2 : System.IEquatable<ServerEntry2>, IComparable<
     public bool Equals(ServerEntry2 sRegion)
     {
         if (sRegion == null) return false;
-        // The string fields of this instance must be non-null here, although GetHashCode tolerates
-        // nulls.
-        if (!mName.Equals(sRegion.mName)) return false;
-        if (!svNotEncryptSS.Equals(sRegion.svNotEncryptSS)) return false;
-        if (!mAddress.Equals(sRegion.mAddress)) return false;
-        if (!mCountry.Equals(sRegion.mCountry)) return false;
+        // Null string fields are tolerated here, as in GetHashCode.
+        if (!string.Equals(mName, sRegion.mName)) return false;
+        if (!string.Equals(svNotEncryptSS, sRegion.svNotEncryptSS)) return false;
+        if (!string.Equals(mAddress, sRegion.mAddress)) return false;
+        if (!string.Equals(mCountry, sRegion.mCountry)) return false;
         if (mPack != sRegion.mPack) return false;
-        if (!mNote.Equals(sRegion.mNote)) return false;
-        if (!gateway_ip.Equals(sRegion.gateway_ip)) return false;
+        if (!string.Equals(mNote, sRegion.mNote)) return false;
+        if (!string.Equals(gateway_ip, sRegion.gateway_ip)) return false;
         if (port != sRegion.port) return false;
         if (localport != sRegion.localport) return false;
         if (protocol != sRegion.protocol) return false;
         if (duration != sRegion.duration) return false;
-        if (!password.Equals(sRegion.password)) return false;
+        if (!string.Equals(password, sRegion.password)) return false;
         if (game_only != sRegion.game_only) return false;
         return true;
     }
