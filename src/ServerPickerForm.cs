@@ -32,7 +32,7 @@ public class ServerPickerForm : Form
 		this.Reload();
 		if (type == 0)
 		{
-			if (this.lb_country.Items == null || this.lb_country.Items.Count == 0)
+			if (this.lb_country.Items == null || this.lb_country.Items.Count <= 1)
 			{
 				ProgramHelpers.StartServerListFetch();
 			}
