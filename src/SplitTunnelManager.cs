@@ -179,6 +179,7 @@ internal static class SplitTunnelManager
             state.prev_apps = GetExcludedApps();
             state.enabled = true;
             SaveState(state);
+            if (!LoadState().enabled) return;
 
             List<ServerProfile> apps = new List<ServerProfile>(DefaultAppNames.Length);
             foreach (string appName in DefaultAppNames)
