@@ -23,7 +23,7 @@ static class StringExtensions
     /// </summary>
     static readonly char[][] quoteDelimiters =
         new[] {
-            "\"\'", "\"\'", "<>", "()", "[]", "{}", "¡¿", "¿¡"
+            "\"\"", "\'\'", "<>", "()", "[]", "{}", "¡¿", "¿¡"
         }
         .Select(e => e.ToCharArray())
         .ToArray();
