@@ -50,12 +50,13 @@ internal static class TapAdapterRepair {
                 if (!IsTapAdapter(list, ref info)) continue;
                 ClassInstallParams cp = new ClassInstallParams();
                 cp.Header.CbSize = (uint)Marshal.SizeOf(typeof(ClassInstallHeader));
-                cp.Header.InstallFunction = 5;
+                cp.Header.InstallFunction = 0x12;
+                cp.StateChange = 3;
                 cp.Flags = 1;
                 // Parameters must be attached to this device before the class installer call uses
                 // them. If attaching fails, the device is skipped and not counted.
                 if (!SetupDiSetClassInstallParams(list, ref info, ref cp, (uint)Marshal.SizeOf(typeof(ClassInstallParams)))) continue;
-                if (SetupDiCallClassInstaller(5, list, ref info)) count++;
+                if (SetupDiCallClassInstaller(0x12, list, ref info)) count++;
             }
             // Returns how many matching devices the class installer accepted. An exception returns
             // the partial count, and the list is always freed.
@@ -316,6 +317,7 @@ internal static class TapAdapterRepair {
     /// </summary>
     private struct ClassInstallParams {
         public ClassInstallHeader Header;
+        public uint StateChange;
         public uint Flags;
         public uint Reserved;
     }
