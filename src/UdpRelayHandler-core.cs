@@ -31,7 +31,8 @@ internal sealed partial class UdpRelayHandler : LocalListener.HandlerBase
         }
         IPEndPoint clientEndPoint = (IPEndPoint)((LocalListener.ReceiveState)state).RemoteEndPoint;
         UdpRelaySession session = sessions.ayk(clientEndPoint);
-        if (session == null)
+        bool isNewSession = session == null;
+        if (isNewSession)
         {
             // The server is chosen once per session. Later datagrams from the same endpoint reuse
             // it.
@@ -39,7 +40,10 @@ internal sealed partial class UdpRelayHandler : LocalListener.HandlerBase
             sessions.ayl(clientEndPoint, session);
         }
         session.ForwardToServer(buffer, length);
-        session.StartReceive();
+        if (isNewSession)
+        {
+            session.StartReceive();
+        }
         return true;
     }
 
@@ -118,8 +122,6 @@ internal sealed partial class UdpRelayHandler : LocalListener.HandlerBase
                 byte[] reply = new byte[decryptedLength + 3];
                 Array.Copy(decrypted, 0, reply, 3, decryptedLength);
                 listenerSocket?.SendTo(reply, decryptedLength + 3, SocketFlags.None, clientEndPoint);
-                // The receive is re-armed only after a successful relay. Any exception ends this
-                // session's receive loop.
                 StartReceive();
             }
             catch (ObjectDisposedException)
@@ -127,6 +129,14 @@ internal sealed partial class UdpRelayHandler : LocalListener.HandlerBase
             }
             catch (Exception)
             {
+                // A datagram that fails does not end the session's only receive loop.
+                try
+                {
+                    StartReceive();
+                }
+                catch (Exception)
+                {
+                }
             }
         }
 
