@@ -2719,7 +2719,7 @@ public sealed class AppSettings
 			// First byte 27 (0x1B) sets leap indicator 0, version 3 and mode 3 (client) in the NTP
 			// header. The other 47 bytes stay zero.
 			buffer[0] = 27;
-			IPEndPoint remoteEP = new IPEndPoint(Dns.GetHostEntry(host).AddressList[0], 123);
+			IPEndPoint remoteEP = new IPEndPoint(Array.Find(Dns.GetHostEntry(host).AddressList, a => a.AddressFamily == AddressFamily.InterNetwork), 123);
 			using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
 			{
 				socket.Connect(remoteEP);

@@ -214,9 +214,8 @@ public sealed class UdpSession {
             }
             if (gateway == null) { Fail("Không thể mở driver adapter NPLink trên NPLink số " + adapterName + " (thiết bị trùng lắp hoặc gateway không cùng subnet/VPN " + adapterName + ". rule của anh Tuấn tìm nha). Kết nối sẽ bị ngắt."); return; }
             Log("[DEBUG] " + listen + " NPLink set bước 4 MACID: " + FrameCodec.ToColonHexString(mac)); if (mac == null || mac.Length != 6) { Fail("MACID ảo lỗi format"); return; }
-            // A host name resolves to its first address. The socket is IPv4-only, so that address
-            // must be IPv4.
-            if (!System.Net.IPAddress.TryParse(serverHost, out System.Net.IPAddress server)) { server = System.Net.Dns.GetHostAddresses(serverHost)[0]; }
+            // A host name resolves to its first IPv4 address, because the socket is IPv4-only.
+            if (!System.Net.IPAddress.TryParse(serverHost, out System.Net.IPAddress server)) { server = System.Array.Find(System.Net.Dns.GetHostAddresses(serverHost), a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork); }
             serverEndPoint = new System.Net.IPEndPoint(server, serverPort);
             socket = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.InterNetwork, System.Net.Sockets.SocketType.Dgram, System.Net.Sockets.ProtocolType.Udp);
             // 4 MiB buffers (4194304 bytes) absorb bursts of frames while the worker threads catch
@@ -243,7 +242,7 @@ public sealed class UdpSession {
                 System.Net.EndPoint remote = new System.Net.IPEndPoint(System.Net.IPAddress.Any, 0);
                 while (running) {
                     int received;
-                    try { received = socket.ReceiveFrom(receiveServerBus, ref remote); } catch (System.Net.Sockets.SocketException) { break; } catch (System.ObjectDisposedException) { break; }
+                    try { received = socket.ReceiveFrom(receiveServerBus, ref remote); } catch (System.Net.Sockets.SocketException ex) { if (running && ex.SocketErrorCode == System.Net.Sockets.SocketError.ConnectionReset) { continue; } break; } catch (System.ObjectDisposedException) { break; }
                     // Every frame starts with a 12-byte header, so shorter datagrams are ignored.
                     if (received <= 0 || received < 12) { continue; }
                     bool fromServer = remote.Equals(serverEndPoint);
@@ -371,7 +370,7 @@ public sealed class UdpSession {
                 if (recv < 13) { continue; }
                 FrameCodec.PacketHeader p = FrameCodec.ParseHeader(fromServerBus);
                 byte cmd = fromServerBus[12];
-                if (p.Flags == 1 && cmd == 5) {
+                if (p.Flags == 1 && cmd == 5 && remote.Equals(serverEndPoint) && FrameCodec.VerifyFrame(serverKey, fromServerBus, recv)) {
                     lastError = FrameCodec.DescribeStatusCode(fromServerBus[13]);
                     Log("Server từ chối: " + lastError);
                     return false;
