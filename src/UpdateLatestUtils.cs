@@ -270,12 +270,13 @@ public sealed class VpnConnectionManager2
         OnStateChanged(ConnectionState2.Disconnecting);
         try
         {
-            // Disconnect errors are swallowed. After that, the final state comes only from the
-            // client's own state events.
+            // After a successful disconnect call, the final state comes only from the client's own
+            // state events. A failed call sets the Error state.
             await activeClient.DisconnectAsync();
         }
         catch
         {
+            OnStateChanged(ConnectionState2.Error);
         }
     }
 
