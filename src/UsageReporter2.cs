@@ -164,7 +164,7 @@ internal sealed partial class UsageReporter2
 
     private void RunLoop()
     {
-        while (!this._stopped)
+        while (!this._stopped && Volatile.Read(ref this._thread) == Thread.CurrentThread)
         {
             try
             {
@@ -173,7 +173,7 @@ internal sealed partial class UsageReporter2
             catch
             {
             }
-            if (this._stopped)
+            if (this._stopped || Volatile.Read(ref this._thread) != Thread.CurrentThread)
             {
                 break;
             }
