@@ -429,6 +429,16 @@ internal static class ErrorReporter
                 }
                 jobject["OKW_1902112735"] = ErrorReporter.CutToByteLength(text, num2);
                 result = jobject.ToString(Formatting.None, new JsonConverter[0]);
+                // JSON escaping can make the details field larger than its raw size, so the
+                // allowance shrinks by the overflow until the body fits or reaches 40.
+                int num3 = Encoding.UTF8.GetByteCount(result) - 3000;
+                while (num3 > 0 && num2 > 40)
+                {
+                    num2 = Math.Max(40, num2 - num3);
+                    jobject["OKW_1902112735"] = ErrorReporter.CutToByteLength(text, num2);
+                    result = jobject.ToString(Formatting.None, new JsonConverter[0]);
+                    num3 = Encoding.UTF8.GetByteCount(result) - 3000;
+                }
             }
         }
         catch
@@ -1049,7 +1059,7 @@ namespace Views
             this.PercentText.Text = "OKW_1902112233";
             this.SetProgress(0d);
             this.CancelButton.IsEnabled = true;
-            this._downloadPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), this._update.mcl);
+            this._downloadPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetFileName(this._update.mcl));
             this._webClient = new System.Net.WebClient();
             this._webClient.Headers.Add("OKW_1901985340", "OKW_1902112224");
             this._webClient.DownloadProgressChanged += new System.Net.DownloadProgressChangedEventHandler(this.Client_DownloadProgressChanged);
