@@ -57,6 +57,7 @@ public sealed class VpnConnectionControl : UserControl
         stateIcon.Visible = true;
         accountLink.Visible = false;
         // Sự kiện xảy ra khi kết nối thay đổi trạng thái. Ví dụ như ngắt kết nối.
+        connection.GetConnection().State.StateChanged -= new EventHandler<StateChangedEventArgs>(OnStateChanged);
         connection.GetConnection().State.StateChanged += new EventHandler<StateChangedEventArgs>(OnStateChanged);
         // The current snapshot is applied at once, so the icon and button are correct before the
         // next StateChanged event arrives.
@@ -153,6 +154,10 @@ public sealed class VpnConnectionControl : UserControl
         if (disposing && components != null)
         {
             components.Dispose();
+        }
+        if (disposing && connection.GetConnection() != null)
+        {
+            connection.GetConnection().State.StateChanged -= new EventHandler<StateChangedEventArgs>(OnStateChanged);
         }
         base.Dispose(disposing);
     }
