@@ -236,7 +236,9 @@ internal static class VpnConnector
         v4.Write(StringDecoder2.ResolveString(1901893287));
         v4.Write(StringDecoder2.ResolveString(1901893316));
         v4.Write(StringDecoder2.ResolveString(1901893347));
-        v4.Write(StringDecoder2.ResolveString(1901893135) + username + StringDecoder2.ResolveString(1901893166));
+        v4.Write(StringDecoder2.ResolveString(1901893135));
+        WriteEscaped(v4, username?.ToCharArray());
+        v4.Write(StringDecoder2.ResolveString(1901893166));
         v4.Write(StringDecoder2.ResolveString(1901893177) + var9 + StringDecoder2.ResolveString(1901893193));
         v4.Write(StringDecoder2.ResolveString(1901893184) + 1420.ToString());
         v4.Write(StringDecoder2.ResolveString(1901893203));
