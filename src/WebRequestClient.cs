@@ -145,10 +145,17 @@ internal sealed class WebRequestClient
             System.Net.HttpWebResponse errorResponse = webException.Response as System.Net.HttpWebResponse;
             if (errorResponse != null)
             {
-                using (System.IO.Stream stream = errorResponse.GetResponseStream())
-                using (System.IO.StreamReader reader = new System.IO.StreamReader(stream, System.Text.Encoding.UTF8))
+                try
                 {
-                    errorText = reader.ReadToEnd();
+                    using (System.IO.Stream stream = errorResponse.GetResponseStream())
+                    using (System.IO.StreamReader reader = new System.IO.StreamReader(stream, System.Text.Encoding.UTF8))
+                    {
+                        errorText = reader.ReadToEnd();
+                    }
+                }
+                catch
+                {
+                    errorText = string.Empty;
                 }
             }
             retry.State.Complete(errorText);
