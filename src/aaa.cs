@@ -201,8 +201,11 @@ public static class ImageLoader : Object
 		if (string.IsNullOrWhiteSpace(esName))
 			return null;
 		ImageSource imageSource;
-		if (imageCache.TryGetValue(esName, out imageSource))
-			return imageSource;
+		lock (imageCache)
+		{
+			if (imageCache.TryGetValue(esName, out imageSource))
+				return imageSource;
+		}
 		ImageSource imageSource2 = GetImageFromResource(esName);
 		if (imageSource2 == null)
 			imageSource2 = LoadFromUriFormats(esName);
@@ -216,7 +219,10 @@ public static class ImageLoader : Object
 		}
 		// Null results are cached too, so a name that failed every source is never searched again.
 		// Lookups here are case-sensitive, while resource names are not.
-		imageCache[esName] = imageSource2;
+		lock (imageCache)
+		{
+			imageCache[esName] = imageSource2;
+		}
 		return imageSource2;
 	}
 
