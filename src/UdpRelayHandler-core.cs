@@ -11,7 +11,7 @@ internal sealed partial class UdpRelayHandler : LocalListener.HandlerBase
 
     public UdpRelayHandler(AppContext appContext)
     {
-        sessions = new bf<IPEndPoint, UdpRelaySession>(512);
+        sessions = new LruCache<IPEndPoint, UdpRelaySession>(512);
         context = appContext;
     }
 
@@ -30,14 +30,14 @@ internal sealed partial class UdpRelayHandler : LocalListener.HandlerBase
             return false;
         }
         IPEndPoint clientEndPoint = (IPEndPoint)((LocalListener.ReceiveState)state).RemoteEndPoint;
-        UdpRelaySession session = sessions.ayk(clientEndPoint);
+        UdpRelaySession session = sessions.Get(clientEndPoint);
         bool isNewSession = session == null;
         if (isNewSession)
         {
             // The server is chosen once per session. Later datagrams from the same endpoint reuse
             // it.
             session = new UdpRelaySession(socket, context.Connect(SelectionMode2.Udp, clientEndPoint, null), clientEndPoint);
-            sessions.ayl(clientEndPoint, session);
+            sessions.Put(clientEndPoint, session);
         }
         session.ForwardToServer(buffer, length);
         if (isNewSession)

@@ -3,5 +3,5 @@ using System.Net;
 internal sealed partial class UdpRelayHandler
 {
     /// <summary>The relay session of each client endpoint, the least recently used dropped first.</summary>
-    private bf<IPEndPoint, UdpRelaySession> sessions;
+    private LruCache<IPEndPoint, UdpRelaySession> sessions;
 }

@@ -1,23 +1,23 @@
 using System.Collections.Generic;
 
 /// <summary>
-/// A least-recently-used cache of a fixed size: ayk reads (and refreshes) an entry, ayl adds or
+/// A least-recently-used cache of a fixed size: Get reads (and refreshes) an entry, Put adds or
 /// replaces one and drops the least recently used entry when the cache is full.
 /// </summary>
-internal sealed class bf<K, V>
+internal sealed class LruCache<K, V>
 {
 	private readonly int capacity;
 	private readonly Dictionary<K, LinkedListNode<KeyValuePair<K, V>>> entries = new Dictionary<K, LinkedListNode<KeyValuePair<K, V>>>();
 	private readonly LinkedList<KeyValuePair<K, V>> order = new LinkedList<KeyValuePair<K, V>>();
 	private readonly object syncRoot = new object();
 
-	public bf(int capacity)
+	public LruCache(int capacity)
 	{
 		this.capacity = capacity;
 	}
 
 	/// <summary>The value cached under key, or the default when there is none.</summary>
-	public V ayk(K key)
+	public V Get(K key)
 	{
 		lock (syncRoot)
 		{
@@ -32,7 +32,7 @@ internal sealed class bf<K, V>
 		}
 	}
 
-	public void ayl(K key, V value)
+	public void Put(K key, V value)
 	{
 		lock (syncRoot)
 		{
