@@ -3,8 +3,8 @@ using System.Threading;
 
 /// <summary>
 /// Moves Ethernet frames between the virtual adapter and the session: a reader thread hands each
-/// frame read from the adapter to the outbound handler (bou), and boz writes a frame to it. bpa
-/// stops the reader before the adapter closes; bpb waits for it after.
+/// frame read from the adapter to the outbound handler given to Start, and Write writes a frame to
+/// it. Stop stops the reader before the adapter closes; Join waits for it after.
 /// </summary>
 internal sealed class PayloadPipe
 {
@@ -18,7 +18,7 @@ internal sealed class PayloadPipe
     }
 
     /// <summary>Starts reading the adapter; each frame goes to onFrame with its length.</summary>
-    public void bou(Action<byte[], int> onFrame)
+    public void Start(Action<byte[], int> onFrame)
     {
         running = true;
         reader = new Thread(() =>
@@ -43,7 +43,7 @@ internal sealed class PayloadPipe
     }
 
     /// <summary>Writes one frame to the adapter.</summary>
-    public void boz(byte[] data, int offset, int length)
+    public void Write(byte[] data, int offset, int length)
     {
         if (offset != 0)
         {
@@ -55,14 +55,14 @@ internal sealed class PayloadPipe
     }
 
     /// <summary>Stops the reader and cancels its pending read.</summary>
-    public void bpa()
+    public void Stop()
     {
         running = false;
         device.CancelPendingIo();
     }
 
     /// <summary>Waits briefly for the reader to end.</summary>
-    public void bpb()
+    public void Join()
     {
         reader?.Join(1000);
     }

@@ -181,13 +181,13 @@ public sealed class UdpSession {
         try { relayPeers.hyx(); } catch { }
         // Held in a local so the calls below reach the same instance after the field is cleared.
         // bpa runs before the socket and device are closed, bpb after.
-        PayloadPipe localRelayMix = payloadPipe;
-        try { if (localRelayMix != null) { localRelayMix.bpa(); } } catch { }
+        PayloadPipe pipe = payloadPipe;
+        try { if (pipe != null) { pipe.Stop(); } } catch { }
         // Pairs with TimeBeginPeriod(1) in Establish.
         try { TimeEndPeriod(1); } catch { }
         try { if (socket != null) { socket.Close(); } } catch { }
         try { if (device != null) { device.Dispose(); } } catch { }
-        try { if (localRelayMix != null) { localRelayMix.bpb(); } } catch { }
+        try { if (pipe != null) { pipe.Join(); } } catch { }
         payloadPipe = null;
         socket = null;
         device = null;
@@ -234,7 +234,7 @@ public sealed class UdpSession {
             // running becomes true only here, after the device is configured. TimeBeginPeriod(1)
             // asks Windows for 1 ms timer resolution for the rest of the session.
             device.Open(gateway, listen, mac); device.AssignAddress(preferredIp, setup.Channel); device.SetMtu(setup.Port); device.SetEnabled(true); running = true; TimeBeginPeriod(1); sessionKey = setup.Token; virtualAddress = preferredIp; localMac = mac;
-            payloadPipe = new PayloadPipe(device); payloadPipe.bou(new System.Action<byte[], int>(OnOutboundFrame));
+            payloadPipe = new PayloadPipe(device); payloadPipe.Start(new System.Action<byte[], int>(OnOutboundFrame));
             workers.Clear(); workers.Add(new System.Threading.Thread(new System.Threading.ThreadStart(DeliveryLoop)) { IsBackground = true, Priority = System.Threading.ThreadPriority.Highest, Name = "MixNPLink Core" });
             const int RECEIVERS = 1;
             for (int r = 0; r < RECEIVERS; r++) { workers.Add(new System.Threading.Thread(() => {
@@ -488,7 +488,7 @@ public sealed class UdpSession {
                 // Decremented as soon as a frame leaves the queue, so the receiver sees space
                 // again.
                 System.Threading.Interlocked.Decrement(ref queuedCount);
-                try { payloadPipe.boz(job.Data, 0, job.Length); } catch { }
+                try { payloadPipe.Write(job.Data, 0, job.Length); } catch { }
                 // The buffer returns to the pool even when boz throws.
                 ReturnBuffer(job.Data);
             } else {
