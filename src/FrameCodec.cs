@@ -201,8 +201,8 @@ internal static class FrameCodec
 			{
 				SessionId = ReadUInt16(frame, position),
 				MacAddress = Slice(frame, position + 2, 6),
-				hzz = new System.Net.IPAddress(Slice(frame, position + 8, 4)) + ":" + ReadUInt16(frame, position + 12),
-				hzy = Encoding.UTF8.GetString(frame, position + 15, nameLength)
+				EndPoint = new System.Net.IPAddress(Slice(frame, position + 8, 4)) + ":" + ReadUInt16(frame, position + 12),
+				Name = Encoding.UTF8.GetString(frame, position + 15, nameLength)
 			});
 			position += 15 + nameLength;
 		}

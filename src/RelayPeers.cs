@@ -6,25 +6,25 @@ using System.Net;
 using System.Net.Sockets;
 
 /// <summary>
-/// Direct paths to the other devices of a room. The server's device list (hyy) names each peer's
-/// public endpoint; a hello (command 48) goes to each, and its echo (49) proves the path and gives
-/// the latency. Frames for a peer with a proven path go straight to it (hyz).
+/// Direct paths to the other devices of a room. The server's device list (SetDevices) names each
+/// peer's public endpoint; a hello (command 48) goes to each, and its echo (49) proves the path and
+/// gives the latency. Frames for a peer with a proven path go straight to it (TryGetDirectEndPoint).
 /// </summary>
 internal sealed class RelayPeers
 {
     private const byte Hello = 48;
     private const byte Echo = 49;
 
-    /// <summary>One peer: name (hzy), endpoint (hzz), latency in ms (iaa, -1 unknown), direct path proven (iab), reached through the server (iac).</summary>
+    /// <summary>One peer: its name, endpoint, latency in ms (-1 unknown), whether a direct path is proven, and whether it is reached through the server.</summary>
     public sealed class RelayPeer
     {
         public ushort SessionId;
         public byte[] MacAddress;
-        public string hzy;
-        public string hzz;
-        public int iaa = -1;
-        public bool iab;
-        public bool iac = true;
+        public string Name;
+        public string EndPoint;
+        public int LatencyMs = -1;
+        public bool IsDirect;
+        public bool ViaServer = true;
     }
 
     private readonly object syncRoot = new object();
@@ -37,7 +37,7 @@ internal sealed class RelayPeers
     private Action<string> log;
 
     /// <summary>Binds to the session once it is set up.</summary>
-    public void hyw(byte[] sessionKey, byte[] serverKey, ushort sessionId, Socket socket, EndPoint serverEndPoint, Func<uint> nextSequence, Action<string> log)
+    public void Bind(byte[] sessionKey, byte[] serverKey, ushort sessionId, Socket socket, EndPoint serverEndPoint, Func<uint> nextSequence, Action<string> log)
     {
         lock (syncRoot)
         {
@@ -50,7 +50,7 @@ internal sealed class RelayPeers
     }
 
     /// <summary>Forgets every peer and the session.</summary>
-    public void hyx()
+    public void Clear()
     {
         lock (syncRoot)
         {
@@ -60,7 +60,7 @@ internal sealed class RelayPeers
     }
 
     /// <summary>Takes the server's device list and says hello to each peer.</summary>
-    public void hyy(List<RelayPeer> list)
+    public void SetDevices(List<RelayPeer> list)
     {
         lock (syncRoot)
         {
@@ -69,42 +69,42 @@ internal sealed class RelayPeers
         foreach (RelayPeer peer in list)
         {
             IPEndPoint endpoint;
-            if (TryParse(peer.hzz, out endpoint)) Send(Hello, (ulong)clock.ElapsedMilliseconds, endpoint);
+            if (TryParse(peer.EndPoint, out endpoint)) Send(Hello, (ulong)clock.ElapsedMilliseconds, endpoint);
         }
     }
 
     /// <summary>True while some peer has a proven direct path.</summary>
-    public bool hyv()
+    public bool HasDirectPath()
     {
         lock (syncRoot)
         {
-            return peers.Any(p => p.iab);
+            return peers.Any(p => p.IsDirect);
         }
     }
 
     /// <summary>The direct endpoint of the frame's destination MAC, when its path is proven.</summary>
-    public bool hyz(byte[] frame, int offset, out IPEndPoint endpoint)
+    public bool TryGetDirectEndPoint(byte[] frame, int offset, out IPEndPoint endpoint)
     {
         endpoint = null;
         lock (syncRoot)
         {
-            RelayPeer peer = peers.FirstOrDefault(p => p.iab && p.MacAddress != null && Enumerable.Range(0, 6).All(i => p.MacAddress[i] == frame[offset + i]));
-            return peer != null && TryParse(peer.hzz, out endpoint);
+            RelayPeer peer = peers.FirstOrDefault(p => p.IsDirect && p.MacAddress != null && Enumerable.Range(0, 6).All(i => p.MacAddress[i] == frame[offset + i]));
+            return peer != null && TryParse(peer.EndPoint, out endpoint);
         }
     }
 
     /// <summary>The peer of that name or endpoint, if any.</summary>
-    public bool hza(string name, out IPEndPoint endpoint)
+    public bool TryFindPeer(string name, out IPEndPoint endpoint)
     {
         endpoint = null;
         lock (syncRoot)
         {
-            RelayPeer peer = peers.FirstOrDefault(p => p.hzy == name || p.hzz == name);
-            return peer != null && TryParse(peer.hzz, out endpoint);
+            RelayPeer peer = peers.FirstOrDefault(p => p.Name == name || p.EndPoint == name);
+            return peer != null && TryParse(peer.EndPoint, out endpoint);
         }
     }
 
-    public RelayPeer[] hzb()
+    public RelayPeer[] GetPeers()
     {
         lock (syncRoot)
         {
@@ -113,7 +113,7 @@ internal sealed class RelayPeers
     }
 
     /// <summary>A peer's hello is echoed; an echo marks its sender's path proven and times it.</summary>
-    public void hzc(EndPoint remote, byte[] buffer, int length)
+    public void HandleFrame(EndPoint remote, byte[] buffer, int length)
     {
         if (length < FrameCodec.HeaderSize + 9) return;
         byte command = buffer[FrameCodec.HeaderSize];
@@ -126,11 +126,11 @@ internal sealed class RelayPeers
         {
             lock (syncRoot)
             {
-                RelayPeer peer = peers.FirstOrDefault(p => p.hzz == remote.ToString());
+                RelayPeer peer = peers.FirstOrDefault(p => p.EndPoint == remote.ToString());
                 if (peer == null) return;
-                peer.iaa = (int)((ulong)clock.ElapsedMilliseconds - stamp);
-                peer.iab = true;
-                peer.iac = false;
+                peer.LatencyMs = (int)((ulong)clock.ElapsedMilliseconds - stamp);
+                peer.IsDirect = true;
+                peer.ViaServer = false;
             }
             log?.Invoke("Direct path to " + remote);
         }

@@ -178,7 +178,7 @@ public sealed class UdpSession {
         // Sent three times because a single UDP datagram may be lost. It is skipped if setup never
         // produced a session id.
         try { if (socket != null && sessionId != 0) { for (int b = 0; b < 3; b++) { socket.SendTo(FrameCodec.BuildProbeFrame(serverKey, sessionId, idCounter.Next()), serverEndPoint); } } } catch { }
-        try { relayPeers.hyx(); } catch { }
+        try { relayPeers.Clear(); } catch { }
         // Held in a local so the calls below reach the same instance after the field is cleared.
         // bpa runs before the socket and device are closed, bpb after.
         PayloadPipe pipe = payloadPipe;
@@ -303,7 +303,7 @@ public sealed class UdpSession {
                             // Only commands from the server endpoint are handled here. Command 17
                             // carries a device list, 3 closes the session, 32 is a share request
                             // and 5 is a rejection with a status byte at 13.
-                            if (t == 17) { relayPeers.hyy(FrameCodec.ParseDeviceList(receiveServerBus, received)); }
+                            if (t == 17) { relayPeers.SetDevices(FrameCodec.ParseDeviceList(receiveServerBus, received)); }
                             else if (t == 3) { Log("Nhận lệnh đóng kết nối từ server"); Disconnect(); return; }
                             else if (t == 32) {
                                 if (FrameCodec.TryParseTextMessage(receiveServerBus, received, out ulong rid, out string rname)) { Log("Có yêu cầu chia sẻ màn hình mã phòng: " + rid + " Tên: " + (!string.IsNullOrEmpty(rname) ? rname : "N/A") + "(đã tự động gửi pass xác nhận)"); var shr = peerRequested;
@@ -319,7 +319,7 @@ public sealed class UdpSession {
                         }
                         else if (t >= 32 && t <= 47) { FileTransferHub recvB = fileTransferHub; if (recvB != null) { recvB.Receive(receiveServerBus, received, remote as System.Net.IPEndPoint); } }
                         else {
-                            relayPeers.hzc(remote, receiveServerBus, received);
+                            relayPeers.HandleFrame(remote, receiveServerBus, received);
                         }
                     }
                 }
@@ -327,7 +327,7 @@ public sealed class UdpSession {
             }
             workers.Add(new System.Threading.Thread(new System.Threading.ThreadStart(HeartbeatLoop)) { IsBackground = true, Name = "MixNPLink Heartbeat" });
             foreach (System.Threading.Thread worker in workers) { worker.Start(); }
-            relayPeers.hyw(sessionKey, serverKey, sessionId, socket, serverEndPoint, new System.Func<uint>(idCounter.Next), new System.Action<string>(Log));
+            relayPeers.Bind(sessionKey, serverKey, sessionId, socket, serverEndPoint, new System.Func<uint>(idCounter.Next), new System.Action<string>(Log));
             fileTransferHub.NameProvider = new System.Func<string>(GetAddressForHub);
             fileTransferHub.SendHandler = new System.Action<byte[], System.Net.IPEndPoint>(SendToPeer);
             fileTransferHub.EncryptionKey = sessionKey;
@@ -449,7 +449,7 @@ public sealed class UdpSession {
             System.Net.IPEndPoint localResponse = null;
             // When relayPeers reports both checks true and yields an endpoint, the frame goes
             // straight there with sessionKey. Otherwise it goes to the server.
-            bool hostTest = relayPeers.hyv() && relayPeers.hyz(pc, 0, out localResponse);
+            bool hostTest = relayPeers.HasDirectPath() && relayPeers.TryGetDirectEndPoint(pc, 0, out localResponse);
             // The same sequence number is passed to Seal and to the data frame. The receiver
             // passes the header's sequence to Open.
             uint seq = idCounter.Next();
@@ -556,15 +556,15 @@ public sealed class UdpSession {
         return virtualAddress;
     }
     public ServerEntry[] GetPeerSnapshots() {
-        RelayPeers.RelayPeer[] rows = relayPeers.hzb();
+        RelayPeers.RelayPeer[] rows = relayPeers.GetPeers();
         ServerEntry[] r = new ServerEntry[rows.Length];
         for (int i = 0; i < rows.Length; i++) {
-            r[i] = new ServerEntry { Name = rows[i].hzy, Host = rows[i].hzz, Latency = rows[i].iaa, IsEnabled = rows[i].iab, IsDefault = rows[i].iac };
+            r[i] = new ServerEntry { Name = rows[i].Name, Host = rows[i].EndPoint, Latency = rows[i].LatencyMs, IsEnabled = rows[i].IsDirect, IsDefault = rows[i].ViaServer };
         }
         return r;
     }
     public Boolean TryGetPeerEndPoint(String peer, out System.Net.IPEndPoint remote) {
-        return relayPeers.hza(peer, out remote);
+        return relayPeers.TryFindPeer(peer, out remote);
     }
     private void RaiseStatus(ConnectionState2 l, string m) {
         var handler = statusChanged;
