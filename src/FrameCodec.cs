@@ -86,7 +86,7 @@ internal static class FrameCodec
 		byte[] copy = new byte[length];
 		Buffer.BlockCopy(frame, 0, copy, 0, length);
 		copy[8] = copy[9] = copy[10] = copy[11] = 0;
-		return (uint)HashEngine.aps(key, copy, 0, length);
+		return (uint)HashEngine.SipHash24(key, copy, 0, length);
 	}
 
 	public static bool VerifyFrame(byte[] key, byte[] frame, int length)
@@ -317,7 +317,7 @@ internal static class FrameCodec
 /// <summary>SipHash-2-4 (Aumasson and Bernstein): a keyed 64-bit hash under a 16-byte key.</summary>
 internal static class HashEngine
 {
-	public static ulong aps(byte[] key, byte[] data, int offset, int length)
+	public static ulong SipHash24(byte[] key, byte[] data, int offset, int length)
 	{
 		ulong k0 = BitConverter.ToUInt64(key, 0);
 		ulong k1 = BitConverter.ToUInt64(key, 8);

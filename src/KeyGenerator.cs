@@ -14,7 +14,7 @@ public sealed class KeyGenerator
     }
 
     /// <summary>Makes a fresh key pair.</summary>
-    public static KeyGenerator hxp()
+    public static KeyGenerator Generate()
     {
         X25519KeyPairGenerator generator = new X25519KeyPairGenerator();
         generator.Init(new X25519KeyGenerationParameters(new Org.BouncyCastle.Security.SecureRandom()));

@@ -49,20 +49,20 @@ internal static class SelfTest
         Console.WriteLine(StringDecoder2.ResolveString(1902082391));
         Console.WriteLine(StringDecoder2.ResolveString(1902083768));
         // Key bytes 0 to 15. Data of 0, 1 and 15 bytes exercise the empty, single-byte and
-        // partial-block paths of HashEngine.aps against fixed results.
+        // partial-block paths of HashEngine.SipHash24 against fixed results.
         var ps=new byte[16];
         for(int i=0;i<16;i++)
         {
             ps[i]=(byte)i;
         }
-        Check(StringDecoder2.ResolveString(1901899769),HashEngine.aps(ps,new byte[0],0,0)==8246050544436514353UL,StringDecoder2.ResolveString(1902083795));
-        Check(StringDecoder2.ResolveString(1902083818),HashEngine.aps(ps,new byte[1],0,1)==8428550223375919101UL,StringDecoder2.ResolveString(1901882367));
+        Check(StringDecoder2.ResolveString(1901899769),HashEngine.SipHash24(ps,new byte[0],0,0)==8246050544436514353UL,StringDecoder2.ResolveString(1902083795));
+        Check(StringDecoder2.ResolveString(1902083818),HashEngine.SipHash24(ps,new byte[1],0,1)==8428550223375919101UL,StringDecoder2.ResolveString(1901882367));
         var ad=new byte[15];
         for(int i=0;i<15;i++)
         {
             ad[i]=(byte)i;
         }
-        Check(StringDecoder2.ResolveString(1902083813),HashEngine.aps(ps,ad,0,15)==11613035633349379557UL,StringDecoder2.ResolveString(1902083831));
+        Check(StringDecoder2.ResolveString(1902083813),HashEngine.SipHash24(ps,ad,0,15)==11613035633349379557UL,StringDecoder2.ResolveString(1902083831));
         Console.WriteLine(StringDecoder2.ResolveString(1902083597));
         var key=FrameCodec.HashToId(StringDecoder2.ResolveString(1902083623),1001UL);
         CheckEqual(StringDecoder2.ResolveString(1901982716),FrameCodec.ToHexString(key),StringDecoder2.ResolveString(1902083663));

@@ -127,7 +127,7 @@ public static class TunnelManager
             TunnelSession connection = new TunnelSession();
             cts = new System.Threading.CancellationTokenSource();
 
-            KeyGenerator echoKey = KeyGenerator.hxp();
+            KeyGenerator echoKey = KeyGenerator.Generate();
 
             heartbeatClient = new UdpConnection(serverEndpoint, authInfo.GetClientId(), authInfo.GetKey(),
                 echoKey, failoverPrimary, failoverPrimaryGroup, failoverSecondary, failoverSecondaryGroup, 300);

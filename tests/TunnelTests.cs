@@ -68,7 +68,7 @@ public class TunnelTests
                     Seen.Add(datagram[0]);
                     if (datagram[0] == 1)
                     {
-                        KeyGenerator keys = KeyGenerator.hxp();
+                        KeyGenerator keys = KeyGenerator.Generate();
                         byte[] shared = keys.Agree(datagram.Skip(9).Take(32).ToArray());
                         using (SHA256 sha = SHA256.Create())
                         {
@@ -120,7 +120,7 @@ public class TunnelTests
     public void TunnelConnectionHandshakesCarriesPacketsBothWaysAndSaysGoodbye()
     {
         using (TunnelServer server = new TunnelServer(PresharedKey()))
-        using (UdpConnection connection = new UdpConnection(server.EndPoint, 77UL, PresharedKey(), KeyGenerator.hxp(), null, 0, null, 0, 300))
+        using (UdpConnection connection = new UdpConnection(server.EndPoint, 77UL, PresharedKey(), KeyGenerator.Generate(), null, 0, null, 0, 300))
         {
             BlockingCollection<byte[]> received = new BlockingCollection<byte[]>();
             connection.AddDataReceivedHandler((data, offset, length) => received.Add(data.Skip(offset).Take(length).ToArray()));
