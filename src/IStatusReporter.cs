@@ -15,7 +15,7 @@ public abstract class IStatusReporter : Form
 	public abstract void WriteLog(LogType type, string message);
 
 	/// <summary>Shows the newest line as the window's caption.</summary>
-	protected void anp(LogType type, string message)
+	protected void ShowCaption(LogType type, string message)
 	{
 		Text = type + ": " + message;
 	}

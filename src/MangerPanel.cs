@@ -400,7 +400,7 @@ public static class ProxyConfigurator
                 {
                     // Global mode points the system at the local port, and any PAC setting is
                     // ignored.
-                    SystemProxy.bgq(true, true, StringDecoder2.ResolveString(1901978498) + configuration.localPort.ToString(), null);
+                    SystemProxy.Apply(true, true, StringDecoder2.ResolveString(1901978498) + configuration.localPort.ToString(), null);
                     return;
                 }
                 string pacUrl;
@@ -412,13 +412,13 @@ public static class ProxyConfigurator
                 }
                 else
                 {
-                    pacUrl = networkService.kkv();
+                    pacUrl = networkService.GetPacUrl();
                 }
-                SystemProxy.bgq(true, false, null, pacUrl);
+                SystemProxy.Apply(true, false, null, pacUrl);
             }
             else
             {
-                SystemProxy.bgq(false, false, null, null);
+                SystemProxy.Apply(false, false, null, null);
             }
         }
         catch (ServiceException rc)
@@ -611,9 +611,9 @@ public sealed class HiddenMessageForm : IStatusReporter
 
     public override void WriteLog(OpenVPNUtils.LogType type, string message)
     {
-        // Each step is guarded on its own, so a failure in the buffer does not skip anp.
+        // Each step is guarded on its own, so a failure in the buffer does not skip ShowCaption.
         try { LogBuffer.Write(type, message); } catch { }
-        try { anp(type, message); } catch { }
+        try { ShowCaption(type, message); } catch { }
     }
 }
 public sealed class PayloadEventArgs : EventArgs

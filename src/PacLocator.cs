@@ -12,7 +12,7 @@ public sealed class PacLocator
 	}
 
 	/// <summary>The PAC URL on the local port; the tick count keeps the system from using a cached copy.</summary>
-	public string kkv()
+	public string GetPacUrl()
 	{
 		return "http://127.0.0.1:" + configuration.localPort + "/pac?t=" + DateTime.Now.Ticks;
 	}

@@ -6,7 +6,7 @@ public static class SystemProxy
 {
 	private const string SettingsKey = @"Software\Microsoft\Windows\CurrentVersion\Internet Settings";
 
-	public static void bgq(bool enable, bool global, string proxyServer, string pacUrl)
+	public static void Apply(bool enable, bool global, string proxyServer, string pacUrl)
 	{
 		try
 		{
