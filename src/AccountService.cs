@@ -50,13 +50,13 @@ internal static class AccountService
 	}
 
 	/// <summary>Adds a listener that hears each time the account is saved.</summary>
-	public static void bnn(Action listener)
+	public static void AddAccountChangedListener(Action listener)
 	{
 		accountChanged += listener;
 	}
 
 	/// <summary>Fetches the signed-in account's settings again with its stored credentials.</summary>
-	public static Task<OperationResult> bns()
+	public static Task<OperationResult> RefreshAccountAsync()
 	{
 		VpnAccount account = GetCurrentAccount();
 		if (account == null || string.IsNullOrEmpty(account.username))

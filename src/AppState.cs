@@ -4,7 +4,7 @@ using System.Net.NetworkInformation;
 internal static class AppState
 {
     /// <summary>True while some network interface is up.</summary>
-    public static bool mcz()
+    public static bool IsNetworkAvailable()
     {
         return NetworkInterface.GetIsNetworkAvailable();
     }

@@ -142,7 +142,7 @@ public class SignInTests
 
         VpnAccount before = AppSettings.GetInstance().GetAccount();
         int heard = 0;
-        AccountService.bnn(() => heard++);
+        AccountService.AddAccountChangedListener(() => heard++);
         try
         {
             Assert.False(AccountService.SaveAccount("not json", "u", "p", false).Success);

@@ -12,7 +12,7 @@ namespace Views
             InitializeComponent();
             // The callback may arrive on any thread, so OnAccountChanged marshals it before
             // rendering.
-            AccountService.bnn(new Action(OnAccountChanged));
+            AccountService.AddAccountChangedListener(new Action(OnAccountChanged));
         }
 
         private void OnLoaded(object sender, RoutedEventArgs e)
@@ -44,7 +44,7 @@ namespace Views
 
             try
             {
-                OperationResult result = await AccountService.bns();
+                OperationResult result = await AccountService.RefreshAccountAsync();
                 if (result != null && result.succeeded)
                 {
                     EventReporter.ReportWarning(StringDecoder2.ResolveString(1901883296), StringDecoder2.ResolveString(1902104705));

@@ -515,7 +515,7 @@ internal static class ErrorReporter
     }
 
     /// <summary>
-    /// Posts spooled files one at a time while AppState.mcz() holds. Each file is deleted once the
+    /// Posts spooled files one at a time while AppState.IsNetworkAvailable() holds. Each file is deleted once the
     /// server has answered for it, or once it can no longer be read or encrypted.
     /// </summary>
     private static void DrainAndRetry()
@@ -532,7 +532,7 @@ internal static class ErrorReporter
         }
         // The file list is read before this check, but nothing is sent or deleted while the check
         // returns false.
-        if (!AppState.mcz())
+        if (!AppState.IsNetworkAvailable())
         {
             return;
         }
@@ -540,7 +540,7 @@ internal static class ErrorReporter
         byte[] hmacKey = ErrorReporter.DeriveHmacKey("OKW_1902112267");
         foreach (string path in array)
         {
-            if (!AppState.mcz())
+            if (!AppState.IsNetworkAvailable())
             {
                 return;
             }
