@@ -504,9 +504,9 @@ public sealed class MainForm : Form
         {
             foreach (int page in serverPages)
             {
-                cfu(page);
+                ShowSlotServer(page);
             }
-            cft(0);
+            ShowSlotApp(0);
         };
         Disposed += (sender, e) =>
         {
@@ -584,7 +584,7 @@ public sealed class MainForm : Form
             {
                 usageReporter.RecordTraffic(received, sent);
                 ShowTraffic(ProgramHelpers.FormatByteSize(sent), ProgramHelpers.FormatByteSize(received));
-                chi(connectionManager.GetConnectedDuration().ToString(@"hh\:mm\:ss"));
+                ShowUptime(connectionManager.GetConnectedDuration().ToString(@"hh\:mm\:ss"));
             });
         }
         return connectionManager.RunConnectionLoop();
@@ -651,7 +651,7 @@ public sealed class MainForm : Form
     /// <summary>
     /// True refuses a pick in the server list: a blocked server can't be chosen.
     /// </summary>
-    public bool ciw(ServerEntry2 server)
+    public bool IsPickRefused(ServerEntry2 server)
     {
         return server != null && server.blocked;
     }
@@ -659,7 +659,7 @@ public sealed class MainForm : Form
     /// <summary>
     /// The encryption label of a server row and its colour; false when the server names no cipher.
     /// </summary>
-    public bool cix(ServerEntry2 server, out SolidBrush color, out string label)
+    public bool TryGetEncryptionLabel(ServerEntry2 server, out SolidBrush color, out string label)
     {
         color = null;
         label = null;
@@ -675,7 +675,7 @@ public sealed class MainForm : Form
     /// <summary>
     /// Shows the server saved for a page.
     /// </summary>
-    public void cfu(int page)
+    public void ShowSlotServer(int page)
     {
         CountryComboBox box;
         if (serverBoxes.TryGetValue(page, out box))
@@ -687,7 +687,7 @@ public sealed class MainForm : Form
     /// <summary>
     /// Shows the app set for a slot.
     /// </summary>
-    public void cft(int type)
+    public void ShowSlotApp(int type)
     {
         ShowItem(appBox, AppSettings.GetInstance().GetSlotApp(type));
     }
@@ -711,7 +711,7 @@ public sealed class MainForm : Form
     /// <summary>
     /// Shows the uptime text.
     /// </summary>
-    public void chi(string uptime)
+    public void ShowUptime(string uptime)
     {
         RunOnUiThread(() => uptimeLabel.Text = uptime);
     }

@@ -851,15 +851,15 @@ public sealed class ServerListForm : Form
                     }
                     else if (e.Button == MouseButtons.Left)
                     {
-                        // When GetCurrent().ciw accepts the entry, the click is consumed here and nothing
-                        // is saved or closed.
-                        if (MainForm.GetCurrent()?.ciw(currentServerView) ?? false)
+                        // When GetCurrent().IsPickRefused refuses the entry, the click is consumed
+                        // here and nothing is saved or closed.
+                        if (MainForm.GetCurrent()?.IsPickRefused(currentServerView) ?? false)
                         {
                             return;
                         }
                         AppSettings.GetInstance().SetSlotServer(page, currentServerView);
                         AppSettings.GetInstance().SaveStore();
-                        mainForm?.cfu(page);
+                        mainForm?.ShowSlotServer(page);
                         this.Close();
                     }
                 }
@@ -1178,7 +1178,7 @@ public sealed class ServerListForm : Form
         string encType;
         // Encryption text is drawn only when MainForm.GetCurrent() exists and cix returns true. It is
         // placed 145 px from the right edge.
-        if (MainForm.GetCurrent() != null && MainForm.GetCurrent().cix(model, out encColor, out encType))
+        if (MainForm.GetCurrent() != null && MainForm.GetCurrent().TryGetEncryptionLabel(model, out encColor, out encType))
         {
             e.Graphics.DrawString(encType, e.Font, encColor, e.Bounds.Right - 145, textY);
         }

@@ -121,7 +121,7 @@ public class ServerPickerForm : Form
 					AppSettings.GetInstance().ClearSlotApp(this.type);
 					if (this.parent != null)
 					{
-						this.parent.cft(this.type);
+						this.parent.ShowSlotApp(this.type);
 					}
 					this.Close();
 				}
@@ -130,7 +130,7 @@ public class ServerPickerForm : Form
 					AppSettings.GetInstance().SetSlotApp(this.type, country);
 					if (this.parent != null)
 					{
-						this.parent.cft(this.type);
+						this.parent.ShowSlotApp(this.type);
 					}
 					this.Close();
 				}

@@ -54,7 +54,7 @@ public static class UptimeReporter
 
         internal void UpdateUptimeText()
         {
-            UptimeReporter.mainForm.chi(uptimeText);
+            UptimeReporter.mainForm.ShowUptime(uptimeText);
         }
     }
 
