@@ -1176,8 +1176,8 @@ public sealed class ServerListForm : Form
         }
         SolidBrush encColor;
         string encType;
-        // Encryption text is drawn only when MainForm.GetCurrent() exists and cix returns true. It is
-        // placed 145 px from the right edge.
+        // Encryption text is drawn only when MainForm.GetCurrent() exists and TryGetEncryptionLabel
+        // returns true. It is placed 145 px from the right edge.
         if (MainForm.GetCurrent() != null && MainForm.GetCurrent().TryGetEncryptionLabel(model, out encColor, out encType))
         {
             e.Graphics.DrawString(encType, e.Font, encColor, e.Bounds.Right - 145, textY);
