@@ -74,7 +74,7 @@ internal static class Program
         Views.App app = new Views.App();
         WatchdogStarter.StartWatchdog(app.Dispatcher);
         Views.MainWindow window = new Views.MainWindow(new VpnConnectionManager2());
-        messenger.AddMessageHandler((sender, e) => window.Dispatcher.BeginInvoke(new Action(window.nly)));
+        messenger.AddMessageHandler((sender, e) => window.Dispatcher.BeginInvoke(new Action(window.ShowInFront)));
         messenger.StartListening();
         app.Run(window);
         messenger.StopListening();

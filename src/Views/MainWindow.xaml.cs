@@ -73,7 +73,7 @@ namespace Views
         }
 
         /// <summary>Shows the window in front.</summary>
-        public void nly()
+        public void ShowInFront()
         {
             Show();
             if (WindowState == WindowState.Minimized)
@@ -84,9 +84,9 @@ namespace Views
         }
 
         /// <summary>The flyout's info action: shows the window with the update manifest, or the running version.</summary>
-        public async void nlz()
+        public async void ShowVersionInfo()
         {
-            nly();
+            ShowInFront();
             Session2 update = await SessionLoader.LoadSessionAsync();
             if (update != null && !string.IsNullOrEmpty(update.mcj) && update.mcj != Session2.mcg)
             {

@@ -367,7 +367,7 @@ public sealed partial class TrayFlyoutWindow : Window
     private void OnOpenMainClicked(object? sender, RoutedEventArgs e)
     {
         HideFlyout();
-        mainWindow.nly();
+        mainWindow.ShowInFront();
     }
 
     private void OnInfoClicked(object? sender, RoutedEventArgs e)
@@ -385,7 +385,7 @@ public sealed partial class TrayFlyoutWindow : Window
         infoPanel.Visibility = Visibility.Collapsed;
         try
         {
-            mainWindow.nlz();
+            mainWindow.ShowVersionInfo();
         }
         catch { }
     }
