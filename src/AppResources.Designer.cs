@@ -41,12 +41,12 @@ public sealed class AppResources {
         resourceCulture = value;
     }
     
-    public static System.Drawing.Bitmap fof() {
+    public static System.Drawing.Bitmap NotFavoriteImage() {
         object obj = GetResourceManager().GetObject("fof", resourceCulture);
         return ((System.Drawing.Bitmap)(obj));
     }
     
-    public static System.Drawing.Bitmap fnz() {
+    public static System.Drawing.Bitmap FavoriteImage() {
         object obj = GetResourceManager().GetObject("fnz", resourceCulture);
         return ((System.Drawing.Bitmap)(obj));
     }

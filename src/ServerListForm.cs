@@ -224,8 +224,8 @@ public sealed class ServerListForm : Form
     [DllImport("shlwapi.dll", CharSet = CharSet.Unicode)]
     private static extern int StrCmpLogicalW(string p0, string p1);
     private static readonly System.Collections.Generic.Dictionary<string, System.Drawing.Image> flagCache = new System.Collections.Generic.Dictionary<string, System.Drawing.Image>(System.StringComparer.OrdinalIgnoreCase);
-    private static readonly System.Drawing.Image favoriteImage = AppResources.fnz();
-    private static readonly System.Drawing.Image notFavoriteImage = AppResources.fof();
+    private static readonly System.Drawing.Image favoriteImage = AppResources.FavoriteImage();
+    private static readonly System.Drawing.Image notFavoriteImage = AppResources.NotFavoriteImage();
     private static readonly System.Drawing.Brush blockedBrush = System.Drawing.Brushes.Gray;
     private static readonly System.Drawing.Brush normalBrush = System.Drawing.Brushes.Black;
     private static readonly System.Drawing.Brush selectedBrush = new System.Drawing.SolidBrush(MainForm.SelectedColor);
@@ -845,7 +845,7 @@ public sealed class ServerListForm : Form
                         favoriteMenuItem.Text = (favors != null && favors.Contains(currentServerView.GetName())) ?
                                    TextResources.Encoding2.GetString(StringDecoder2.ResolveString(1901957500)) : TextResources.Encoding2.GetString(StringDecoder2.ResolveString(1901957440));
                         favoriteMenuItem.Image = (Image)((favors != null && favors.Contains(currentServerView.GetName())) ?
-                                   AppResources.fof() : AppResources.fnz());
+                                   AppResources.NotFavoriteImage() : AppResources.FavoriteImage());
                         contextMenu.Show(System.Windows.Forms.Cursor.Position);
                         contextMenu.Visible = true;
                     }

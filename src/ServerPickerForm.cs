@@ -102,13 +102,13 @@ public class ServerPickerForm : Form
 						if (favorite != null && favorite.Contains(country.id))
 						{
 							this.contextMenu.Text = TextResources.Encoding2.GetString(StringDecoder2.ResolveString(1901957500));
-							this.contextMenu.Image = AppResources.fof();
+							this.contextMenu.Image = AppResources.NotFavoriteImage();
 							this.selected = 1;
 						}
 						else
 						{
 							this.contextMenu.Text = TextResources.Encoding2.GetString(StringDecoder2.ResolveString(1901957440));
-							this.contextMenu.Image = AppResources.fnz();
+							this.contextMenu.Image = AppResources.FavoriteImage();
 							this.selected = 2;
 						}
 						this.contextMenuStrip.Show(Cursor.Position);
@@ -275,7 +275,7 @@ public class ServerPickerForm : Form
 		Rectangle txtBounds = new Rectangle(location, bounds.Size);
 		Graphics graphics = e.Graphics;
 		// Profiles with favor above 0, including the fixed top entry, get the first icon.
-		Image favIcon = (lvi.favor > 0) ? AppResources.fnz() : AppResources.fof();
+		Image favIcon = (lvi.favor > 0) ? AppResources.FavoriteImage() : AppResources.NotFavoriteImage();
 		bounds = e.Bounds;
 		int x = bounds.Left + 5;
 		bounds = e.Bounds;
