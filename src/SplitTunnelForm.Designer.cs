@@ -58,7 +58,7 @@ public sealed partial class SplitTunnelForm
     /// <summary>
     /// Chỉ nhân kích thước khung & khoảng cách theo tỉ lệ DPI (không nhân Font).
     /// </summary>
-    private int qc(int points)
+    private int ScaleDpi(int points)
     {
         if (_dpiScale <= 0f)
             DetectSystemDpiScale();
@@ -70,15 +70,15 @@ public sealed partial class SplitTunnelForm
     // ==============================================================
     private void BuildLayout()
     {
-        int padX = qc(20);
+        int padX = ScaleDpi(20);
         int contentWidth = ClientSize.Width;
         int clientHeight = ClientSize.Height;
 
         _lblHeader = new Label
         {
             AutoSize = false,
-            Location = new Point(padX, qc(16)),
-            Size = new Size(contentWidth - padX * 2, qc(28)),
+            Location = new Point(padX, ScaleDpi(16)),
+            Size = new Size(contentWidth - padX * 2, ScaleDpi(28)),
             Font = new Font(StringDecoder2.ResolveString(1901974888), 12f, FontStyle.Bold),
             ForeColor = _clrText,
             Text = StringDecoder2.ResolveString(1901959370),
@@ -90,8 +90,8 @@ public sealed partial class SplitTunnelForm
         _lblSubtitle = new Label
         {
             AutoSize = false,
-            Location = new Point(padX, _lblHeader.Bottom + qc(2)),
-            Size = new Size(contentWidth - padX * 2, qc(20)),
+            Location = new Point(padX, _lblHeader.Bottom + ScaleDpi(2)),
+            Size = new Size(contentWidth - padX * 2, ScaleDpi(20)),
             Font = new Font(StringDecoder2.ResolveString(1901974888), 9f),
             ForeColor = _clrSubtitle,
             Text = StringDecoder2.ResolveString(1901959419),
@@ -100,7 +100,7 @@ public sealed partial class SplitTunnelForm
         };
         Controls.Add(_lblSubtitle);
 
-        int footerHeight = qc(64);
+        int footerHeight = ScaleDpi(64);
         _footerButtonsPanel = new Panel
         {
             Location = new Point(0, clientHeight - footerHeight),
@@ -113,15 +113,15 @@ public sealed partial class SplitTunnelForm
         BuildFooterButtons();
         _footerButtonsPanel.Resize += OnLayoutChanged;
 
-        int contentTop = _lblSubtitle.Bottom + qc(8);
+        int contentTop = _lblSubtitle.Bottom + ScaleDpi(8);
         _contentPanel = new Panel
         {
             Location = new Point(padX, contentTop),
-            Size = new Size(contentWidth - padX * 2, _footerButtonsPanel.Top - contentTop - qc(8)),
+            Size = new Size(contentWidth - padX * 2, _footerButtonsPanel.Top - contentTop - ScaleDpi(8)),
             AutoScroll = true,
             BorderStyle = BorderStyle.None,
             BackColor = _clrContentBg,
-            Padding = new Padding(qc(14)),
+            Padding = new Padding(ScaleDpi(14)),
             Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right
         };
         Controls.Add(_contentPanel);
@@ -133,18 +133,18 @@ public sealed partial class SplitTunnelForm
     // ==============================================================
     private void BuildFooterButtons()
     {
-        int buttonHeight = qc(34);
+        int buttonHeight = ScaleDpi(34);
 
-        _btnAdd    = CreateAccent   (StringDecoder2.ResolveString(1901961091), qc(150), buttonHeight);
+        _btnAdd    = CreateAccent   (StringDecoder2.ResolveString(1901961091), ScaleDpi(150), buttonHeight);
         _btnAdd.Click += OnAddClick;
 
-        _btnAddDir = CreateAccent   (StringDecoder2.ResolveString(1901961124), qc(140), buttonHeight);
+        _btnAddDir = CreateAccent   (StringDecoder2.ResolveString(1901961124), ScaleDpi(140), buttonHeight);
         _btnAddDir.Click += OnAddDirClick;
 
-        _btnRemove = CreateSecondary(StringDecoder2.ResolveString(1901961177),  qc(96), buttonHeight);
+        _btnRemove = CreateSecondary(StringDecoder2.ResolveString(1901961177),  ScaleDpi(96), buttonHeight);
         _btnRemove.Click += OnRemoveClick;
 
-        _btnClose  = CreateAccent   (StringDecoder2.ResolveString(1901961175), qc(110), buttonHeight);
+        _btnClose  = CreateAccent   (StringDecoder2.ResolveString(1901961175), ScaleDpi(110), buttonHeight);
         _btnClose.Click += OnCancelClick;
 
         _footerButtonsPanel.Controls.Add(_btnAdd);
@@ -212,8 +212,8 @@ public sealed partial class SplitTunnelForm
         if (_footerButtonsPanel == null || _btnAdd == null)
             return;
 
-        int leftPad  = qc(20);
-        int gap      = qc(10);
+        int leftPad  = ScaleDpi(20);
+        int gap      = ScaleDpi(10);
         int panelWidth  = _footerButtonsPanel.Width;
 
         int rowY = ( _footerButtonsPanel.Height - _btnAdd.Height ) / 2;
@@ -235,10 +235,10 @@ public sealed partial class SplitTunnelForm
         _lblModeHeader = CreateGroupHeader(StringDecoder2.ResolveString(1901959260), 0);
         _contentPanel.Controls.Add(_lblModeHeader);
 
-        int modeY = _lblModeHeader.Bottom + qc(6);
-        _rdoModeNormal = CreateRadio(StringDecoder2.ResolveString(1901959265),      qc(2), modeY + 0);
-        _rdoModeBlack  = CreateRadio(StringDecoder2.ResolveString(1901959646),       qc(2), modeY + qc(22));
-        _rdoModeWhite  = CreateRadio(StringDecoder2.ResolveString(1901959459),       qc(2), modeY + qc(44));
+        int modeY = _lblModeHeader.Bottom + ScaleDpi(6);
+        _rdoModeNormal = CreateRadio(StringDecoder2.ResolveString(1901959265),      ScaleDpi(2), modeY + 0);
+        _rdoModeBlack  = CreateRadio(StringDecoder2.ResolveString(1901959646),       ScaleDpi(2), modeY + ScaleDpi(22));
+        _rdoModeWhite  = CreateRadio(StringDecoder2.ResolveString(1901959459),       ScaleDpi(2), modeY + ScaleDpi(44));
         _contentPanel.Controls.Add(_rdoModeNormal);
         _contentPanel.Controls.Add(_rdoModeBlack);
         _contentPanel.Controls.Add(_rdoModeWhite);
@@ -248,14 +248,14 @@ public sealed partial class SplitTunnelForm
         _rdoModeWhite.CheckedChanged  += OnModeChanged;
 
         // ---------- Nhóm ứng dụng có sẵn (CheckedListBox) ----------
-        int bypassY = _rdoModeWhite.Bottom + qc(14);
+        int bypassY = _rdoModeWhite.Bottom + ScaleDpi(14);
         _lblBypassHeader = CreateGroupHeader(StringDecoder2.ResolveString(1901960858), bypassY);
         _contentPanel.Controls.Add(_lblBypassHeader);
 
         _clbBypassItems = new CheckedListBox
         {
-            Location = new Point(qc(2), _lblBypassHeader.Bottom + qc(6)),
-            Size = new Size(contentWidth - qc(4), qc(116)),
+            Location = new Point(ScaleDpi(2), _lblBypassHeader.Bottom + ScaleDpi(6)),
+            Size = new Size(contentWidth - ScaleDpi(4), ScaleDpi(116)),
             Font = new Font(StringDecoder2.ResolveString(1901974888), 9.5f),
             CheckOnClick = true,
             IntegralHeight = false,
@@ -272,14 +272,14 @@ public sealed partial class SplitTunnelForm
 
         // ---------- Nhóm tuỳ chỉnh khác (ListBox + ghi chú) ----------
         {
-            int customY = _clbBypassItems.Bottom + qc(14);
+            int customY = _clbBypassItems.Bottom + ScaleDpi(14);
             _lblCustomHeader = CreateGroupHeader(StringDecoder2.ResolveString(1901960907), customY);
             _contentPanel.Controls.Add(_lblCustomHeader);
 
             _lstCustomEntries = new ListBox
             {
-                Location = new Point(qc(2), _lblCustomHeader.Bottom + qc(6)),
-                Size = new Size(contentWidth - qc(4), qc(116)),
+                Location = new Point(ScaleDpi(2), _lblCustomHeader.Bottom + ScaleDpi(6)),
+                Size = new Size(contentWidth - ScaleDpi(4), ScaleDpi(116)),
                 Font = new Font(StringDecoder2.ResolveString(1901974888), 9.5f),
                 IntegralHeight = false,
                 BorderStyle = BorderStyle.FixedSingle,
@@ -292,8 +292,8 @@ public sealed partial class SplitTunnelForm
 
             _lblCustomNote = new Label
             {
-                Location = new Point(qc(2), _lstCustomEntries.Bottom + qc(4)),
-                Size = new Size(contentWidth - qc(4), qc(18)),
+                Location = new Point(ScaleDpi(2), _lstCustomEntries.Bottom + ScaleDpi(4)),
+                Size = new Size(contentWidth - ScaleDpi(4), ScaleDpi(18)),
                 Font = new Font(StringDecoder2.ResolveString(1901974888), 8.25f),
                 ForeColor = Color.FromArgb(120, 130, 125),
                 Text = StringDecoder2.ResolveString(1901960932),
@@ -309,7 +309,7 @@ public sealed partial class SplitTunnelForm
         Label lbl = new Label
         {
             AutoSize = false,
-            Location = new Point(qc(2), top),
+            Location = new Point(ScaleDpi(2), top),
             Font = new Font(StringDecoder2.ResolveString(1901974888), 9.5f, FontStyle.Bold),
             ForeColor = Color.FromArgb(30, 40, 35),
             Text = caption,
@@ -318,7 +318,7 @@ public sealed partial class SplitTunnelForm
         };
         Size contentSize = _contentPanel.ClientSize;
         int contentWidth = contentSize.Width - _contentPanel.Padding.Horizontal;
-        lbl.Size = new Size(contentWidth - qc(4), qc(20));
+        lbl.Size = new Size(contentWidth - ScaleDpi(4), ScaleDpi(20));
         return lbl;
     }
 

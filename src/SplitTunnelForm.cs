@@ -43,7 +43,7 @@ public sealed partial class SplitTunnelForm : Form
 
     private readonly MainForm _client;
 
-    // Tỉ lệ DPI hiện tại của Windows (DpiX / 96), dùng bởi qc().
+    // Tỉ lệ DPI hiện tại của Windows (DpiX / 96), dùng bởi ScaleDpi().
     private float _dpiScale = 0f;
 
     // ----- Cờ thay đổi & ảnh chụp cấu hình lúc mở hộp thoại (dùng ở OnDialogClosing) -----
@@ -59,14 +59,14 @@ public sealed partial class SplitTunnelForm : Form
         _client = client;
 
         InitializeUI();
-        // The DPI scale must be known before any qc() call, because the sizes below and every
+        // The DPI scale must be known before any ScaleDpi() call, because the sizes below and every
         // layout step are scaled by it.
         DetectSystemDpiScale();
 
         // ClientSize is set before BuildLayout because the header, footer and content panel take
         // their widths and positions from it.
-        this.ClientSize = new Size(qc(580), qc(560));
-        this.MinimumSize = new Size(qc(460), qc(440));
+        this.ClientSize = new Size(ScaleDpi(580), ScaleDpi(560));
+        this.MinimumSize = new Size(ScaleDpi(460), ScaleDpi(440));
 
         BuildLayout();
         // LoadModel runs last because it sets radios and list items, so every control must already
