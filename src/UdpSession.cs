@@ -306,8 +306,8 @@ public sealed class UdpSession {
                             if (t == 17) { relayPeers.SetDevices(FrameCodec.ParseDeviceList(receiveServerBus, received)); }
                             else if (t == 3) { Log("Nhận lệnh đóng kết nối từ server"); Disconnect(); return; }
                             else if (t == 32) {
-                                if (FrameCodec.TryParseTextMessage(receiveServerBus, received, out ulong rid, out string rname)) { Log("Có yêu cầu chia sẻ màn hình mã phòng: " + rid + " Tên: " + (!string.IsNullOrEmpty(rname) ? rname : "N/A") + "(đã tự động gửi pass xác nhận)"); var shr = peerRequested;
-                                    if (shr != null) { shr(rid, rname); }
+                                if (FrameCodec.TryParseTextMessage(receiveServerBus, received, out ulong rid, out string rname)) { Log("Có yêu cầu chia sẻ màn hình mã phòng: " + rid + " Tên: " + (!string.IsNullOrEmpty(rname) ? rname : "N/A") + "(đã tự động gửi pass xác nhận)"); var handler = peerRequested;
+                                    if (handler != null) { handler(rid, rname); }
                                 }
                             } else if (t == 5 && received >= 14) {
                                 string reason = FrameCodec.DescribeStatusCode(receiveServerBus[13]);
