@@ -13,10 +13,10 @@ internal sealed class AppContext
 	private IServerManager strategy;
 
 	/// <summary>Highest upload sample, in KB/s, of the last server the sampler visited.</summary>
-	public int dtk;
+	public int maxUpload;
 
 	/// <summary>Highest download sample, in KB/s, of the last server the sampler visited.</summary>
-	public int dtl;
+	public int maxDownload;
 
 	public AppContext(Configuration configuration, StatisticsStrategyConfiguration statistics)
 	{

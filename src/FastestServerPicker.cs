@@ -9,15 +9,15 @@ using JalraVia.Model;
 /// </summary>
 internal sealed class FastestServerPicker : IServerManager, IDisposable
 {
-	private readonly AppContext _cfw;
+	private readonly AppContext _context;
 	private Server _nextServer;
 	private readonly Timer _timer;
 	private Dictionary<string, List<StatisticsRecord>> _statistics;  // statistics
 
-	public FastestServerPicker(AppContext cfw)
+	public FastestServerPicker(AppContext context)
 	{
-		_cfw = cfw;
-		var configs = cfw.GetConfigs().configs;
+		_context = context;
+		var configs = context.GetConfigs().configs;
 		if (configs.Count > 0)
 		{
 			// Next() is never negative, so the index falls in 0..Count-1; this random pick lets
@@ -31,16 +31,16 @@ internal sealed class FastestServerPicker : IServerManager, IDisposable
 		_timer = new Timer(DoCallback);
 	}
 
-	private ServerLatencyMonitor GetSelector() => _cfw.NodeSelector;
+	private ServerLatencyMonitor GetSelector() => _context.NodeSelector;
 
 	private int GetStatisticsInterval()
 	{
-		return (int)TimeSpan.FromMinutes(_cfw.GetStatisticsStrategyConfiguration().ChoiceKeptMinutes).TotalMilliseconds;
+		return (int)TimeSpan.FromMinutes(_context.GetStatisticsStrategyConfiguration().ChoiceKeptMinutes).TotalMilliseconds;
 	}
 
 	private void DoCallback(object state)
 	{
-		var configs = _cfw.GetConfigs().configs;
+		var configs = _context.GetConfigs().configs;
 		UpdateStatistics();
 		Run(configs);
 	}
@@ -55,7 +55,7 @@ internal sealed class FastestServerPicker : IServerManager, IDisposable
 
 	private float? GetScore(string name, List<StatisticsRecord> records)
 	{
-		var strategyConfiguration = _cfw.GetStatisticsStrategyConfiguration();
+		var strategyConfiguration = _context.GetStatisticsStrategyConfiguration();
 		float? score = null;
 		var record = new StatisticsRecord(name,									// 生成记录
 			records.Where(r => r.MaxInboundSpeed != null)
@@ -122,7 +122,7 @@ internal sealed class FastestServerPicker : IServerManager, IDisposable
 	private void PrintBox(string content)
 	{
 		// Output appears only while this picker is the active strategy.
-		if (_cfw.GetCurrentStrategy()?.GetStatus() == GetStatus())
+		if (_context.GetCurrentStrategy()?.GetStatus() == GetStatus())
 		{
 			Console.WriteLine(content);
 		}
@@ -142,7 +142,7 @@ internal sealed class FastestServerPicker : IServerManager, IDisposable
 	{
 		if (_nextServer == null)
 		{
-			Run(_cfw.GetConfigs().configs);
+			Run(_context.GetConfigs().configs);
 		}
 
 		return _nextServer;
@@ -150,7 +150,7 @@ internal sealed class FastestServerPicker : IServerManager, IDisposable
 
 	public void Refresh()
 	{
-		Run(_cfw.GetConfigs().configs);
+		Run(_context.GetConfigs().configs);
 		// Runs one pass at once, then repeats every ChoiceKeptMinutes.
 		_timer?.Change(0, GetStatisticsInterval());
 	}

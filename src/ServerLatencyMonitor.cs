@@ -157,8 +157,8 @@ public sealed class ServerLatencyMonitor : IDisposable
             // window.
             if (context != null)
             {
-                context.dtk = uploads.Max();
-                context.dtl = downloads.Max();
+                context.maxUpload = uploads.Max();
+                context.maxDownload = downloads.Max();
             }
         }
     }
