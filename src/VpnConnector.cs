@@ -142,8 +142,8 @@ internal static class VpnConnector
         if (!Success)
         {
             // Log captured output để debug
-            string kjj = GetRecentErrorOutput();
-            Log(LogType.Error, StringDecoder2.ResolveString(1901892201) + kjj);
+            string errorOutput = GetRecentErrorOutput();
+            Log(LogType.Error, StringDecoder2.ResolveString(1901892201) + errorOutput);
 
             // Kill process vì adapter không xuất hiện
             try { process.Kill(); } catch { }
@@ -165,46 +165,46 @@ internal static class VpnConnector
 
     private static void WriteConfig(Process process, string server, string username, string password, ConfigTemplate template)
     {
-        MemoryStream mmm = null;
-        byte[] kkk = null;
+        MemoryStream buffer = null;
+        byte[] bytes = null;
         try
         {
-            mmm = new MemoryStream(2048);
+            buffer = new MemoryStream(2048);
             // UTF-8 without a byte-order mark, so the first bytes the engine reads are config
             // text. leaveOpen keeps the MemoryStream usable after the writer is disposed.
-            StreamWriter hhh = new StreamWriter(mmm, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false), 2048, leaveOpen: true);
+            StreamWriter writer = new StreamWriter(buffer, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false), 2048, leaveOpen: true);
             try
             {
-                WriteSettings(hhh, server, username, password, template);
-                hhh.Flush();
+                WriteSettings(writer, server, username, password, template);
+                writer.Flush();
             }
             finally
             {
-                ((IDisposable)hhh).Dispose();
+                writer.Dispose();
             }
             // GetBuffer returns the stream's whole backing array, which can be longer than the
             // data. Only Length bytes are written. The finally clears the full array, slack
             // included, so the password bytes do not stay in it.
-            kkk = mmm.GetBuffer();
-            int jjj = (int)mmm.Length;
-            Stream fff = process.StandardInput.BaseStream;
-            fff.Write(kkk, 0, jjj);
-            fff.Flush();
+            bytes = buffer.GetBuffer();
+            int length = (int)buffer.Length;
+            Stream input = process.StandardInput.BaseStream;
+            input.Write(bytes, 0, length);
+            input.Flush();
             // Closing standard input tells the engine the config has ended. All settings must
             // therefore be written before this point, in this single write.
             process.StandardInput.Close();
         }
         finally
         {
-            if (kkk != null)
+            if (bytes != null)
             {
-                Array.Clear(kkk, 0, kkk.Length);
+                Array.Clear(bytes, 0, bytes.Length);
             }
-            if (mmm != null)
+            if (buffer != null)
             {
                 try
                 {
-                    mmm.Dispose();
+                    buffer.Dispose();
                 }
                 catch
                 {
@@ -893,7 +893,7 @@ internal static class VpnConnector
             }
             finally
             {
-                ((IDisposable)writer).Dispose();
+                writer.Dispose();
             }
             // Same buffer handling as WriteConfig: write only Length bytes, then clear the whole
             // backing array in the finally.
@@ -1963,7 +1963,7 @@ internal static class VpnConnector
             }
             finally
             {
-                ((IDisposable)writer).Dispose();
+                writer.Dispose();
             }
             bytes = buffer.GetBuffer();
             int length = (int)buffer.Length;
