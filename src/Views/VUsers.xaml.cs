@@ -135,11 +135,11 @@ namespace Views
             var sb = new StringBuilder();
             if (this.currentRecord.Reports != null && this.currentRecord.Reports.Count > 0)
             {
-                foreach (var z9 in this.currentRecord.Reports)
+                foreach (var report in this.currentRecord.Reports)
                 {
-                    sb.Append(GetKindLabel(z9.Kind));
-                    if (!string.IsNullOrWhiteSpace(z9.Label)) sb.Append(StringDecoder2.ResolveString(1901872554)).Append(z9.Label);
-                    sb.Append('\n').Append(StripMarkup(z9.Body)).Append(StringDecoder2.ResolveString(1902114706));
+                    sb.Append(GetKindLabel(report.Kind));
+                    if (!string.IsNullOrWhiteSpace(report.Label)) sb.Append(StringDecoder2.ResolveString(1901872554)).Append(report.Label);
+                    sb.Append('\n').Append(StripMarkup(report.Body)).Append(StringDecoder2.ResolveString(1902114706));
                 }
             }
             else
@@ -185,11 +185,11 @@ namespace Views
             hh.Append(StringDecoder2.ResolveString(1902115618));
             if (vuser.Reports != null && vuser.Reports.Count > 0)
             {
-                foreach (var z9 in vuser.Reports)
+                foreach (var report in vuser.Reports)
                 {
-                    hh.Append(StringDecoder2.ResolveString(1902115662)).Append(Esc(GetKindLabel(z9.Kind)));
-                    if (!string.IsNullOrWhiteSpace(z9.Label)) hh.Append(StringDecoder2.ResolveString(1901872554)).Append(Esc(z9.Label));
-                    hh.Append(StringDecoder2.ResolveString(1902115707)).Append(z9.Body ?? string.Empty).Append(StringDecoder2.ResolveString(1902115707));
+                    hh.Append(StringDecoder2.ResolveString(1902115662)).Append(Esc(GetKindLabel(report.Kind)));
+                    if (!string.IsNullOrWhiteSpace(report.Label)) hh.Append(StringDecoder2.ResolveString(1901872554)).Append(Esc(report.Label));
+                    hh.Append(StringDecoder2.ResolveString(1902115707)).Append(report.Body ?? string.Empty).Append(StringDecoder2.ResolveString(1902115707));
                 }
             }
             else
@@ -367,10 +367,10 @@ namespace Views
         {
             SplitTunnelManager.EnsureFirewallMode();
             this.ModeExpandedRadio.Visibility = SplitTunnelManager.IsFirewallActive() ? Visibility.Visible : Visibility.Collapsed;
-            int jrq = SplitTunnelManager.GetFirewallMode();
-            this.ModeDefaultRadio.IsChecked = jrq == 0;
-            this.ModeCompactRadio.IsChecked = jrq == 1;
-            this.ModeExpandedRadio.IsChecked = jrq == 2;
+            int mode = SplitTunnelManager.GetFirewallMode();
+            this.ModeDefaultRadio.IsChecked = mode == 0;
+            this.ModeCompactRadio.IsChecked = mode == 1;
+            this.ModeExpandedRadio.IsChecked = mode == 2;
             this.OptOutCheckBox.IsChecked = SplitTunnelManager.IsSplitTunnelEnabled();
             this.ItemList.RefreshCheckBoxes();
             WarningBorder.Visibility = SplitTunnelManager.IsVpnConnected() ? Visibility.Visible : Visibility.Collapsed;
@@ -379,25 +379,25 @@ namespace Views
 
         private void UpdateOptionsState()
         {
-            bool jrv = this.OptOutCheckBox.IsChecked.GetValueOrDefault();
-            Visibility vis = jrv ? Visibility.Collapsed : Visibility.Visible;
+            bool optedOut = this.OptOutCheckBox.IsChecked.GetValueOrDefault();
+            Visibility vis = optedOut ? Visibility.Collapsed : Visibility.Visible;
             this.HeaderText.Visibility = vis;
             this.OptionsBorder.Visibility = vis;
             this.ItemList.Visibility = vis;
-            if (jrv) return;
+            if (optedOut) return;
             this.OptionsBorder.IsEnabled = true; this.OptionsBorder.Opacity = 1.0;
-            bool jry = !this.ModeDefaultRadio.IsChecked.GetValueOrDefault();
-            this.ItemList.IsEnabled = jry;
-            this.ItemList.Opacity = jry ? 1.0 : 0.5;
+            bool listEnabled = !this.ModeDefaultRadio.IsChecked.GetValueOrDefault();
+            this.ItemList.IsEnabled = listEnabled;
+            this.ItemList.Opacity = listEnabled ? 1.0 : 0.5;
         }
 
         // Click radio -> lưu mode.
         private void ModeRadio_Click(object sender, System.Windows.RoutedEventArgs e)
         {
-            int jrz = 0;
-            if (sender == this.ModeCompactRadio) jrz = 1;
-            else if (sender == this.ModeExpandedRadio) jrz = 2;
-            SplitTunnelManager.SetFirewallMode(jrz);
+            int mode = 0;
+            if (sender == this.ModeCompactRadio) mode = 1;
+            else if (sender == this.ModeExpandedRadio) mode = 2;
+            SplitTunnelManager.SetFirewallMode(mode);
             this.UpdateOptionsState();
         }
 
