@@ -416,7 +416,7 @@ public sealed class FileTransferHub
     {
         OutgoingTransfer t;
         lock (_lock) { _send.TryGetValue(id, out t); }
-        if (t != null) { t.isDeclined = true; t.isAccepted = true; t.acceptSignal.Set(); t.finishSignal.Set(); }
+        if (t != null) { t.isAcceptReceived = true; t.isAccepted = true; t.acceptSignal.Set(); t.finishSignal.Set(); }
     }
 
     private void OnDeclined(uint id)
@@ -1034,7 +1034,7 @@ public sealed class FileTransferHub
         public ConnectionInfo Info;
         public IPEndPoint Endpoint;
         public volatile bool isAccepted;
-        public volatile bool isDeclined;
+        public volatile bool isAcceptReceived;
         public volatile bool isAborted;
         public volatile bool isCancelled;
         public int currentFileIndex;
