@@ -244,7 +244,7 @@ public sealed class UdpSession {
                     int received;
                     try { received = socket.ReceiveFrom(receiveServerBus, ref remote); } catch (System.Net.Sockets.SocketException ex) { if (running && ex.SocketErrorCode == System.Net.Sockets.SocketError.ConnectionReset) { continue; } break; } catch (System.ObjectDisposedException) { break; }
                     // Every frame starts with a 12-byte header, so shorter datagrams are ignored.
-                    if (received <= 0 || received < 12) { continue; }
+                    if (received <= 0 || received < FrameCodec.HeaderSize) { continue; }
                     bool fromServer = remote.Equals(serverEndPoint);
                     byte reqType = receiveServerBus[1];
                     // Type 16 frames use sessionKey when PreferSessionKey is set. Otherwise frames
@@ -256,17 +256,17 @@ public sealed class UdpSession {
                     // Flags 16 carries an Ethernet frame after the 12-byte header. Flags 1 carries
                     // a control message whose command is byte 12.
                     if (parsedHeader.Flags == 16) {
-                        int payloadLength = received - 12;
+                        int payloadLength = received - FrameCodec.HeaderSize;
                         if (payloadLength <= 0) { continue; }
                         byte[] frame;
                         int offset;
                         int frameLength;
                         if (PayloadCipher.CompressionRequested && sessionKey != null) {
-                            if (!PayloadCipher.Open(receiveServerBus, 12, payloadLength, sessionKey, parsedHeader.SessionId, parsedHeader.Sequence, out frame, out frameLength)) { continue; }
+                            if (!PayloadCipher.Open(receiveServerBus, FrameCodec.HeaderSize, payloadLength, sessionKey, parsedHeader.SessionId, parsedHeader.Sequence, out frame, out frameLength)) { continue; }
                             offset = 0;
                         } else {
                             frame = receiveServerBus;
-                            offset = 12;
+                            offset = FrameCodec.HeaderSize;
                             frameLength = payloadLength;
                         }
                         // RentBuffer hands out 1400-byte arrays, so this bound keeps the copy
@@ -298,7 +298,7 @@ public sealed class UdpSession {
                             }
                         }
                     } else if (parsedHeader.Flags == 1) {
-                        byte t = receiveServerBus[12];
+                        byte t = receiveServerBus[FrameCodec.HeaderSize];
                         if (fromServer) {
                             // Only commands from the server endpoint are handled here. Command 17
                             // carries a device list, 3 closes the session, 32 is a share request
@@ -369,7 +369,7 @@ public sealed class UdpSession {
                 // Byte 12 is the command, so at least 13 bytes are needed.
                 if (recv < 13) { continue; }
                 FrameCodec.PacketHeader p = FrameCodec.ParseHeader(fromServerBus);
-                byte cmd = fromServerBus[12];
+                byte cmd = fromServerBus[FrameCodec.HeaderSize];
                 if (p.Flags == 1 && cmd == 5 && remote.Equals(serverEndPoint) && FrameCodec.VerifyFrame(serverKey, fromServerBus, recv)) {
                     lastError = FrameCodec.DescribeStatusCode(fromServerBus[13]);
                     Log("Server từ chối: " + lastError);
