@@ -9,7 +9,7 @@ using Newtonsoft.Json;
 public sealed class Session2
 {
     /// <summary>The running program's version.</summary>
-    public static readonly string mcg = typeof(Session2).Assembly.GetName().Version.ToString();
+    public static readonly string RunningVersion = typeof(Session2).Assembly.GetName().Version.ToString();
 
     /// <summary>The newest version.</summary>
     public string mcj;

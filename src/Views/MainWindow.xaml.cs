@@ -88,13 +88,13 @@ namespace Views
         {
             ShowInFront();
             Session2 update = await SessionLoader.LoadSessionAsync();
-            if (update != null && !string.IsNullOrEmpty(update.mcj) && update.mcj != Session2.mcg)
+            if (update != null && !string.IsNullOrEmpty(update.mcj) && update.mcj != Session2.RunningVersion)
             {
                 updateOverlay.ShowUpdate(update);
             }
             else
             {
-                EventReporter.ReportInfo(Title, Session2.mcg);
+                EventReporter.ReportInfo(Title, Session2.RunningVersion);
             }
         }
 

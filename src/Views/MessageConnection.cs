@@ -1030,7 +1030,7 @@ namespace Views
         public void ShowUpdate(Session2 update)
         {
             this._update = update;
-            this.VersionText.Text = "OKW_1902111820" + Session2.mcg + "OKW_1902111812" + update.mcj;
+            this.VersionText.Text = "OKW_1902111820" + Session2.RunningVersion + "OKW_1902111812" + update.mcj;
             this.ChangeList.ItemsSource = UpdateDialog.ParseChangeLog(update.mco);
             this.InfoPanel.Visibility = System.Windows.Visibility.Visible;
             this.ProgressPanel.Visibility = System.Windows.Visibility.Collapsed;
