@@ -27,7 +27,6 @@ public static class NtpClock {
 	private static string stateFilePath = null;
 	private static readonly ManualResetEventSlim syncedEvent = new ManualResetEventSlim(false);
 	private static int initState = 0;
-	private static readonly DateTime startTimeUtc = DateTime.UtcNow;
 
 	public static void Initialize(string statePath) {
 		// Only the first caller proceeds. Later or concurrent callers return at once, even while
