@@ -14,6 +14,10 @@ using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Security;
 using Xunit;
 
+// Mono opens every socket with SO_REUSEADDR, so two loopback sockets bound to port 0 at once can
+// share a port and take each other's datagrams; the test classes run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 public class RelayTests
 {
     private static int FreeUdpPort()
