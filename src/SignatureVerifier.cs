@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 
 /// <summary>
@@ -36,6 +37,14 @@ internal static class SignatureVerifier
 
         try
         {
+            // CreateFromSignedFile only reads the embedded certificate, so the file's hash is first
+            // checked against its signature by WinVerifyTrust.
+            if (!IsSignatureIntact(filePath))
+            {
+                LogError($"Signature does not match the file contents: {filePath}");
+                return false;
+            }
+
             // An unsigned file makes CreateFromSignedFile throw CryptographicException, which the
             // first catch turns into false.
             var cert = X509Certificate.CreateFromSignedFile(filePath);
@@ -83,6 +92,72 @@ internal static class SignatureVerifier
             LogError($"Unexpected error during signature verification: {ex.Message}");
             return false;
         }
+    }
+
+    /// <summary>
+    /// WinVerifyTrust with the Authenticode policy: true only when the signature covers the file as
+    /// it is now. Revocation is not checked, as in the chain check below.
+    /// </summary>
+    private static bool IsSignatureIntact(string filePath)
+    {
+        var fileInfo = new WinTrustFileInfo
+        {
+            cbStruct = (uint)Marshal.SizeOf(typeof(WinTrustFileInfo)),
+            pcwszFilePath = filePath
+        };
+        IntPtr filePointer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WinTrustFileInfo)));
+        try
+        {
+            Marshal.StructureToPtr(fileInfo, filePointer, false);
+            var data = new WinTrustData
+            {
+                cbStruct = (uint)Marshal.SizeOf(typeof(WinTrustData)),
+                dwUIChoice = 2,             // WTD_UI_NONE
+                fdwRevocationChecks = 0,    // WTD_REVOKE_NONE
+                dwUnionChoice = 1,          // WTD_CHOICE_FILE
+                pFile = filePointer,
+                dwProvFlags = 0x00000010    // WTD_REVOCATION_CHECK_NONE
+            };
+            return WinVerifyTrust(IntPtr.Zero, GenericVerifyV2, ref data) == 0;
+        }
+        finally
+        {
+            Marshal.DestroyStructure(filePointer, typeof(WinTrustFileInfo));
+            Marshal.FreeHGlobal(filePointer);
+        }
+    }
+
+    // WINTRUST_ACTION_GENERIC_VERIFY_V2
+    private static readonly Guid GenericVerifyV2 = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+
+    [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+    private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid pgActionID, ref WinTrustData pWVTData);
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct WinTrustFileInfo
+    {
+        public uint cbStruct;
+        public string pcwszFilePath;
+        public IntPtr hFile;
+        public IntPtr pgKnownSubject;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct WinTrustData
+    {
+        public uint cbStruct;
+        public IntPtr pPolicyCallbackData;
+        public IntPtr pSIPClientData;
+        public uint dwUIChoice;
+        public uint fdwRevocationChecks;
+        public uint dwUnionChoice;
+        public IntPtr pFile;
+        public uint dwStateAction;
+        public IntPtr hWVTStateData;
+        public IntPtr pwszURLReference;
+        public uint dwProvFlags;
+        public uint dwUIContext;
+        public IntPtr pSignatureSettings;
     }
 
     /// <summary>
