@@ -1072,9 +1072,9 @@ public sealed class ServerListForm : Form
                 try
                 {
                     matchedBox.Items.Clear();
-                    // Boxes are matched to servers by comparing the Tag with mCountry, trimmed and
-                    // lower-cased.
-                    var filteredList = receivedData.Where((s => matchedBox.Tag != null && s.mCountry != null && s.mCountry.Trim().ToLower() == matchedBox.Tag.ToString().Trim().ToLower())).ToArray();
+                    // Boxes are matched to servers by the group rules of BuildGroups, with the Tag
+                    // trimmed and lower-cased.
+                    var filteredList = receivedData.Where((s => matchedBox.Tag != null && IsInGroup(s, matchedBox.Tag.ToString().Trim().ToLower()))).ToArray();
                     matchedBox.Items.AddRange(filteredList);
                 }
                 finally

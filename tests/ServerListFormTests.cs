@@ -66,6 +66,11 @@ public class ServerListFormTests
             Assert.Equal(2, groups["jp"].Length);
             Assert.Equal(new[] { "jp-Tokyo member" }, groups[memberKey]);
             Assert.Equal(new[] { "us-Dallas" }, groups["us"]);
+            // The refill that follows the members fetch keeps the same rules.
+            typeof(ServerListForm).GetMethod("LoadServers", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, null);
+            groups = Groups(form);
+            Assert.Equal(2, groups["jp"].Length);
+            Assert.Equal(new[] { "jp-Tokyo member" }, groups[memberKey]);
         });
     }
 
