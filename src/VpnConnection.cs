@@ -362,12 +362,14 @@ public sealed class VpnConnection : IDisposable
 
     public void ShowLog()
     {
-        // A new window is created and registered only when the old one has been disposed.
+        // A new window is created and registered only when the old one has been disposed. The
+        // reporter stays out of sight, so its lines are shown in the log viewer over LogBuffer.
         if (_logWindow.IsDisposed)
         {
             _logWindow = new HiddenMessageForm();
             VpnConnector.SetStatusReporter(_logWindow);
         }
+        new LogViewerForm(_mainForm).Show(_mainForm);
     }
 
     public void SetLogWindow(IStatusReporter logWindow)

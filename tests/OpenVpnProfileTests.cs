@@ -2,9 +2,11 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Windows.Forms;
 using OpenVPNUtils;
 using OpenVPNUtils.States;
 using Xunit;
@@ -51,6 +53,10 @@ public class OpenVpnProfileTests
                 }
                 Assert.True(profile.GetBytesReceived() > 0);
                 Assert.True(profile.GetBytesSent() > 0);
+                // The card's log button opens the viewer.
+                profile.ShowLog();
+                LogViewerForm log = Application.OpenForms.OfType<LogViewerForm>().Single();
+                log.Close();
                 profile.Disconnect();
                 WaitFor(states, VPNConnectionState.Stopped);
                 Assert.False(profile.IsActive());
