@@ -383,7 +383,7 @@ public sealed class ServerLatencyMonitor : IDisposable
 
     public void RecordReply(Server server, int replyTime)
     {
-        replyTimes.GetOrAdd(server.GetUniqueKey(), (string _) => new List<int> { replyTime });
+        replyTimes.GetOrAdd(server.GetUniqueKey(), (string _) => new List<int>()).Add(replyTime);
     }
 
     /// <summary>
